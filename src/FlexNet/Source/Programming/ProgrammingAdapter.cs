@@ -1,0 +1,42 @@
+namespace Obtanix.Servlink.Programming
+{
+    /// <summary>
+    /// An empty implementation of the IProgrammingListener. Makes it easier to implemet a subset of the methods defined in IProgrammingListener. 
+    /// </summary>
+    public class ProgrammingAdapter : IProgrammingListener
+    {
+        /// <summary>
+        /// Empty implementation.
+        /// </summary>
+        public void OnBeginProgramming() { }
+
+        /// <summary>
+        /// Empty implementation.
+        /// </summary>
+        /// <param name="result"></param>
+        public void OnBeginProgrammingFailed(int result) { }
+
+        /// <summary>
+        /// Empty implementation.
+        /// </summary>
+        /// <param name="address"></param>
+        /// <param name="result"></param>
+        public void OnDataWriteFailed(uint address, int result) { }
+
+        /// <summary>
+        /// Empty implementation.
+        /// </summary>
+        /// <param name="address"></param>
+        public void OnDataWritten(uint address) { }
+
+        /// <summary>
+        /// Empty implementation.
+        /// </summary>
+        public void OnDeviceProgrammed() { }
+
+        /// <summary>
+        /// Empty implementation.
+        /// </summary>
+        public void OnDeviceProgrammingFailed() { }
+    }
+}

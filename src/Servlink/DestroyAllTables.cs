@@ -1,0 +1,11 @@
+namespace Obtanix.Servlink.Request
+{
+    public sealed class DestroyAllTables : Request
+    {
+        public DestroyAllTables(FinishedDelegate finished) : base(finished)
+        {
+        }
+
+        protected override byte Identifier { get { return 0x35; } }
+    }
+}

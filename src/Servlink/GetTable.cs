@@ -1,0 +1,21 @@
+using Obtanix.Utility;
+
+namespace Obtanix.Servlink.Request
+{
+    internal sealed class GetTable : Request
+    {
+        private readonly uint _handle;
+
+        public GetTable(uint handle, FinishedDelegate finished) : base(finished)
+        {
+            _handle = handle;
+        }
+
+        protected override byte Identifier { get { return 0x33; } }
+
+        protected override void WriteRequestArguments(DataStream outStream)
+        {
+            outStream.WriteUInt32(_handle);
+        }
+    }
+}
