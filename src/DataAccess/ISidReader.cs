@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Obtanix.DataAccess;
 using Obtanix.Sid;
 using Obtanix.Utility;
 

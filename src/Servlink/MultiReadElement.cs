@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using Obtanix.DataAccess;
-using Obtanix.Diagnostics.Tracing;
 using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;
 using Obtanix.Utility;

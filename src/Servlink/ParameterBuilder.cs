@@ -1,6 +1,5 @@
 using System;
 using Obtanix.DataAccess;
-using Obtanix.Diagnostics.Tracing;
 using Obtanix.Servlink.Request;
 using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;

@@ -4,22 +4,21 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Timers;
 using Obtanix.DataAccess;
-using Obtanix.Diagnostics.Tracing;
 
 namespace Obtanix.Servlink.Parameter
 {
-    public class ServlinkParameterPollingGroup : IParameterPollingGroup
+    public class ParameterPollingGroup : IParameterPollingGroup
     {
         private readonly Timer _updateTimer;
         private Dictionary<ISession, IUpdateGroup> _updateGroups = new Dictionary<ISession, IUpdateGroup>();
         private bool _isDisposed;
         private bool _isPolling;
 
-        public ServlinkParameterPollingGroup(ISynchronizeInvoke synchronizingObject) : this(250, true, synchronizingObject)
+        public ParameterPollingGroup(ISynchronizeInvoke synchronizingObject) : this(250, true, synchronizingObject)
         {
         }
 
-        public ServlinkParameterPollingGroup(int updateRate, bool enabled, ISynchronizeInvoke synchronizingObject)
+        public ParameterPollingGroup(int updateRate, bool enabled, ISynchronizeInvoke synchronizingObject)
         {
             if (synchronizingObject == null)
             {

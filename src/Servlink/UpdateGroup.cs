@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obtanix.DataAccess;
-using Obtanix.Diagnostics.Tracing;
 using Obtanix.Servlink.Request;
 
 namespace Obtanix.Servlink.Parameter

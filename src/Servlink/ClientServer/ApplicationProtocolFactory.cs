@@ -18,7 +18,7 @@ namespace Obtanix.Servlink
         }
         public IParameterBuilder ParameterBuilder
         {
-            get { throw new NotSupportedException(); }
+            get { return new Parameter.ParameterBuilder(); }
         }
 
         public ISecurity CreateSecurity(Obtanix.DataAccess.ISession session)

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.ComponentModel;
 using Obtanix.DataAccess;
-using Obtanix.DataAccess.Status;
+using static Obtanix.DataAccess.Status;
 using Obtanix.DataAccess.Security;
 using Obtanix.Servlink.Parameter;
 
@@ -54,7 +54,7 @@ namespace Obtanix.Servlink
 
       public override IParameterPollingGroup CreatePollingGroup()
       {
-         return new ServlinkParameterPollingGroup(SynchronizingObject);
+         return new ParameterPollingGroup(SynchronizingObject);
       }
 
       public override IApplicationProtocolFactory ApplicationProtocolFactory

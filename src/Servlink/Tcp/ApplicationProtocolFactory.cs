@@ -6,9 +6,7 @@ using Obtanix.DataAccess.Security;
 using Obtanix.Servlink.Parameter;
 using Obtanix.Servlink.Request;
 using Obtanix.Sid;
-using Obtanix.Sid.Document;
 using Obtanix.Tcp;
-using Obtanix.Tcp.NetworkProperties;
 
 namespace Obtanix.Servlink.Tcp
 {
@@ -54,7 +52,7 @@ namespace Obtanix.Servlink.Tcp
 
         public IParameterPollingGroup CreatePollingGroup()
         {
-            return new ServlinkParameterPollingGroup(_synchronizingObject);
+            return new ParameterPollingGroup(_synchronizingObject);
         }
         
         public void BuildSessions(DeviceIdentifier[] deviceIds, bool interfaceDescriptoinRequired, Action<Exception, string> connectFailed,

@@ -2,7 +2,6 @@ using System;
 using Obtanix.DataAccess;
 using Obtanix.Servlink.Request;
 using Obtanix.Sid.Descriptors;
-using Obtanix.Sid.Properties;
 using Obtanix.Utility;
 using Request=Obtanix.Servlink.Request.Request;
 

@@ -59,6 +59,7 @@ namespace Obtanix.Servlink
 
         #region ISecurityLoginOperation
 
+        DataAccess.ISession ISecurityLoginOperation.Session { get { return _session; } }
         public ISession Session {
             get { return _session; }
         }

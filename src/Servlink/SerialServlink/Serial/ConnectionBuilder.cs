@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.ComponentModel;
-using Obtanix.DataAccess.Status;
+using static Obtanix.DataAccess.Status;
 
 namespace Obtanix.Servlink.Serial
 {

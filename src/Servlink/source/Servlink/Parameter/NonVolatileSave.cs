@@ -8,6 +8,7 @@ using Obtanix.Servlink.Request;
 
 namespace Obtanix.Servlink.Parameter
 {
+    using ISession = Obtanix.DataAccess.ISession;
     /// <summary>
     /// Calls the save function.  Save functions are not psuedo parameters.
     /// </summary>

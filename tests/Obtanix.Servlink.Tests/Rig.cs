@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Threading;
+using Obtanix.DataAccess;
+using Obtanix.Servlink.Examples;
+using Obtanix.Tcp;
+using ServlinkDevice;
+using Xunit;
+
+namespace Obtanix.Servlink.Tests
+{
+    /// <summary>
+    /// A caller's set-up: an event loop as synchronizing object, the device stand-in in process on a free
+    /// loopback port, and the library's TCP factory.
+    /// </summary>
+    internal sealed class Rig : IDisposable
+    {
+        public static readonly string DeviceFolder = Path.Combine(AppContext.BaseDirectory, "device");
+
+        public readonly EventLoop Loop = new EventLoop();
+        public readonly Device Device;
+        public readonly Tcp.ApplicationProtocolFactory Factory;
+        public int Port;
+
+        public Rig(Action<DeviceConfig> configure = null)
+        {
+            Device = Device.Load(Path.Combine(DeviceFolder, "sample-device.json"));
+            if (configure != null)
+                configure(Device.Config);
+            Factory = new Tcp.ApplicationProtocolFactory(Loop, null);
+        }
+
+        /// <summary>Starts the device and builds a session to it; returns once the session is connected.</summary>
+        public ISession Connect(bool sidRequired = false, Action<ISession> created = null)
+        {
+            Port = Device.ListenTcp(0);
+            ISession session = null;
+            Run(() => Factory.BuildSessions(new[] { new DeviceIdentifier("127.0.0.1", Port) }, sidRequired,
+                (e, id) => { throw new Xunit.Sdk.XunitException("connect failed: " + e.Message); },
+                s => { session = (ISession)s; if (created != null) created(session); }, host => false));
+            Assert.True(WaitFor(() => session != null && session.IsConnected), "session did not connect");
+            return session;
+        }
+
+        public void Run(Action action)
+        {
+            Loop.Invoke(action, new object[0]);
+        }
+
+        public T Run<T>(Func<T> function)
+        {
+            return (T)Loop.Invoke(function, new object[0]);
+        }
+
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 10000)
+        {
+            DateTime until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                    return false;
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            Device.Stop();
+            Loop.Dispose();
+        }
+    }
+}
