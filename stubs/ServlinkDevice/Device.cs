@@ -127,10 +127,7 @@ namespace ServlinkDevice
             DateTime until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             do
             {
-                if (LogLines.Any(line => line.Contains(text)))
-                {
-                    return true;
-                }
+                if (LogLines.Any(line => line.Contains(text))) return true;
                 Thread.Sleep(20);
             } while (DateTime.UtcNow < until);
             return false;
@@ -179,7 +176,7 @@ namespace ServlinkDevice
         /// <summary>The digital authenticator's key for a seed (the key calculator prints it).</summary>
         public static uint Key(uint seed, uint secret)
         {
-            return unchecked((seed * 0x41C64E6D + secret) ^ 0x5A5A5A5A);
+            return unchecked((seed * 0x41C64E6D + secret) ^ 0x5A5A5A5A) & 0x7FFFFFFF;
         }
 
         /// <summary>SecurityCredentials.AuthorizationCode of a password: its decimal number, else FNV-1a of its ASCII bytes.</summary>
@@ -289,10 +286,7 @@ namespace ServlinkDevice
                         note.Append(" handle=0x" + SidHandle.ToString("X8"));
                         return Ok;
                     }
-                    if (!_byName.TryGetValue(name, out item))
-                    {
-                        return Invalid;
-                    }
+                    if (!_byName.TryGetValue(name, out item)) return Invalid;
                     Wire.PutUInt(o, item.Handle, 4);
                     o.Add(item.Writable ? (byte)2 : (byte)1);
                     o.Add(item.Type);
@@ -309,18 +303,12 @@ namespace ServlinkDevice
                 {
                     int begin = (int)r.U(2), count = (int)r.U(2), entries = 0;
                     note.Append(" begin=" + begin);
-                    if (begin >= _symbolTable.Count)
-                    {
-                        return Invalid;
-                    }
+                    if (begin >= _symbolTable.Count) return Invalid;
                     Wire.PutUInt(o, (uint)begin, 2);
                     for (int i = begin; i < _symbolTable.Count && entries < count; i++, entries++)
                     {
                         List<byte> entry = SymbolEntry(_symbolTable[i]);
-                        if (entries > 0 && 1 + o.Count + entry.Count > replyLimit)
-                        {
-                            break;
-                        }
+                        if (entries > 0 && 1 + o.Count + entry.Count > replyLimit) break;
                         o.AddRange(entry);
                     }
                     note.Append(" entries=" + entries);
@@ -330,10 +318,7 @@ namespace ServlinkDevice
                 case 0x23: // ReadValue
                 {
                     byte result = Find(r.U(4), link, false, note, out item);
-                    if (result != Ok)
-                    {
-                        return result;
-                    }
+                    if (result != Ok) return result;
                     Encode(item, item.Elements[0], o);
                     note.Append(" value=" + string.Join(";", item.Elements[0]));
                     return Ok;
@@ -344,22 +329,13 @@ namespace ServlinkDevice
                     byte result = Find(r.U(4), link, true, note, out item);
                     int begin = (int)r.U(2), count = (int)r.U(2), sent = 0;
                     note.Append(" begin=" + begin);
-                    if (result != Ok)
-                    {
-                        return result;
-                    }
-                    if (begin >= item.Elements.Count)
-                    {
-                        return Invalid;
-                    }
+                    if (result != Ok) return result;
+                    if (begin >= item.Elements.Count) return Invalid;
                     for (int i = begin; i < item.Elements.Count && sent < count; i++, sent++)
                     {
                         var element = new List<byte>();
                         Encode(item, item.Elements[i], element);
-                        if (sent > 0 && 1 + o.Count + element.Count > replyLimit)
-                        {
-                            break;
-                        }
+                        if (sent > 0 && 1 + o.Count + element.Count > replyLimit) break;
                         o.AddRange(element);
                     }
                     note.Append(" count=" + sent);
@@ -370,19 +346,13 @@ namespace ServlinkDevice
                 {
                     byte result = Find(r.U(4), link, false, note, out item);
                     byte type = (byte)r.U(1);
-                    if (result != Ok)
-                    {
-                        return result;
-                    }
+                    if (result != Ok) return result;
                     if (!item.Writable || type != item.Type)
                     {
                         note.Append(" type=0x" + type.ToString("X2") + (item.Writable ? " wrong type" : " read-only"));
                         return Failed;
                     }
-                    if (link.Level < item.WriteLevel)
-                    {
-                        return Lockout;
-                    }
+                    if (link.Level < item.WriteLevel) return Lockout;
                     string[] value = Decode(item, r);
                     note.Append(" value=" + string.Join(";", value));
                     if (r.Left != 0 || !IsValid(item, value))
@@ -410,32 +380,17 @@ namespace ServlinkDevice
                     byte result = Find(r.U(4), link, true, note, out item);
                     int begin = (int)r.U(2);
                     note.Append(" begin=" + begin);
-                    if (result != Ok)
-                    {
-                        return result;
-                    }
-                    if (!item.Writable)
-                    {
-                        return Failed;
-                    }
-                    if (link.Level < item.WriteLevel)
-                    {
-                        return Lockout;
-                    }
+                    if (result != Ok) return result;
+                    if (!item.Writable) return Failed;
+                    if (link.Level < item.WriteLevel) return Lockout;
                     var values = new List<string[]>();
                     while (r.Left > 0)
                     {
                         values.Add(Decode(item, r));
                     }
                     note.Append(" count=" + values.Count);
-                    if (begin + values.Count > item.Elements.Count)
-                    {
-                        return Invalid;
-                    }
-                    if (!values.All(v => IsValid(item, v)))
-                    {
-                        return Failed;
-                    }
+                    if (begin + values.Count > item.Elements.Count) return Invalid;
+                    if (!values.All(v => IsValid(item, v))) return Failed;
                     for (int i = 0; i < values.Count; i++)
                     {
                         item.Elements[begin + i] = values[i];
@@ -466,10 +421,7 @@ namespace ServlinkDevice
                     uint handle = r.U(4), begin = r.U(4), count = r.U(4);
                     note.Append(" handle=0x" + handle.ToString("X8") + " begin=" + begin + " count=" + count);
                     byte[] sid = Sid();
-                    if (handle != SidHandle || sid == null)
-                    {
-                        return Invalid;
-                    }
+                    if (handle != SidHandle || sid == null) return Invalid;
                     if (count == 0)
                     {
                         Wire.PutUInt(o, (uint)sid.Length, 4);
@@ -477,10 +429,7 @@ namespace ServlinkDevice
                         note.Append(" available=" + sid.Length);
                         return Ok;
                     }
-                    if (begin >= sid.Length)
-                    {
-                        return Invalid;
-                    }
+                    if (begin >= sid.Length) return Invalid;
                     int n = (int)Math.Min(Math.Min(count, (uint)sid.Length - begin), (uint)(replyLimit - 1));
                     o.AddRange(sid.Skip((int)begin).Take(n));
                     note.Append(" bytes=" + n);
@@ -504,10 +453,7 @@ namespace ServlinkDevice
                 {
                     List<uint> table;
                     uint handle = r.U(4), value = r.U(4);
-                    if (!_tables.TryGetValue(handle, out table) || !_items.ContainsKey(value))
-                    {
-                        return Invalid;
-                    }
+                    if (!_tables.TryGetValue(handle, out table) || !_items.ContainsKey(value)) return Invalid;
                     table.Add(value);
                     Wire.PutUInt(o, (uint)table.Count - 1, 4);
                     return Ok;
@@ -516,10 +462,7 @@ namespace ServlinkDevice
                 case 0x33: // GetTable
                 {
                     List<uint> table;
-                    if (!_tables.TryGetValue(r.U(4), out table))
-                    {
-                        return Invalid;
-                    }
+                    if (!_tables.TryGetValue(r.U(4), out table)) return Invalid;
                     foreach (uint handle in table)
                     {
                         Encode(_items[handle], _items[handle].Elements[0], o);
@@ -535,10 +478,7 @@ namespace ServlinkDevice
                     _eraseStart = r.U(4);
                     _eraseEnd = r.U(4);
                     note.Append(" start=0x" + _eraseStart.ToString("X8") + " end=0x" + _eraseEnd.ToString("X8"));
-                    if (_eraseEnd < _eraseStart)
-                    {
-                        return Failed;
-                    }
+                    if (_eraseEnd < _eraseStart) return Failed;
                     _erased = true;
                     _programmedBytes = 0;
                     _programmedSum = 0;
@@ -551,10 +491,7 @@ namespace ServlinkDevice
                     uint address = r.U(4);
                     int length = (int)r.U(2);
                     note.Append(" address=0x" + address.ToString("X8") + " bytes=" + length);
-                    if (IsBootLocked(link))
-                    {
-                        return Lockout;
-                    }
+                    if (IsBootLocked(link)) return Lockout;
                     if (!_erased || address < _eraseStart || (ulong)address + (ulong)length - 1 > _eraseEnd || r.Left < length)
                     {
                         note.Append(" outside erased range");
@@ -570,14 +507,8 @@ namespace ServlinkDevice
 
                 case 0x45: // EndProgramming
                     note.Append(" bytes=" + _programmedBytes + " checksum=0x" + _programmedSum.ToString("X8"));
-                    if (IsBootLocked(link))
-                    {
-                        return Lockout;
-                    }
-                    if (!_erased)
-                    {
-                        return Failed;
-                    }
+                    if (IsBootLocked(link)) return Lockout;
+                    if (!_erased) return Failed;
                     _erased = false;
                     _inBoot = false;
                     _running = true;
@@ -606,10 +537,7 @@ namespace ServlinkDevice
                     string name = r.Str(), password = r.Str();
                     note.Append(" name=" + name);
                     AccountConfig account = Config.Accounts.FirstOrDefault(a => a.Name == name && a.Password == password);
-                    if (account == null)
-                    {
-                        return Refused;
-                    }
+                    if (account == null) return Refused;
                     link.Level = account.Level;
                     o.Add((byte)account.Level);
                     note.Append(" level=" + account.Level);
@@ -652,10 +580,7 @@ namespace ServlinkDevice
             bool passwordOk = entry != null && entry.Password != null && code == AuthorizationCode(entry.Password);
             bool keyAccepted = entry != null && Config.DaSecret.HasValue && link.Seed.HasValue
                 && code == (int)Key(link.Seed.Value, Config.DaSecret.Value);
-            if (!passwordOk && !keyAccepted)
-            {
-                return Refused;
-            }
+            if (!passwordOk && !keyAccepted) return Refused;
             link.Level = level;
             return Ok;
         }
@@ -724,15 +649,9 @@ namespace ServlinkDevice
         private byte Find(uint handle, Link link, bool array, StringBuilder note, out Item item)
         {
             note.Append(" handle=0x" + handle.ToString("X8"));
-            if (!_items.TryGetValue(handle, out item))
-            {
-                return Invalid;
-            }
+            if (!_items.TryGetValue(handle, out item)) return Invalid;
             note.Append(" name=" + item.Name);
-            if (item.IsArray != array)
-            {
-                return Failed;
-            }
+            if (item.IsArray != array) return Failed;
             return link.Level < item.ReadLevel ? Lockout : Ok;
         }
 
@@ -751,20 +670,14 @@ namespace ServlinkDevice
 
         private static bool IsValid(Item item, string[] element)
         {
-            if (item.Fields.Length != 1)
-            {
-                return true;
-            }
+            if (item.Fields.Length != 1) return true;
             byte type = item.Fields[0];
             string text = element[0];
             if (type == Wire.String)
             {
                 return text.Length >= item.MinLength && (item.MaxLength == 0 || text.Length <= item.MaxLength);
             }
-            if (!Wire.IsNumeric(type))
-            {
-                return true;
-            }
+            if (!Wire.IsNumeric(type)) return true;
             double value = double.Parse(text, CultureInfo.InvariantCulture);
             return (item.Min == null || value >= double.Parse(item.Min, CultureInfo.InvariantCulture))
                 && (item.Max == null || value <= double.Parse(item.Max, CultureInfo.InvariantCulture));
@@ -801,10 +714,7 @@ namespace ServlinkDevice
             foreach (EventList list in _eventLists.Where(l => l.Command == item))
             {
                 CommandConfig command = list.Config.Commands.FirstOrDefault(c => c.Value == value);
-                if (command == null)
-                {
-                    continue;
-                }
+                if (command == null) continue;
                 int before = list.Ids.Count;
                 int selected = list.Selector == null ? 0 : int.Parse(list.Selector.Elements[0][0], CultureInfo.InvariantCulture);
                 for (int i = list.Ids.Count - 1; i >= 0; i--)
@@ -822,10 +732,7 @@ namespace ServlinkDevice
             }
             foreach (FunctionConfig function in Config.Functions.Where(f => f.InvokeHandle == item.Handle))
             {
-                if (function.InvokeValue.HasValue && function.InvokeValue.Value != value)
-                {
-                    continue;
-                }
+                if (function.InvokeValue.HasValue && function.InvokeValue.Value != value) continue;
                 uint group = function.GroupHandle != 0
                     ? uint.Parse(_items[function.GroupHandle].Elements[0][0], CultureInfo.InvariantCulture)
                     : (uint)value;
@@ -898,7 +805,7 @@ namespace ServlinkDevice
                     names.Remove("ReadBytes");
                 }
             }
-            return names;
+            return names.Where(RequestNames.ContainsValue).ToList();
         }
 
         /// <summary>The gzip of the SID file the JSON names (null when it names none or the file is missing).</summary>

@@ -190,10 +190,7 @@ namespace ServlinkDevice
                         WritePacket(stream, 1, Handle(data, link, Config.Tcp.OutBuffer));
                         AfterReply(link);
                     }
-                    else if (header[0] != 1)
-                    {
-                        break;
-                    }
+                    else if (header[0] != 1) break;
                 }
             }
             catch (Exception)
@@ -332,10 +329,7 @@ namespace ServlinkDevice
 
             private void Frame(byte[] body)
             {
-                if (body.Length < 5)
-                {
-                    return;
-                }
+                if (body.Length < 5) return;
                 int p = body.Length - 2;
                 ushort exchangeId = (ushort)((body[1] << 8) | body[2]);
                 if (Wire.TakeUInt(body, ref p, 2) != Crc(body, body.Length - 2))

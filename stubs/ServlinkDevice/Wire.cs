@@ -21,10 +21,7 @@ namespace ServlinkDevice
 
         public static byte TypeId(string name)
         {
-            if (name == "struct")
-            {
-                return Structure;
-            }
+            if (name == "struct") return Structure;
             int id = Array.IndexOf(Names, name);
             if (id < 1)
             {

@@ -15,7 +15,7 @@ namespace Obtanix.Servlink.Tests
     /// </summary>
     internal sealed class Rig : IDisposable
     {
-        public static readonly string DeviceFolder = Path.Combine(AppContext.BaseDirectory, "device");
+        public static readonly string DeviceFolder = AppContext.BaseDirectory;
 
         public readonly EventLoop Loop = new EventLoop();
         public readonly Device Device;
