@@ -224,6 +224,10 @@ namespace ServlinkDevice
                     {
                         result = Lockout;
                     }
+                    else if (Config.Refuse.Contains(name))
+                    {
+                        result = Failed;
+                    }
                     else
                     {
                         result = Execute(id, new In(request), reply, link, replyLimit, note);

@@ -28,6 +28,7 @@ namespace ServlinkDevice
         public bool ReadMultipleUnsupported;
         public bool RefuseSave;
         public Dictionary<string, int> Lockout = new Dictionary<string, int>();
+        public List<string> Refuse = new List<string>();
         public List<uint> Groups;
         public List<FunctionConfig> Functions = new List<FunctionConfig>();
 
