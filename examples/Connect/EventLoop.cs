@@ -27,7 +27,14 @@ namespace Obtanix.Servlink.Examples
         public IAsyncResult BeginInvoke(Delegate method, object[] args)
         {
             var item = new WorkItem(method, args);
-            _queue.Add(item);
+            try
+            {
+                _queue.Add(item);
+            }
+            catch (InvalidOperationException)
+            {
+                // the loop is closed: callbacks that come late are dropped
+            }
             return item;
         }
 

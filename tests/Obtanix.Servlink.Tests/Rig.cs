@@ -21,6 +21,7 @@ namespace Obtanix.Servlink.Tests
         public readonly Device Device;
         public readonly Tcp.ApplicationProtocolFactory Factory;
         public int Port;
+        public ISession Session;
 
         public Rig(Action<DeviceConfig> configure = null)
         {
@@ -39,6 +40,7 @@ namespace Obtanix.Servlink.Tests
                 (e, id) => { throw new Xunit.Sdk.XunitException("connect failed: " + e.Message); },
                 s => { session = (ISession)s; if (created != null) created(session); }, host => false));
             Assert.True(WaitFor(() => session != null && session.IsConnected), "session did not connect");
+            Session = session;
             return session;
         }
 
@@ -66,6 +68,8 @@ namespace Obtanix.Servlink.Tests
 
         public void Dispose()
         {
+            if (Session != null)
+                Run(() => Session.Dispose());
             Device.Stop();
             Loop.Dispose();
         }
