@@ -213,6 +213,7 @@ namespace Obtanix.Servlink
             if (_symbolTableSize == 0)
             {
                 SignalReadTableFinished();
+                return;
             }
 
             if (!SignalProgress(0))
