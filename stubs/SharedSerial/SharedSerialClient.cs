@@ -1,7 +1,8 @@
 // Stand-in for the shared serial-port server and its client, which cannot be had here. This client owns the
 // serial port itself (System.IO.Ports, one client per port, so it is always the owner) and speaks the frames
 // described in SerialFrame.cs. One background thread per open session does all the port work and raises the
-// events (except Disconnected after a hang-up, raised by CloseSession's caller); subscribers marshal themselves.
+// events (Disconnected after a hang-up on CloseSession's caller's thread); given an ISynchronizeInvoke, as the
+// real client marshalled its events to the caller's thread, every event is raised through its BeginInvoke.
 //   Connect: at each baud rate in the given order, a Connect frame, then up to 400 ms for the ConnectReply;
 //     when no rate answers, the rounds go on in the background (a DiagnosticEvent Debug per round).
 //   Exchanges: queued by priority, a LOWER number goes FIRST (ties in call order); at most maxExchangeCount
@@ -12,6 +13,7 @@
 //     -> the Connect handshake; "NO CARRIER", "BUSY", ... or 15 s of silence -> CallNotConnected).
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO.Ports;
 using System.Text;
 using System.Threading;
@@ -21,7 +23,14 @@ namespace Obtanix.Servlink.Serial
     public sealed class SharedSerialClient
     {
         private readonly object _lock = new object();
+        private readonly ISynchronizeInvoke _synchronizingObject;
         private Link _link;
+
+        /// <param name="synchronizingObject">Raises every event through its BeginInvoke; null: on the port thread.</param>
+        public SharedSerialClient(ISynchronizeInvoke synchronizingObject = null)
+        {
+            _synchronizingObject = synchronizingObject;
+        }
 
         public event Action<ushort, byte[], DateTime> MessagesExchanged;
         public event Action Reconnecting;
@@ -107,9 +116,17 @@ namespace Obtanix.Servlink.Serial
 
         private void RaiseCallStatus(TelephoneCallStatus status)
         {
-            var handler = TelephoneCallStatusChanged;
-            if (handler != null)
-                handler(status);
+            Raise(TelephoneCallStatusChanged, status);
+        }
+
+        private void Raise(Delegate handler, params object[] args)
+        {
+            if (handler == null)
+                return;
+            if (_synchronizingObject != null)
+                _synchronizingObject.BeginInvoke(handler, args);
+            else
+                handler.DynamicInvoke(args);
         }
 
         private sealed class Exchange
@@ -343,9 +360,8 @@ namespace Obtanix.Servlink.Serial
                             _goodBaudRate = baud;
                             _window = Math.Max(1, (int) maxExchangeCount);
                         }
-                        var handler = _owner.Connected;
-                        if (handler != null && !_stopped)
-                            handler(true, maxExchangeCount, maxDeviceIn, maxDeviceOut);
+                        if (!_stopped)
+                            _owner.Raise(_owner.Connected, true, maxExchangeCount, maxDeviceIn, maxDeviceOut);
                         return;
                     }
                 }
@@ -388,9 +404,8 @@ namespace Obtanix.Servlink.Serial
                     bool pending;
                     lock (_sync)
                         pending = _inFlight.RemoveAll(e => e.Id == id) > 0;
-                    var handler = _owner.MessagesExchanged;
-                    if (pending && handler != null && !_stopped)
-                        handler(id, SerialFrame.Payload(body), DateTime.Now);
+                    if (pending && !_stopped)
+                        _owner.Raise(_owner.MessagesExchanged, id, SerialFrame.Payload(body), DateTime.Now);
                 }
                 else if (body[0] == SerialFrame.Resend)
                 {
@@ -437,9 +452,8 @@ namespace Obtanix.Servlink.Serial
                 if (lost)
                 {
                     Diagnostic(DiagnosticEventEnum.Debug, "Device on " + _portName + " stopped answering; reconnecting.");
-                    var reconnecting = _owner.Reconnecting;
-                    if (reconnecting != null && !_stopped)
-                        reconnecting();
+                    if (!_stopped)
+                        _owner.Raise(_owner.Reconnecting);
                     return;
                 }
                 foreach (Exchange e in resend)
@@ -507,9 +521,8 @@ namespace Obtanix.Servlink.Serial
 
             private void Diagnostic(DiagnosticEventEnum kind, string message)
             {
-                var handler = _owner.DiagnosticEvent;
-                if (handler != null && !_stopped)
-                    handler(kind, message);
+                if (!_stopped)
+                    _owner.Raise(_owner.DiagnosticEvent, kind, message);
             }
 
             private void RaiseCallStatus(TelephoneCallStatus status)
