@@ -275,8 +275,9 @@ namespace Obtanix.Servlink.Parameter
 		{
 			if (_writeFinished != null)
 			{
-				_writeFinished(succeeded);
+				WriteFinishedDelegate writeFinished = _writeFinished;
 				_writeFinished = null;
+				writeFinished(succeeded);
 			}
 		}
 
