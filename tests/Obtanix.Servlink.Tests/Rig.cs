@@ -24,9 +24,10 @@ namespace Obtanix.Servlink.Tests
 
         public Rig(Action<DeviceConfig> configure = null)
         {
-            Device = Device.Load(Path.Combine(DeviceFolder, "sample-device.json"));
+            DeviceConfig config = DeviceConfig.Parse(File.ReadAllText(Path.Combine(DeviceFolder, "sample-device.json")));
             if (configure != null)
-                configure(Device.Config);
+                configure(config);
+            Device = new Device(config, DeviceFolder);
             Factory = new Tcp.ApplicationProtocolFactory(Loop, null);
         }
 

@@ -51,7 +51,10 @@ namespace Obtanix.Servlink.Parameter
 
         private void ConnectionLost(Obtanix.DataAccess.ISession session)
         {
-            _session.Connection.AllowSlowReplies = _originalAllowSlowReplies;
+            if (_session.Connection != null)
+            {
+                _session.Connection.AllowSlowReplies = _originalAllowSlowReplies;
+            }
             _saveFailedDelegate("Connection with the device was lost.  The device settings were partially saved and " +
                                 "may need to be resaved.");
         }
