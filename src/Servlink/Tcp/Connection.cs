@@ -51,7 +51,7 @@ namespace Obtanix.Servlink.Tcp
             _client = client;
             _client.NoDelay = true;
             _synchronizingObject = synchronizingObject;
-            _stream = client.GetStream();
+            _stream = new WatchedStream(client.Client, ConnectionClosed);
             _reader = new Reader(_stream, this);
             Packet.CreateConnect(ClientBufferSize, ClientBufferSize).WriteTo(_stream);
             if (!_connectReceived.WaitOne(ConnectTimeout))
@@ -232,26 +232,13 @@ namespace Obtanix.Servlink.Tcp
                     _timeoutCount++;
                     Fail("no reply to " + _sentExchange);
                 }
-                else if (_sentExchange == null && IsSocketClosed)
-                {
-                    Fail("connection closed by the device");
-                }
             }
         }
 
-        private bool IsSocketClosed
+        private void ConnectionClosed()
         {
-            get
-            {
-                try
-                {
-                    return _client.Client.Poll(0, SelectMode.SelectRead) && _client.Client.Available == 0;
-                }
-                catch (Exception)
-                {
-                    return true;
-                }
-            }
+            lock (_lock)
+                Fail("connection closed by the device");
         }
 
         // Called with _lock held.
@@ -285,6 +272,27 @@ namespace Obtanix.Servlink.Tcp
             catch (Exception e)
             {
                 Trace.WriteLine(e, "Servlink.Tcp");
+            }
+        }
+
+        /// <summary>
+        /// The socket's stream, telling when the device closes the link (the Reader just stops reading then).
+        /// </summary>
+        private sealed class WatchedStream : NetworkStream
+        {
+            private readonly Action _closed;
+
+            public WatchedStream(Socket socket, Action closed) : base(socket)
+            {
+                _closed = closed;
+            }
+
+            public override int ReadByte()
+            {
+                int value = base.ReadByte();
+                if (value == -1)
+                    _closed();
+                return value;
             }
         }
 
