@@ -573,7 +573,7 @@ namespace ServlinkDevice
             {
                 bool keyOk = link.Seed.HasValue && code == (int)Key(link.Seed.Value, Config.BootLoader.BootSecret);
                 link.BootUnlocked |= keyOk || !Config.BootLoader.Locked;
-                return link.BootUnlocked ? Ok : Refused;
+                return link.BootUnlocked ? Ok : Lockout;
             }
             if (level == 0)
             {

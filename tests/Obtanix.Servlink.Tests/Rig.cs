@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Obtanix.DataAccess;
@@ -72,6 +73,42 @@ namespace Obtanix.Servlink.Tests
                 Run(() => Session.Dispose());
             Device.Stop();
             Loop.Dispose();
+        }
+    }
+
+    /// <summary>A socat pty pair in a folder of its own: the library opens Port, the device stand-in DevicePort.</summary>
+    internal sealed class PtyPair : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "servlink-" + Guid.NewGuid().ToString("N"));
+        public readonly string Port;
+        public readonly string DevicePort;
+        private readonly Process _socat;
+
+        public PtyPair()
+        {
+            Directory.CreateDirectory(Folder);
+            Port = Path.Combine(Folder, "a");
+            DevicePort = Path.Combine(Folder, "b");
+            _socat = Process.Start(new ProcessStartInfo("socat",
+                "-d -d pty,raw,echo=0,link=" + Port + " pty,raw,echo=0,link=" + DevicePort)
+                { UseShellExecute = false, RedirectStandardError = true });
+            Assert.True(Rig.WaitFor(() => File.Exists(Port) && File.Exists(DevicePort), 5000), "no pty pair");
+        }
+
+        public void Dispose()
+        {
+            _socat.Kill();
+            _socat.WaitForExit();
+            Directory.Delete(Folder, true);
+        }
+    }
+
+    /// <summary>A caller's network properties store that keeps the defaults.</summary>
+    internal sealed class Store : INetworkPropertiesStore
+    {
+        public INetworkProperties GetNetworkProperties(string networkName, INetworkProperties defaultProperties)
+        {
+            return defaultProperties;
         }
     }
 }

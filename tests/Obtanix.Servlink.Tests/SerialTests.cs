@@ -21,10 +21,9 @@ namespace Obtanix.Servlink.Tests
     /// </summary>
     public class SerialTests : IDisposable
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "servlink-" + Guid.NewGuid().ToString("N"));
+        private readonly PtyPair _pty = new PtyPair();
         private readonly string _port;
         private readonly string _devicePort;
-        private readonly Process _socat;
         private readonly EventLoop _loop = new EventLoop();
         private readonly SharedSerialClient _client;
         private readonly Device _device = Device.Load(Path.Combine(Rig.DeviceFolder, "sample-device.json"));
@@ -34,13 +33,8 @@ namespace Obtanix.Servlink.Tests
 
         public SerialTests()
         {
-            Directory.CreateDirectory(_folder);
-            _port = Path.Combine(_folder, "a");
-            _devicePort = Path.Combine(_folder, "b");
-            _socat = Process.Start(new ProcessStartInfo("socat",
-                "-d -d pty,raw,echo=0,link=" + _port + " pty,raw,echo=0,link=" + _devicePort)
-                { UseShellExecute = false, RedirectStandardError = true });
-            Assert.True(Rig.WaitFor(() => File.Exists(_port) && File.Exists(_devicePort), 5000), "no pty pair");
+            _port = _pty.Port;
+            _devicePort = _pty.DevicePort;
             _client = new SharedSerialClient(_loop);
         }
 
@@ -50,9 +44,7 @@ namespace Obtanix.Servlink.Tests
                 Run(() => _network.Dispose());
             _device.Stop();
             _loop.Dispose();
-            _socat.Kill();
-            _socat.WaitForExit();
-            Directory.Delete(_folder, true);
+            _pty.Dispose();
         }
 
         [Fact]
@@ -120,7 +112,7 @@ namespace Obtanix.Servlink.Tests
         [InlineData(false)]
         public void PortWithNothingBehindItLeavesTheCallerFree(bool portExists)
         {
-            string port = portExists ? _port : Path.Combine(_folder, "none");
+            string port = portExists ? _port : Path.Combine(_pty.Folder, "none");
             var watch = Stopwatch.StartNew();
             ISession session = Connect(new ServlinkSerialNetwork(_client, port, new Store(), _loop));
             Assert.True(watch.ElapsedMilliseconds < 2000, "Connect blocked the caller");
@@ -210,14 +202,6 @@ namespace Obtanix.Servlink.Tests
         private T Run<T>(Func<T> function)
         {
             return (T)_loop.Invoke(function, new object[0]);
-        }
-
-        private sealed class Store : INetworkPropertiesStore
-        {
-            public INetworkProperties GetNetworkProperties(string networkName, INetworkProperties defaultProperties)
-            {
-                return defaultProperties;
-            }
         }
     }
 }

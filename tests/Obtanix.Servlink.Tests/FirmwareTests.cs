@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Obtanix.DataAccess;
+using Obtanix.DataAccess.Security;
+using Obtanix.Firmware;
+using Obtanix.Servlink.Examples;
+using Obtanix.Servlink.Serial;
+using ServlinkDevice;
+using Xunit;
+
+namespace Obtanix.Servlink.Tests
+{
+    /// <summary>
+    /// Job 16: a caller's firmware image loaded by FirmwareLoader over a serial network (socat pty pair) into the
+    /// device stand-in, through its boot loader.
+    /// </summary>
+    public class FirmwareTests : IDisposable
+    {
+        private const string WriteFailed = "The device is unable to perform the application load: Servlink WriteToProgramMemory failure.";
+
+        private readonly PtyPair _pty = new PtyPair();
+        private readonly EventLoop _loop = new EventLoop();
+        private readonly Device _device = Device.Load(Path.Combine(Rig.DeviceFolder, "sample-device.json"));
+        private readonly List<string> _states = new List<string>();
+        private readonly FirmwareLoader _loader;
+        private INetwork _network;
+        private ISession _session;
+        private bool _finished;
+        private string _failed;
+        private IProgrammingSecurityLoginOperationFactory _login;
+        private int _written;
+
+        public FirmwareTests()
+        {
+            _loader = new FirmwareLoader(() => _finished = true, message => _failed = message);
+            _device.Config.Serial.BaudRate = 0; // any rate: no baud search, quicker connects
+        }
+
+        public void Dispose()
+        {
+            if (_network != null)
+                Run(() => _network.Dispose());
+            _device.Stop();
+            _loop.Dispose();
+            _pty.Dispose();
+        }
+
+        [Theory]
+        [InlineData(true, null, 0u, null)]
+        [InlineData(false, null, 0u, null)]
+        [InlineData(true, "+1", 0u, "The key is invalid.")]
+        [InlineData(true, "A5", 0u, "Invalid Key")]
+        [InlineData(true, null, 200u, WriteFailed)]
+        public void LoadsAnImageThroughTheBootLoader(bool locked, string key, uint eraseShort, string failure)
+        {
+            _device.Config.BootLoader.Locked = locked;
+            var image = new Image();
+            image.EraseEnd -= eraseShort;
+            Assert.Equal("matched", PlatformId(image));
+
+            Run(() => _loader.StartLoading(_states.Add, factory =>
+            {
+                _login = factory;
+                uint seed = uint.Parse(factory.SeedString);
+                uint right = Device.Key(seed, _device.Config.BootLoader.BootSecret);
+                factory.Key = key == null ? right.ToString() : key == "+1" ? (right + 1).ToString() : key;
+                factory.SecurityLoginOperation.Login(_loader.ContinueLoadAfterSecurityLogin, _loader.SignalFailed);
+            }, count => _written += count, null));
+            Assert.True(Rig.WaitFor(() => _finished || _failed != null), "load neither finished nor failed");
+
+            Assert.Equal(failure, _failed);
+            Assert.Equal(failure == null, _finished);
+            Assert.Equal(locked, _login != null);
+            Assert.Equal(new[] { "Shutting Down Device...", "Preparing Device Memory...", "Connecting to Bootloader..." }, _states);
+            Assert.Contains(_device.LogLines, l => l.StartsWith("Shutdown into=DEMOBOOT-1"));
+            Assert.Contains(_device.LogLines, l => l.StartsWith("GetApplicationIdentifier id=DEMOBOOT-1"));
+            if (failure == null)
+            {
+                Assert.Equal(image.Bytes.Length, _written);
+                string sum = "0x" + image.Bytes.Aggregate(0u, (s, b) => s + b).ToString("X8");
+                Assert.Contains("EndProgramming bytes=10240 checksum=" + sum + " -> 0x00", _device.LogLines);
+                Assert.Equal(10240, _device.ProgrammedByteCount);
+                Assert.False(_device.InBootLoader);
+                Assert.Empty(_network.Sessions);
+            }
+            else
+            {
+                Assert.DoesNotContain(_device.LogLines, l => l.StartsWith("EndProgramming"));
+            }
+        }
+
+        [Theory]
+        [InlineData("PROD-42", true, "matched")]
+        [InlineData("PROD-7", true, "mismatched")]
+        [InlineData("PROD-7", false, "matched")]
+        public void PlatformIdAsksTheFirmware(string productId, bool supported, string expected)
+        {
+            _device.Config.ProductId = productId;
+            if (!supported)
+                _device.Config.SupportedFunctions = new List<string> { "GetControlIdentifier", "GetApplicationIdentifier" };
+            Assert.Equal(expected, PlatformId(new Image()));
+        }
+
+        [Theory]
+        [InlineData(false, "The application program cannot be loaded.  The current security level is not authorized to shut down the device.")]
+        [InlineData(true, "The application program cannot be loaded.  The attempt to shutdown the device failed.")]
+        public void RefusedShutdownEndsTheLoad(bool refuse, string failure)
+        {
+            if (refuse)
+                _device.Config.Refuse.Add("Shutdown");
+            else
+                _device.Config.Lockout["Shutdown"] = 2;
+            Assert.Equal("matched", PlatformId(new Image()));
+            Run(() => _loader.StartLoading(null, null, null, null));
+            Assert.True(Rig.WaitFor(() => _failed != null), "loadFailed not called");
+            Assert.Equal(failure, _failed);
+            Assert.False(_device.InBootLoader);
+            Assert.DoesNotContain(_device.LogLines, l => l.StartsWith("BeginProgramming"));
+        }
+
+        /// <summary>Connects the serial network and asks the loader for the platform id: "matched" or "mismatched".</summary>
+        private string PlatformId(IFirmware image)
+        {
+            _device.OpenSerial(_pty.DevicePort);
+            _network = new ServlinkSerialNetwork(new SharedSerialClient(_loop), _pty.Port, new Store(), _loop);
+            _network.SessionCreated += s => _session = (ISession)s;
+            Run(() => _network.Connect(false, name => _failed = name));
+            Assert.True(Rig.WaitFor(() => _session != null && _session.IsConnected), "session did not connect");
+            string answer = null;
+            Run(() => _loader.GetPlatformId(image, _network, _session, () => answer = "matched", () => answer = "mismatched"));
+            Assert.True(Rig.WaitFor(() => answer != null), "no platform id answer");
+            return answer;
+        }
+
+        private void Run(Action action)
+        {
+            _loop.Invoke(action, new object[0]);
+        }
+
+        /// <summary>The caller's firmware: 10 KB at 0x00080000, erased as one range, written in blocks of 200 bytes.</summary>
+        private sealed class Image : IFirmware
+        {
+            public const uint Base = 0x00080000;
+            public readonly byte[] Bytes = new byte[10240];
+            public uint EraseEnd = Base + 10240 - 1;
+            private IFirmwareLoader _loader;
+            private int _offset;
+
+            public Image()
+            {
+                new Random(16).NextBytes(Bytes);
+            }
+
+            public bool RequiresSoftBootLoading
+            {
+                get { return false; }
+            }
+
+            public bool IsCompatible(string productId)
+            {
+                return productId == "PROD-42";
+            }
+
+            public void Load(IFirmwareLoader loader)
+            {
+                _loader = loader;
+                loader.PrepareForLoading(Base, EraseEnd);
+            }
+
+            public void PrepareFinished()
+            {
+                WriteFinished();
+            }
+
+            public void WriteFinished()
+            {
+                if (_offset == Bytes.Length)
+                {
+                    _loader.FinishLoad();
+                    return;
+                }
+                int count = Math.Min(200, Bytes.Length - _offset);
+                byte[] block = new byte[count];
+                Array.Copy(Bytes, _offset, block, 0, count);
+                uint address = Base + (uint)_offset;
+                _offset += count;
+                _loader.Write(address, block, count);
+            }
+        }
+    }
+}
