@@ -143,35 +143,27 @@ namespace Obtanix.Servlink.Tests
         [Fact]
         public void SerialNetworkGivesTheConnectedSessionItsSecurity()
         {
-            string sid = WriteSid("DigitalAuthenticator"), device = Path.Combine(_folder, "device"), host = Path.Combine(_folder, "host");
-            using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + device + " pty,raw,echo=0,link=" + host))
+            string sid = WriteSid("DigitalAuthenticator");
+            using (var pty = new PtyPair())
             {
-                try
+                _rig.Device.OpenSerial(pty.DevicePort);
+                INetwork network = null;
+                bool connected = false;
+                _rig.Run(() =>
                 {
-                    Assert.True(Rig.WaitFor(() => File.Exists(device) && File.Exists(host)));
-                    _rig.Device.OpenSerial(device);
-                    INetwork network = null;
-                    bool connected = false;
-                    _rig.Run(() =>
+                    network = new ServlinkSerialNetwork(new SharedSerialClient(_rig.Loop), pty.Port, new Store(), _rig.Loop);
+                    network.SessionCreated += s =>
                     {
-                        network = new ServlinkSerialNetwork(new SharedSerialClient(), host, new PropertiesStore(), _rig.Loop);
-                        network.SessionCreated += s =>
-                        {
-                            _sessions.Add((ISession)s);
-                            s.SidRequested += x => x.SidDocument = new SidDocument(sid);
-                            s.Connected += (x, r) => connected = true;
-                        };
-                        network.Connect(true, f => { });
-                    });
-                    Assert.True(Rig.WaitFor(() => connected));
-                    ISession session = (ISession)network.Sessions[0];
-                    Assert.Null(DaLogIn(Assert.IsType<DASecurity>(session.Security), session, 0));
-                    Assert.True(session.AuthorizedAt(3));
-                }
-                finally
-                {
-                    socat.Kill();
-                }
+                        _sessions.Add((ISession)s);
+                        s.SidRequested += x => x.SidDocument = new SidDocument(sid);
+                        s.Connected += (x, r) => connected = true;
+                    };
+                    network.Connect(true, f => { });
+                });
+                Assert.True(Rig.WaitFor(() => connected));
+                ISession session = (ISession)network.Sessions[0];
+                Assert.Null(DaLogIn(Assert.IsType<DASecurity>(session.Security), session, 0));
+                Assert.True(session.AuthorizedAt(3));
             }
         }
 
@@ -229,14 +221,6 @@ namespace Obtanix.Servlink.Tests
                 "<Security authentication=\"" + authentication + "\"><Level number=\"1\"/><Level number=\"2\"/><Level number=\"3\"/></Security>" +
                 "<Parameter name=\"Mode\" handle=\"0x1003\" type=\"uint8\" access=\"rw\" min=\"0\" max=\"3\" readLevel=\"1\" writeLevel=\"2\"/></Sid>");
             return path;
-        }
-
-        private sealed class PropertiesStore : INetworkPropertiesStore
-        {
-            public INetworkProperties GetNetworkProperties(string networkName, INetworkProperties defaultProperties)
-            {
-                return defaultProperties;
-            }
         }
     }
 }
