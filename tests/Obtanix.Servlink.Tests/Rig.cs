@@ -22,9 +22,10 @@ namespace Obtanix.Servlink.Tests
         public readonly Tcp.ApplicationProtocolFactory Factory;
         public int Port;
 
-        public Rig(Action<DeviceConfig> configure = null)
+        public Rig(Action<DeviceConfig> configure = null, string deviceJson = null)
         {
-            Device = Device.Load(Path.Combine(DeviceFolder, "sample-device.json"));
+            Device = deviceJson == null ? Device.Load(Path.Combine(DeviceFolder, "sample-device.json"))
+                : Device.FromJson(deviceJson, DeviceFolder);
             if (configure != null)
                 configure(Device.Config);
             Factory = new Tcp.ApplicationProtocolFactory(Loop, null);

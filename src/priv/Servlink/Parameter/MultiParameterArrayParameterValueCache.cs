@@ -193,13 +193,12 @@ namespace Obtanix.Servlink.Parameter
 				throw new InvalidOperationException(String.Empty);
 			}
 
+			_pendingWritesCount = (uint)newValues.Length;
+			_writeFinished = writeFinished;
 			for (var index = 0; index < newValues.Length; index++)
 			{
 				_parameters[index + beginIndex].WriteValue(newValues[index], SubordinateWriteFinished, priority, writeLock);
 			}
-
-			_pendingWritesCount = (uint)newValues.Length;
-			_writeFinished = writeFinished;
 		}
 		public void WriteValues2(uint beginIndex,
 								TextValue[] newValues,
