@@ -24,9 +24,9 @@ namespace Obtanix.Servlink.Tests
         public int Port;
         public ISession Session;
 
-        public Rig(Action<DeviceConfig> configure = null)
+        public Rig(Action<DeviceConfig> configure = null, string deviceJson = null)
         {
-            DeviceConfig config = DeviceConfig.Parse(File.ReadAllText(Path.Combine(DeviceFolder, "sample-device.json")));
+            DeviceConfig config = DeviceConfig.Parse(deviceJson ?? File.ReadAllText(Path.Combine(DeviceFolder, "sample-device.json")));
             if (configure != null)
                 configure(config);
             Device = new Device(config, DeviceFolder);
