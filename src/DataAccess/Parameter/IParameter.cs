@@ -165,6 +165,26 @@ namespace Obtanix.DataAccess
             }
         }
 
+        /// <summary>
+        /// Runs the write on the scheduler when its turn comes; the write ends by calling the delegate it is given.
+        /// </summary>
+        protected static void ScheduleWrite(ParameterWriteScheduler scheduler, Action<WriteFinishedDelegate> write,
+                                            WriteFinishedDelegate writeFinished, object writeLock)
+        {
+            var writer = new object();
+            scheduler.ScheduleWrite(writer, delegate
+            {
+                write(delegate(bool succeeded)
+                {
+                    scheduler.WriteFinished(writer);
+                    if (writeFinished != null)
+                    {
+                        writeFinished(succeeded);
+                    }
+                });
+            }, writeLock);
+        }
+
         public override string ToString()
         {
             return Name.ToString();

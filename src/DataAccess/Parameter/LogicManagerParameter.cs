@@ -206,18 +206,8 @@ namespace Obtanix.DataAccess
                 throw new ArgumentException("Invalid LogicManager value: " + value);
             }
 
-            var writer = new object();
-            _writeScheduler.ScheduleWrite(writer, delegate
+            ScheduleWrite(_writeScheduler, delegate(WriteFinishedDelegate finished)
             {
-                WriteFinishedDelegate finished = delegate(bool succeeded)
-                {
-                    _writeScheduler.WriteFinished(writer);
-                    if (writeFinished != null)
-                    {
-                        writeFinished(succeeded);
-                    }
-                };
-
                 if (_cache.WriteAllowed && !_cache.IsWriting && Session.IsConnected)
                 {
                     _cache.WriteValue(value, finished, priority);
@@ -226,7 +216,7 @@ namespace Obtanix.DataAccess
                 {
                     finished(false);
                 }
-            }, writeLock);
+            }, writeFinished, writeLock);
         }
     }
 }

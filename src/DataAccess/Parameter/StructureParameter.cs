@@ -82,18 +82,8 @@ namespace Obtanix.DataAccess
         public void WriteValue(TextValue value, WriteFinishedDelegate writeFinished,
                                int priority = DefaultWritePriority, object writeLock = null)
         {
-            var writer = new object();
-            _writeScheduler.ScheduleWrite(writer, delegate
+            ScheduleWrite(_writeScheduler, delegate(WriteFinishedDelegate finished)
             {
-                WriteFinishedDelegate finished = delegate(bool succeeded)
-                {
-                    _writeScheduler.WriteFinished(writer);
-                    if (writeFinished != null)
-                    {
-                        writeFinished(succeeded);
-                    }
-                };
-
                 if (!_cache.IsWriting && Session.IsConnected)
                 {
                     _cache.WriteValue(value, finished, priority);
@@ -102,7 +92,7 @@ namespace Obtanix.DataAccess
                 {
                     finished(false);
                 }
-            }, writeLock);
+            }, writeFinished, writeLock);
         }
     }
 
