@@ -33,15 +33,22 @@ namespace Obtanix.Servlink.Tests
             Factory = new Tcp.ApplicationProtocolFactory(Loop, null);
         }
 
-        /// <summary>Starts the device and builds a session to it; returns once the session is connected.</summary>
+        /// <summary>Starts the device and builds a session to it; returns once the session has told it is connected.</summary>
         public ISession Connect(bool sidRequired = false, Action<ISession> created = null)
         {
             Port = Device.ListenTcp(0);
             ISession session = null;
+            bool connected = false; // IsConnected is true already while the SID is asked for
             Run(() => Factory.BuildSessions(new[] { new DeviceIdentifier("127.0.0.1", Port) }, sidRequired,
                 (e, id) => { throw new Xunit.Sdk.XunitException("connect failed: " + e.Message); },
-                s => { session = (ISession)s; if (created != null) created(session); }, host => false));
-            Assert.True(WaitFor(() => session != null && session.IsConnected), "session did not connect");
+                s =>
+                {
+                    session = (ISession)s;
+                    if (created != null)
+                        created(session);
+                    session.Connected += (x, reconnecting) => connected = true;
+                }, host => false));
+            Assert.True(WaitFor(() => connected), "session did not connect");
             Session = session;
             return session;
         }
