@@ -1,4 +1,4 @@
-// Stand-in for a Servlink ECU (not the real device): the device JSON file (format in README-device.md).
+// Stand-in for a Servlink ECU (not the real device): the device JSON file (format in README.md beside it).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for a Servlink ECU (not the real device): its TCP link, its serial line (frames of DECISIONS.md) and its modem.
+// Stand-in for a Servlink ECU (not the real device): its TCP link, its serial line (frames of stubs/SharedSerial/SerialFrame.cs) and its modem.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -7,7 +7,7 @@ using System.Text;
 namespace ServlinkDevice
 {
     /// <summary>
-    /// Servlink data types (the one id table of DECISIONS.md): a value is kept as its text, encoded on the wire.
+    /// Servlink data types (the id table of the README): a value is kept as its text, encoded on the wire.
     /// </summary>
     public static class Wire
     {
