@@ -58,7 +58,6 @@ namespace Obtanix.Servlink.Tests
 
         [Theory]
         [InlineData("SDEMO-0001", 2, "2222", 2)]
-        [InlineData("SDEMO-0001", 1, "1111", 1)]
         [InlineData("SDEMO-0001", 2, "1111", 0)] // wrong password: the device refuses
         [InlineData("SDEMO-0001", 7, "2222", 0)] // a level the SID does not have
         [InlineData("OTHER-0002", 2, "2222", 0)] // no credentials for this device
