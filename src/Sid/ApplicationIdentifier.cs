@@ -35,11 +35,6 @@ namespace Obtanix.Sid
             get { return _name; }
         }
 
-        public string Extension
-        {
-            get { return _extension; }
-        }
-
         public override bool Equals(object obj)
         {
             var other = obj as ApplicationIdentifier;

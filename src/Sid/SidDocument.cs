@@ -171,9 +171,8 @@ namespace Obtanix.Sid
             AddGroup(group);
             var descriptor = new ParameterDescriptor(Required(e, "name"),
                 elements.Count > 0 ? new CommunicationProperties(UIntOrNull(e, "handle"), null, null) : Communication(e, "handle"),
-                Optional(e, "description"), Access(e), dataType, Int(e, "readLevel", 0), Int(e, "writeLevel", 0),
-                Optional(e, "units"), Limit(e, "min"), Limit(e, "max"),
-                Optional(e, "default") == null ? null : new TextValue(Optional(e, "default")),
+                null, Access(e), dataType, Int(e, "readLevel", 0), Int(e, "writeLevel", 0),
+                null, Limit(e, "min"), Limit(e, "max"), null,
                 setting == null ? (bool?)null : Boolean.Parse(setting), group);
             (isArray ? _arrayDescriptors : _parameterDescriptors).Add(descriptor.Name, descriptor);
         }
@@ -236,15 +235,7 @@ namespace Obtanix.Sid
             }
             if (prepare != null)
             {
-                _prepareFunction = NamedFunction(prepare) as FunctionDescriptor;
-                if (_prepareFunction == null)
-                {
-                    throw new FormatException("The prepare function " + prepare + " must be of kind Function.");
-                }
-            }
-            if (_nonVolatileProtocol == NonVolatileProtocolType.ProgramMode && (_saveFunction == null || _prepareFunction == null))
-            {
-                throw new FormatException("ProgramMode needs a saveFunction and a prepareFunction.");
+                _prepareFunction = (FunctionDescriptor)NamedFunction(prepare);
             }
         }
 
@@ -298,12 +289,11 @@ namespace Obtanix.Sid
 
         private static AccessType Access(XElement e)
         {
-            string access = Optional(e, "access") ?? "r";
-            switch (access)
+            switch (Optional(e, "access") ?? "r")
             {
                 case "r": return AccessType.ReadOnly;
                 case "rw": return AccessType.ReadWrite;
-                default: return Parse<AccessType>(access);
+                default: throw new FormatException("Unknown access of " + Describe(e));
             }
         }
 

@@ -24,17 +24,6 @@ namespace Obtanix.Tcp
         /// <summary>A name to show for the device.</summary>
         public string Alias { get; set; }
 
-        public override bool Equals(object obj)
-        {
-            var other = obj as DeviceIdentifier;
-            return other != null && other.Port == Port && String.Equals(other.Host, Host, StringComparison.OrdinalIgnoreCase);
-        }
-
-        public override int GetHashCode()
-        {
-            return StringComparer.OrdinalIgnoreCase.GetHashCode(Host ?? String.Empty) ^ Port;
-        }
-
         public override string ToString()
         {
             return Host + ":" + Port;

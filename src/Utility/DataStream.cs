@@ -7,22 +7,16 @@ namespace Obtanix.Utility
 {
     /// <summary>
     /// Reads and writes numbers and zero-terminated strings on a stream (Servlink order: most significant byte
-    /// first unless isLittleEndian). Reads and writes go straight to EncodedStream, at its position.
+    /// first; isLittleEndian is ignored). Reads and writes go straight to EncodedStream, at its position.
     /// </summary>
     public class DataStream
     {
         private readonly Stream _stream;
-        private readonly bool _isLittleEndian;
         private readonly bool _ownsStream;
 
         public DataStream(Stream stream, bool isLittleEndian, bool ownsStream)
         {
-            if (stream == null)
-            {
-                throw new ArgumentNullException("stream");
-            }
             _stream = stream;
-            _isLittleEndian = isLittleEndian;
             _ownsStream = ownsStream;
         }
 
@@ -144,7 +138,7 @@ namespace Obtanix.Utility
             for (int i = 0; i < byteCount; i++)
             {
                 uint b = ReadUInt8();
-                value = _isLittleEndian ? value | (b << (8 * i)) : (value << 8) | b;
+                value = (value << 8) | b;
             }
             return value;
         }
@@ -153,8 +147,7 @@ namespace Obtanix.Utility
         {
             for (int i = 0; i < byteCount; i++)
             {
-                int shift = _isLittleEndian ? 8 * i : 8 * (byteCount - 1 - i);
-                _stream.WriteByte((byte)(value >> shift));
+                _stream.WriteByte((byte)(value >> (8 * (byteCount - 1 - i))));
             }
         }
     }

@@ -27,8 +27,7 @@ namespace ServlinkDevice
             { 0x01, "QuerySupportedFunctions" }, { 0x10, "ResetControl" }, { 0x11, "Shutdown" }, { 0x12, "GetRunStatus" },
             { 0x20, "GetValueHandle" }, { 0x21, "GetSymbolTableSize" }, { 0x22, "GetSymbolTable" }, { 0x23, "ReadValue" },
             { 0x24, "ReadArray" }, { 0x25, "WriteValue" }, { 0x26, "SaveValues" }, { 0x27, "WriteArray" },
-            { 0x28, "ReadMultipleValues" }, { 0x2B, "ReadBytes" }, { 0x30, "CreateTable" }, { 0x31, "DestroyTable" },
-            { 0x32, "AddTableValue" }, { 0x33, "GetTable" }, { 0x35, "DestroyAllTables" }, { 0x44, "BeginProgramming" },
+            { 0x28, "ReadMultipleValues" }, { 0x2B, "ReadBytes" }, { 0x35, "DestroyAllTables" }, { 0x44, "BeginProgramming" },
             { 0x45, "EndProgramming" }, { 0x47, "WriteToProgramMemory" }, { 0x52, "GetControlIdentifier" },
             { 0x54, "GetApplicationIdentifier" }, { 0x57, "GetProductIdentifier" }, { 0x60, "SetSecurityLevel" },
             { 0x61, "AccountSecurityLogin" }
@@ -47,13 +46,11 @@ namespace ServlinkDevice
         private readonly Dictionary<string, Item> _byName = new Dictionary<string, Item>();
         private readonly List<Item> _symbolTable = new List<Item>();
         private readonly List<EventList> _eventLists = new List<EventList>();
-        private readonly Dictionary<uint, List<uint>> _tables = new Dictionary<uint, List<uint>>();
         private readonly List<uint> _savedGroups = new List<uint>();
         private readonly List<uint> _preparedGroups = new List<uint>();
         private readonly List<string> _log = new List<string>();
         private readonly Random _random = new Random();
         private byte[] _sid;
-        private uint _nextTable = 0x7F000001;
         private bool _running = true;
         private bool _inBoot;
         private int _saveCount;
@@ -168,10 +165,8 @@ namespace ServlinkDevice
         public uint[] PreparedGroups { get { lock (_sync) { return _preparedGroups.ToArray(); } } }
         public bool IsRunning { get { lock (_sync) { return _running; } } }
         public bool InBootLoader { get { lock (_sync) { return _inBoot; } } }
-        public string ApplicationId { get { lock (_sync) { return CurrentApplicationId; } } }
-        /// <summary>Bytes and 32-bit byte sum written since the last BeginProgramming.</summary>
+        /// <summary>Bytes written since the last BeginProgramming.</summary>
         public int ProgrammedByteCount { get { lock (_sync) { return _programmedBytes; } } }
-        public uint ProgrammedChecksum { get { lock (_sync) { return _programmedSum; } } }
 
         /// <summary>The digital authenticator's key for a seed (the key calculator prints it).</summary>
         public static uint Key(uint seed, uint secret)
@@ -440,42 +435,7 @@ namespace ServlinkDevice
                     return Ok;
                 }
 
-                case 0x30: // CreateTable
-                {
-                    r.U(2);
-                    uint handle = _nextTable++;
-                    _tables[handle] = new List<uint>();
-                    Wire.PutUInt(o, handle, 4);
-                    note.Append(" handle=0x" + handle.ToString("X8"));
-                    return Ok;
-                }
-
-                case 0x31: // DestroyTable
-                    return _tables.Remove(r.U(4)) ? Ok : Invalid;
-
-                case 0x32: // AddTableValue
-                {
-                    List<uint> table;
-                    uint handle = r.U(4), value = r.U(4);
-                    if (!_tables.TryGetValue(handle, out table) || !_items.ContainsKey(value)) return Invalid;
-                    table.Add(value);
-                    Wire.PutUInt(o, (uint)table.Count - 1, 4);
-                    return Ok;
-                }
-
-                case 0x33: // GetTable
-                {
-                    List<uint> table;
-                    if (!_tables.TryGetValue(r.U(4), out table)) return Invalid;
-                    foreach (uint handle in table)
-                    {
-                        Encode(_items[handle], _items[handle].Elements[0], o);
-                    }
-                    return Ok;
-                }
-
                 case 0x35: // DestroyAllTables
-                    _tables.Clear();
                     return Ok;
 
                 case 0x44: // BeginProgramming

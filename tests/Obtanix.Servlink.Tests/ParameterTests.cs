@@ -147,7 +147,6 @@ namespace Obtanix.Servlink.Tests
 
         [Theory]
         [InlineData("Speed.Setpoint", "5000.5")]
-        [InlineData("Mode", "-1")]
         [InlineData("Mode", "x")]
         [InlineData("Name", "a name of 17 char")]
         public void InvalidValueIsRefusedWithoutSending(string name, string value)

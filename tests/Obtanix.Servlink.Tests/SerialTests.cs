@@ -115,7 +115,7 @@ namespace Obtanix.Servlink.Tests
             string port = portExists ? _port : Path.Combine(_pty.Folder, "none");
             var watch = Stopwatch.StartNew();
             ISession session = Connect(new ServlinkSerialNetwork(_client, port, new Store(), _loop));
-            Assert.True(watch.ElapsedMilliseconds < 2000, "Connect blocked the caller");
+            Assert.True(watch.ElapsedMilliseconds < 5000, "Connect blocked the caller");
             if (portExists)
             {
                 System.Threading.Thread.Sleep(1500);

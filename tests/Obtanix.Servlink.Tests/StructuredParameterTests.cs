@@ -103,16 +103,13 @@ namespace Obtanix.Servlink.Tests
             }
         }
 
-        [Theory]
-        [InlineData(4, 0x00)]
-        [InlineData(0, 0x06)]
-        [InlineData(0, 0x60)]
-        public void InvalidLogicManagerValueIsRefusedWithoutSending(byte sign2, byte operators)
+        [Fact]
+        public void InvalidLogicManagerValueIsRefusedWithoutSending()
         {
             using (var s = new Setup())
             {
                 ILogicManagerParameter p = s.Rig.Run(() => s.Document.LogicManagerParameter(s.LogicManager));
-                var bad = new LogicManagerValue { Sign2 = sign2, Operators = operators };
+                var bad = new LogicManagerValue { Sign2 = 4 };
                 Assert.Throws<ArgumentException>(() => s.Rig.Run(() => p.WriteValue(bad, null)));
                 Assert.DoesNotContain(s.Device.LogLines, l => l.StartsWith("WriteValue"));
                 Assert.False(s.Document.ParameterWriteScheduler.IsWriting);

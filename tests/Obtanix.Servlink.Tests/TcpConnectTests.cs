@@ -25,12 +25,11 @@ namespace Obtanix.Servlink.Tests
         [Fact]
         public void UnusedPortCallsConnectFailed()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            using (var bound = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) // bound, not listening
             using (var rig = new Rig())
             {
+                bound.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                int port = ((IPEndPoint)bound.LocalEndPoint).Port;
                 string failedDevice = null;
                 rig.Run(() => rig.Factory.BuildSessions(new[] { new DeviceIdentifier("127.0.0.1", port) }, false,
                     (e, id) => failedDevice = id, s => { }, host => false));

@@ -17,7 +17,6 @@ namespace Obtanix.DataAccess
         /// <summary>The last value read or written, or null when there is none.</summary>
         TextValue TextValue { get; }
 
-        IWriteConstraint WriteConstraint { get; }
         bool IsWriting { get; }
 
         /// <summary>The value formatted as a number when it is one, else its text; String.Empty when not valued.</summary>
@@ -41,7 +40,7 @@ namespace Obtanix.DataAccess
         event Action ValueUpdated;
         event Action Changed;
 
-        ISession Session { get; set; }
+        ISession Session { get; }
         ParameterDescriptor Descriptor { get; }
         TextValue TextValue { get; }
         bool IsWriting { get; }
@@ -99,11 +98,6 @@ namespace Obtanix.DataAccess
         public override bool IsWriteRestricted
         {
             get { return !Session.AuthorizedAt(_descriptor.WriteSecurityLevel); }
-        }
-
-        public IWriteConstraint WriteConstraint
-        {
-            get { return _writeConstraint; }
         }
 
         public bool IsWriting
@@ -210,16 +204,6 @@ namespace Obtanix.DataAccess
         public ISession Session
         {
             get { return _session; }
-            set
-            {
-                AbortReadRequest();
-                if (_session != null)
-                {
-                    _session.Reconnecting -= SessionReconnecting;
-                }
-                Attach(value);
-                SessionAssigned();
-            }
         }
 
         public ParameterDescriptor Descriptor

@@ -13,11 +13,11 @@ namespace Obtanix.DataAccess
     /// </summary>
     public class LogicManagerValue
     {
-        /// <summary>Signs: the command's value, its negation, always true, always false.</summary>
-        public const byte SignValue = 0, SignNot = 1, SignTrue = 2, SignFalse = 3;
+        /// <summary>Signs: 0 the command's value, 1 its negation, 2 always true, 3 always false.</summary>
+        public const byte SignNot = 1, SignFalse = 3;
 
-        /// <summary>Operators (a nibble each in Operators).</summary>
-        public const byte OperatorAnd = 0, OperatorNand = 1, OperatorOr = 2, OperatorNor = 3, OperatorXor = 4, OperatorNxor = 5;
+        /// <summary>Operators (a nibble each in Operators): 0 And, 1 Nand, 2 Or, 3 Nor, 4 Xor, 5 Nxor.</summary>
+        public const byte OperatorNxor = 5;
 
         public ushort DelayOn { get; set; }
         public ushort DelayOff { get; set; }

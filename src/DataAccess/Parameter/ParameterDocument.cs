@@ -16,11 +16,6 @@ namespace Obtanix.DataAccess
             _applicationProtocolFactory = applicationProtocolFactory;
         }
 
-        public IApplicationProtocolFactory ApplicationProtocolFactory
-        {
-            get { return _applicationProtocolFactory; }
-        }
-
         /// <summary>The parameter document of a connected session.</summary>
         public IParameterDocument Build(ISession session)
         {

@@ -27,7 +27,7 @@ namespace Obtanix.DataAccess
         }
     }
 
-    /// <summary>Allows ASCII strings no longer than the descriptor's maximum length.</summary>
+    /// <summary>Allows strings no longer than the descriptor's maximum length.</summary>
     public class StringWriteConstraint : IWriteConstraint
     {
         private readonly int _maximumLength;
@@ -40,18 +40,7 @@ namespace Obtanix.DataAccess
         public bool IsValid(TextValue value)
         {
             var text = value == null ? null : value.Text;
-            if (text == null)
-            {
-                return false;
-            }
-            foreach (var c in text)
-            {
-                if (c > 127)
-                {
-                    return false;
-                }
-            }
-            return text.Length <= _maximumLength;
+            return text != null && text.Length <= _maximumLength;
         }
     }
 
@@ -65,16 +54,6 @@ namespace Obtanix.DataAccess
         {
             _minimum = descriptor.Minimum;
             _maximum = descriptor.Maximum;
-        }
-
-        public RangeLimitDescriptor Minimum
-        {
-            get { return _minimum; }
-        }
-
-        public RangeLimitDescriptor Maximum
-        {
-            get { return _maximum; }
         }
 
         public bool IsValid(TextValue value)

@@ -11,13 +11,8 @@ namespace Obtanix.DataAccess.Security
     {
         event Action<ISecurity> SecurityLevelChanged;
 
-        /// <summary>Raised when the security is ready (at once when it already is); the bool tells if it is.</summary>
-        event Action<ISecurity, bool> SecurityInitialized;
-
         object LastLoginCredentials { get; }
-        bool RequiresCredentials { get; }
         bool IsLoggedInWithCredentials { get; }
-        bool IsInitialized { get; }
         bool ReadyForLogIn { get; }
 
         bool AuthorizedAt(int level);
@@ -27,9 +22,6 @@ namespace Obtanix.DataAccess.Security
 
         /// <summary>Logs in with the credentials stored for the session's device and SID specification.</summary>
         void LogIn(IDictionary<DeviceIdAndSidSpecification, object> credentialsDictionary, Action loginSucceeded, Action<string> loginFailed);
-
-        /// <summary>Logs in again with the last credentials (after a reconnection).</summary>
-        void ReLogin(Action loginSucceeded, Action<string> loginFailed);
 
         void LogOut(Action logoutSucceeded, Action<string> logoutFailed);
     }

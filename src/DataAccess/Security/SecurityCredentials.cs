@@ -104,10 +104,5 @@ namespace Obtanix.DataAccess.Security
         {
             return (DeviceId ?? String.Empty).GetHashCode() ^ (SidSpecification ?? String.Empty).GetHashCode();
         }
-
-        public override string ToString()
-        {
-            return DeviceId + " / " + SidSpecification;
-        }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using Obtanix.DataAccess.Security;
 
 namespace Obtanix.DataAccess
@@ -153,14 +152,7 @@ namespace Obtanix.DataAccess
                 return;
             }
 
-            try
-            {
-                session.Security = CreateSecurity(session);
-            }
-            catch (Exception e)
-            {
-                Trace.WriteLine("No security for " + session + ": " + e.Message, "Servlink");
-            }
+            session.Security = CreateSecurity(session);
         }
 
         private void SessionWasDisposed(ISession session)

@@ -77,11 +77,15 @@ namespace Obtanix.Servlink.Tcp
             _reader.Dispose();
             _client.Close();
             CommunicationFailed = null;
-            ReconnectionStarted = null;
         }
 
         public event Action CommunicationFailed;
-        public event Action ReconnectionStarted;
+        /// <summary>Not raised: a lost TCP link is reported by CommunicationFailed.</summary>
+        public event Action ReconnectionStarted
+        {
+            add { }
+            remove { }
+        }
 
         public int RequestByteCountLimit
         {
@@ -204,6 +208,8 @@ namespace Obtanix.Servlink.Tcp
                 catch (Exception e)
                 {
                     Trace.WriteLine("Request " + exchange + " not sent: " + e.Message, "Servlink.Tcp");
+                    IMessageExchange unsent = exchange;
+                    Invoke(delegate { unsent.ReadReplyFrom(new MemoryDataStream(false, true)); }); // finishes it as failed
                     continue;
                 }
                 try

@@ -24,11 +24,6 @@ namespace Obtanix.Sid.Descriptors
             return (AccessType)((int)access | HiddenBit);
         }
 
-        public static bool IsHidden(AccessType access)
-        {
-            return ((int)access & HiddenBit) != 0;
-        }
-
         public static bool IsWritable(AccessType access)
         {
             return ((int)access & WriteBit) != 0;

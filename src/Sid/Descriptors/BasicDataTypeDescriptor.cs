@@ -16,11 +16,6 @@ namespace Obtanix.Sid.Descriptors
             _byteCount = byteCount;
         }
 
-        public byte ServlinkTypeId
-        {
-            get { return _typeId; }
-        }
-
         public virtual int ByteCount
         {
             get { return _byteCount; }

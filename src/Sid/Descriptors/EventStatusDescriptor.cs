@@ -10,7 +10,7 @@ namespace Obtanix.Sid.Descriptors
     public class EventStatusDescriptor
     {
         /// <summary>
-        /// A field of an event. A constant attribute is not sent by the device; it has ConstantValue.
+        /// A field of an event. A constant attribute is not sent by the device.
         /// </summary>
         public class AttributeDescriptor
         {
@@ -30,8 +30,6 @@ namespace Obtanix.Sid.Descriptors
             public IDataTypeDescriptor DataTypeDescriptor { get { return _dataTypeDescriptor; } }
 
             public bool IsConstant { get { return _constantValue != null; } }
-
-            public TextValue ConstantValue { get { return _constantValue; } }
         }
 
         /// <summary>

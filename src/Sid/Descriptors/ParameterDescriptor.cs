@@ -7,15 +7,12 @@ namespace Obtanix.Sid.Descriptors
     {
         private readonly ParameterName _name;
         private readonly CommunicationProperties _communicationProperties;
-        private readonly string _description;
         private readonly AccessType _access;
         private readonly IDataTypeDescriptor _dataTypeDescriptor;
         private readonly int _readSecurityLevel;
         private readonly int _writeSecurityLevel;
-        private readonly string _units;
         private readonly RangeLimitDescriptor _minimum;
         private readonly RangeLimitDescriptor _maximum;
-        private readonly TextValue _defaultValue;
         private readonly bool _isSetting;
         private readonly uint? _nonVolatileGroupId;
 
@@ -41,15 +38,12 @@ namespace Obtanix.Sid.Descriptors
         {
             _name = new ParameterName(name);
             _communicationProperties = communicationProperties;
-            _description = description;
             _access = access;
             _dataTypeDescriptor = dataTypeDescriptor;
             _readSecurityLevel = readSecurityLevel;
             _writeSecurityLevel = writeSecurityLevel;
-            _units = units;
             _minimum = minimum;
             _maximum = maximum;
-            _defaultValue = defaultValue;
             _isSetting = isSetting ?? nonVolatileGroupId.HasValue;
             _nonVolatileGroupId = nonVolatileGroupId;
         }
@@ -57,8 +51,6 @@ namespace Obtanix.Sid.Descriptors
         public ParameterName Name { get { return _name; } }
 
         public CommunicationProperties CommunicationProperties { get { return _communicationProperties; } }
-
-        public string Description { get { return _description; } }
 
         public AccessType Access { get { return _access; } }
 
@@ -68,15 +60,11 @@ namespace Obtanix.Sid.Descriptors
 
         public int WriteSecurityLevel { get { return _writeSecurityLevel; } }
 
-        public string Units { get { return _units; } }
-
         /// <summary>Null when there is no minimum.</summary>
         public RangeLimitDescriptor Minimum { get { return _minimum; } }
 
         /// <summary>Null when there is no maximum.</summary>
         public RangeLimitDescriptor Maximum { get { return _maximum; } }
-
-        public TextValue DefaultValue { get { return _defaultValue; } }
 
         public bool IsSetting { get { return _isSetting; } }
 

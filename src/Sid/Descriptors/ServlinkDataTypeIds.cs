@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 
 namespace Obtanix.Sid.Descriptors
 {
@@ -26,21 +25,11 @@ namespace Obtanix.Sid.Descriptors
             { "bool", "int8", "uint8", "int16", "uint16", "int32", "uint32", "float", "fixed", "string", "timer", "wgtime" };
 
         /// <summary>
-        /// The id of a SID type attribute: a name of the table ("float", "uint8", ...) or a number ("8", "0x08").
+        /// The id of a SID type attribute, a name of the table ("float", "uint8", ...); 0 for an unknown name.
         /// </summary>
         public static byte Parse(string type)
         {
-            type = type.Trim();
-            int index = Array.IndexOf(Names, type.ToLowerInvariant());
-            if (index >= 0)
-            {
-                return (byte)(Boolean + index);
-            }
-            if (type.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-            {
-                return Byte.Parse(type.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-            }
-            return Byte.Parse(type, CultureInfo.InvariantCulture);
+            return (byte)(Boolean + Array.IndexOf(Names, type.Trim().ToLowerInvariant()));
         }
 
         /// <summary>

@@ -15,11 +15,6 @@ namespace Obtanix.Sid.Descriptors
             _fields = fields;
         }
 
-        public IDataTypeDescriptor[] Fields
-        {
-            get { return _fields; }
-        }
-
         public int ByteCount
         {
             get

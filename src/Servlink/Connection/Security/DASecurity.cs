@@ -33,12 +33,6 @@ namespace Obtanix.Servlink
 
         public event Action<ISecurity> SecurityLevelChanged;
 
-        public event Action<ISecurity, bool> SecurityInitialized
-        {
-            add { value(this, true); }
-            remove { }
-        }
-
         public object LastLoginCredentials
         {
             get { return _lastLoginCredentials; }
@@ -49,19 +43,9 @@ namespace Obtanix.Servlink
             return _lastLoginCredentials.Level >= level;
         }
 
-        public bool RequiresCredentials
-        {
-            get { return true; }
-        }
-
         public bool IsLoggedInWithCredentials
         {
             get { return AuthorizedAt(1); }
-        }
-
-        public bool IsInitialized
-        {
-            get { return true; }
         }
 
         public bool IsValidCredentials(object securityCredentials)
@@ -78,11 +62,6 @@ namespace Obtanix.Servlink
         public bool ReadyForLogIn
         {
             get { return !_session.IsDisposed && _session.SidDocument != null && _session.SidDocument.SupportsSecurity && _session.IsConnected; }
-        }
-
-        public void ReLogin(Action loginSucceeded, Action<string> loginFailed)
-        {
-            LogInAt(_lastLoginCredentials.Level, loginSucceeded, loginFailed);
         }
 
         public void LogIn(ISecurityLoginOperation loginOperation, Action loginSucceeded, Action<string> loginFailed)
