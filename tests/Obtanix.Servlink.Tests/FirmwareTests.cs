@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Obtanix.DataAccess;
 using Obtanix.DataAccess.Security;
 using Obtanix.Firmware;
-using Obtanix.Servlink.Examples;
 using Obtanix.Servlink.Serial;
 using ServlinkDevice;
 using Xunit;
@@ -21,8 +19,7 @@ namespace Obtanix.Servlink.Tests
         private const string WriteFailed = "The device is unable to perform the application load: Servlink WriteToProgramMemory failure.";
 
         private readonly PtyPair _pty = new PtyPair();
-        private readonly EventLoop _loop = new EventLoop();
-        private readonly Device _device = Device.Load(Path.Combine(Rig.DeviceFolder, "sample-device.json"));
+        private readonly Rig _rig = new Rig(c => c.Serial.BaudRate = 0); // any rate: no baud search, quicker connects
         private readonly List<string> _states = new List<string>();
         private readonly FirmwareLoader _loader;
         private INetwork _network;
@@ -35,15 +32,13 @@ namespace Obtanix.Servlink.Tests
         public FirmwareTests()
         {
             _loader = new FirmwareLoader(() => _finished = true, message => _failed = message);
-            _device.Config.Serial.BaudRate = 0; // any rate: no baud search, quicker connects
         }
 
         public void Dispose()
         {
             if (_network != null)
-                Run(() => _network.Dispose());
-            _device.Stop();
-            _loop.Dispose();
+                _rig.Run(() => _network.Dispose());
+            _rig.Dispose();
             _pty.Dispose();
         }
 
@@ -55,16 +50,16 @@ namespace Obtanix.Servlink.Tests
         [InlineData(true, null, 200u, WriteFailed)]
         public void LoadsAnImageThroughTheBootLoader(bool locked, string key, uint eraseShort, string failure)
         {
-            _device.Config.BootLoader.Locked = locked;
+            _rig.Device.Config.BootLoader.Locked = locked;
             var image = new Image();
             image.EraseEnd -= eraseShort;
             Assert.Equal("matched", PlatformId(image));
 
-            Run(() => _loader.StartLoading(_states.Add, factory =>
+            _rig.Run(() => _loader.StartLoading(_states.Add, factory =>
             {
                 _login = factory;
                 uint seed = uint.Parse(factory.SeedString);
-                uint right = Device.Key(seed, _device.Config.BootLoader.BootSecret);
+                uint right = Device.Key(seed, _rig.Device.Config.BootLoader.BootSecret);
                 factory.Key = key == null ? right.ToString() : key == "+1" ? (right + 1).ToString() : key;
                 factory.SecurityLoginOperation.Login(_loader.ContinueLoadAfterSecurityLogin, _loader.SignalFailed);
             }, count => _written += count, null));
@@ -74,20 +69,20 @@ namespace Obtanix.Servlink.Tests
             Assert.Equal(failure == null, _finished);
             Assert.Equal(locked, _login != null);
             Assert.Equal(new[] { "Shutting Down Device...", "Preparing Device Memory...", "Connecting to Bootloader..." }, _states);
-            Assert.Contains(_device.LogLines, l => l.StartsWith("Shutdown into=DEMOBOOT-1"));
-            Assert.Contains(_device.LogLines, l => l.StartsWith("GetApplicationIdentifier id=DEMOBOOT-1"));
+            Assert.Contains(_rig.Device.LogLines, l => l.StartsWith("Shutdown into=DEMOBOOT-1"));
+            Assert.Contains(_rig.Device.LogLines, l => l.StartsWith("GetApplicationIdentifier id=DEMOBOOT-1"));
             if (failure == null)
             {
                 Assert.Equal(image.Bytes.Length, _written);
                 string sum = "0x" + image.Bytes.Aggregate(0u, (s, b) => s + b).ToString("X8");
-                Assert.Contains("EndProgramming bytes=10240 checksum=" + sum + " -> 0x00", _device.LogLines);
-                Assert.Equal(10240, _device.ProgrammedByteCount);
-                Assert.False(_device.InBootLoader);
+                Assert.Contains("EndProgramming bytes=10240 checksum=" + sum + " -> 0x00", _rig.Device.LogLines);
+                Assert.Equal(10240, _rig.Device.ProgrammedByteCount);
+                Assert.False(_rig.Device.InBootLoader);
                 Assert.Empty(_network.Sessions);
             }
             else
             {
-                Assert.DoesNotContain(_device.LogLines, l => l.StartsWith("EndProgramming"));
+                Assert.DoesNotContain(_rig.Device.LogLines, l => l.StartsWith("EndProgramming"));
             }
         }
 
@@ -97,9 +92,9 @@ namespace Obtanix.Servlink.Tests
         [InlineData("PROD-7", false, "matched")]
         public void PlatformIdAsksTheFirmware(string productId, bool supported, string expected)
         {
-            _device.Config.ProductId = productId;
+            _rig.Device.Config.ProductId = productId;
             if (!supported)
-                _device.Config.SupportedFunctions = new List<string> { "GetControlIdentifier", "GetApplicationIdentifier" };
+                _rig.Device.Config.SupportedFunctions = new List<string> { "GetControlIdentifier", "GetApplicationIdentifier" };
             Assert.Equal(expected, PlatformId(new Image()));
         }
 
@@ -109,34 +104,29 @@ namespace Obtanix.Servlink.Tests
         public void RefusedShutdownEndsTheLoad(bool refuse, string failure)
         {
             if (refuse)
-                _device.Config.Refuse.Add("Shutdown");
+                _rig.Device.Config.Refuse.Add("Shutdown");
             else
-                _device.Config.Lockout["Shutdown"] = 2;
+                _rig.Device.Config.Lockout["Shutdown"] = 2;
             Assert.Equal("matched", PlatformId(new Image()));
-            Run(() => _loader.StartLoading(null, null, null, null));
+            _rig.Run(() => _loader.StartLoading(null, null, null, null));
             Assert.True(Rig.WaitFor(() => _failed != null), "loadFailed not called");
             Assert.Equal(failure, _failed);
-            Assert.False(_device.InBootLoader);
-            Assert.DoesNotContain(_device.LogLines, l => l.StartsWith("BeginProgramming"));
+            Assert.False(_rig.Device.InBootLoader);
+            Assert.DoesNotContain(_rig.Device.LogLines, l => l.StartsWith("BeginProgramming"));
         }
 
         /// <summary>Connects the serial network and asks the loader for the platform id: "matched" or "mismatched".</summary>
         private string PlatformId(IFirmware image)
         {
-            _device.OpenSerial(_pty.DevicePort);
-            _network = new ServlinkSerialNetwork(new SharedSerialClient(_loop), _pty.Port, new Store(), _loop);
+            _rig.Device.OpenSerial(_pty.DevicePort);
+            _network = new ServlinkSerialNetwork(new SharedSerialClient(_rig.Loop), _pty.Port, new Store(), _rig.Loop);
             _network.SessionCreated += s => _session = (ISession)s;
-            Run(() => _network.Connect(false, name => _failed = name));
+            _rig.Run(() => _network.Connect(false, name => _failed = name));
             Assert.True(Rig.WaitFor(() => _session != null && _session.IsConnected), "session did not connect");
             string answer = null;
-            Run(() => _loader.GetPlatformId(image, _network, _session, () => answer = "matched", () => answer = "mismatched"));
+            _rig.Run(() => _loader.GetPlatformId(image, _network, _session, () => answer = "matched", () => answer = "mismatched"));
             Assert.True(Rig.WaitFor(() => answer != null), "no platform id answer");
             return answer;
-        }
-
-        private void Run(Action action)
-        {
-            _loop.Invoke(action, new object[0]);
         }
 
         /// <summary>The caller's firmware: 10 KB at 0x00080000, erased as one range, written in blocks of 200 bytes.</summary>

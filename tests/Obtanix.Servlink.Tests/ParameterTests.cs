@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using Obtanix.DataAccess;
 using Obtanix.Sid;
@@ -50,12 +49,8 @@ namespace Obtanix.Servlink.Tests
 
             public Fixture(Action<ServlinkDevice.DeviceConfig> configure = null)
             {
-                string path = Path.Combine(Path.GetTempPath(), "params-" + Guid.NewGuid() + ".sid");
-                File.WriteAllText(path, Sid);
                 Rig = new Rig(configure, Json.Replace('\'', '"'));
-                Session = Rig.Connect(true, s => s.SidRequested += x => x.SidDocument = new SidDocument(path));
-                Assert.True(Rig.WaitFor(() => Session.SidDocument is SidDocument));
-                File.Delete(path);
+                Session = Rig.ConnectWithSid(Sid);
                 Document = Rig.Run(() => new ParameterDocumentBuilder(Rig.Factory).Build(Session));
             }
 
@@ -85,7 +80,6 @@ namespace Obtanix.Servlink.Tests
 
             public void Dispose()
             {
-                Rig.Run(() => Session.Dispose());
                 Rig.Dispose();
             }
         }

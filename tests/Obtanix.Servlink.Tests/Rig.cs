@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using Obtanix.DataAccess;
 using Obtanix.Servlink.Examples;
+using Obtanix.Sid;
 using Obtanix.Tcp;
 using ServlinkDevice;
 using Xunit;
@@ -23,6 +24,7 @@ namespace Obtanix.Servlink.Tests
         public readonly Tcp.ApplicationProtocolFactory Factory;
         public int Port;
         public ISession Session;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "servlink-" + Guid.NewGuid().ToString("N"));
 
         public Rig(Action<DeviceConfig> configure = null, string deviceJson = null)
         {
@@ -33,24 +35,49 @@ namespace Obtanix.Servlink.Tests
             Factory = new Tcp.ApplicationProtocolFactory(Loop, null);
         }
 
-        /// <summary>Starts the device and builds a session to it; returns once the session has told it is connected.</summary>
-        public ISession Connect(bool sidRequired = false, Action<ISession> created = null)
+        /// <summary>Starts the device and builds a session to it (the rig disposes it); returns at once.</summary>
+        public ISession BuildSession(bool sidRequired, Action<ISession> created)
         {
             Port = Device.ListenTcp(0);
-            ISession session = null;
-            bool connected = false; // IsConnected is true already while the SID is asked for
             Run(() => Factory.BuildSessions(new[] { new DeviceIdentifier("127.0.0.1", Port) }, sidRequired,
                 (e, id) => { throw new Xunit.Sdk.XunitException("connect failed: " + e.Message); },
                 s =>
                 {
-                    session = (ISession)s;
+                    Session = (ISession)s;
                     if (created != null)
-                        created(session);
-                    session.Connected += (x, reconnecting) => connected = true;
+                        created(Session);
                 }, host => false));
+            return Session;
+        }
+
+        /// <summary>Builds a session; returns once the session has told it is connected.</summary>
+        public ISession Connect(bool sidRequired = false, Action<ISession> created = null)
+        {
+            bool connected = false; // IsConnected is true already while the SID is asked for
+            ISession session = BuildSession(sidRequired, s =>
+            {
+                if (created != null)
+                    created(s);
+                s.Connected += (x, reconnecting) => connected = true;
+            });
             Assert.True(WaitFor(() => connected), "session did not connect");
-            Session = session;
             return session;
+        }
+
+        /// <summary>Connects a session that is given the SID when it asks for one.</summary>
+        public ISession ConnectWithSid(string xml)
+        {
+            string path = WriteSid(xml);
+            return Connect(true, s => s.SidRequested += x => x.SidDocument = new SidDocument(path));
+        }
+
+        /// <summary>Writes a SID file into the rig's own folder (removed with the rig); returns its path.</summary>
+        public string WriteSid(string xml, string fileName = "DEMOAPP-1.sid")
+        {
+            Directory.CreateDirectory(_folder);
+            string path = Path.Combine(_folder, fileName);
+            File.WriteAllText(path, xml);
+            return path;
         }
 
         public void Run(Action action)
@@ -81,6 +108,8 @@ namespace Obtanix.Servlink.Tests
                 Run(() => Session.Dispose());
             Device.Stop();
             Loop.Dispose();
+            if (Directory.Exists(_folder))
+                Directory.Delete(_folder, true);
         }
     }
 

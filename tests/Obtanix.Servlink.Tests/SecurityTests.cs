@@ -8,7 +8,6 @@ using Obtanix.DataAccess.Security;
 using Obtanix.Servlink.Serial;
 using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;
-using Obtanix.Tcp;
 using Xunit;
 
 namespace Obtanix.Servlink.Tests
@@ -17,7 +16,6 @@ namespace Obtanix.Servlink.Tests
     {
         private readonly Rig _rig = new Rig();
         private readonly List<ISession> _sessions = new List<ISession>();
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "servlink-security-" + Guid.NewGuid().ToString("N"));
 
         // The sessions go before the device stops: a session left would reconnect through the disposed loop.
         public void Dispose()
@@ -25,8 +23,6 @@ namespace Obtanix.Servlink.Tests
             foreach (ISession session in _sessions)
                 _rig.Run(session.Dispose);
             _rig.Dispose();
-            if (Directory.Exists(_folder))
-                Directory.Delete(_folder, true);
         }
 
         private const uint DaSecret = 20240601; // sample-device.json
@@ -99,23 +95,19 @@ namespace Obtanix.Servlink.Tests
         [InlineData("wrong", false)] // a refused login aborts the session
         public void SessionLogsInWithCredentialsGivenWhileConnecting(string password, bool connects)
         {
-            string sid = WriteSid("AccountBased");
-            int port = _rig.Device.ListenTcp(0);
-            ISession session = null;
+            string sid = _rig.WriteSid(SidXml("AccountBased"));
             bool aborted = false, connected = false, loggedInAtConnected = false;
-            _rig.Run(() => _rig.Factory.BuildSessions(new[] { new DeviceIdentifier("127.0.0.1", port) }, true,
-                (e, id) => { }, s =>
+            ISession session = _rig.BuildSession(true, s =>
+            {
+                s.CredentialsRequested += (x, supply) => supply(new AccountBasedSecurityCredentials("operator", password));
+                s.SidRequested += x => x.SidDocument = new SidDocument(sid);
+                s.Connected += (x, r) =>
                 {
-                    _sessions.Add(session = (ISession)s);
-                    s.CredentialsRequested += (x, supply) => supply(new AccountBasedSecurityCredentials("operator", password));
-                    s.SidRequested += x => x.SidDocument = new SidDocument(sid);
-                    s.Connected += (x, r) =>
-                    {
-                        loggedInAtConnected = x.AuthorizedAt(2) && x.Security is AccountBasedSecurity;
-                        connected = true;
-                    };
-                    s.Aborted += x => aborted = true;
-                }, host => false));
+                    loggedInAtConnected = x.AuthorizedAt(2) && x.Security is AccountBasedSecurity;
+                    connected = true;
+                };
+                s.Aborted += x => aborted = true;
+            });
             Assert.True(Rig.WaitFor(() => connected || (aborted && session.IsDisposed)));
             Assert.Equal(connects, connected && loggedInAtConnected);
             Assert.Equal(!connects, aborted && session.IsDisposed);
@@ -142,7 +134,7 @@ namespace Obtanix.Servlink.Tests
         [Fact]
         public void SerialNetworkGivesTheConnectedSessionItsSecurity()
         {
-            string sid = WriteSid("DigitalAuthenticator");
+            string sid = _rig.WriteSid(SidXml("DigitalAuthenticator"));
             using (var pty = new PtyPair())
             {
                 _rig.Device.OpenSerial(pty.DevicePort);
@@ -168,16 +160,7 @@ namespace Obtanix.Servlink.Tests
 
         private ISession Connect(string authentication)
         {
-            string sid = WriteSid(authentication);
-            bool connected = false; // IsConnected is true already while the SID is asked for
-            ISession session = _rig.Connect(true, s =>
-            {
-                _sessions.Add(s);
-                s.SidRequested += x => x.SidDocument = new SidDocument(sid);
-                s.Connected += (x, r) => connected = true;
-            });
-            Assert.True(Rig.WaitFor(() => connected));
-            return session;
+            return _rig.ConnectWithSid(SidXml(authentication));
         }
 
         // A DA login at level 3 with the key the authenticator stand-in prints for the device's seed (+ keyError).
@@ -212,14 +195,11 @@ namespace Obtanix.Servlink.Tests
             return result;
         }
 
-        private string WriteSid(string authentication)
+        private static string SidXml(string authentication)
         {
-            Directory.CreateDirectory(_folder);
-            string path = Path.Combine(_folder, "DEMOAPP-1.sid");
-            File.WriteAllText(path, "<Sid name=\"DEMOAPP-1\" specification=\"DEMOAPP-1\">" +
+            return "<Sid name=\"DEMOAPP-1\" specification=\"DEMOAPP-1\">" +
                 "<Security authentication=\"" + authentication + "\"><Level number=\"1\"/><Level number=\"2\"/><Level number=\"3\"/></Security>" +
-                "<Parameter name=\"Mode\" handle=\"0x1003\" type=\"uint8\" access=\"rw\" min=\"0\" max=\"3\" readLevel=\"1\" writeLevel=\"2\"/></Sid>");
-            return path;
+                "<Parameter name=\"Mode\" handle=\"0x1003\" type=\"uint8\" access=\"rw\" min=\"0\" max=\"3\" readLevel=\"1\" writeLevel=\"2\"/></Sid>";
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Obtanix.DataAccess;
-using Obtanix.Servlink.Examples;
 using Obtanix.Servlink.Serial;
 using Obtanix.Servlink.Telephone;
 using Obtanix.Sid.Descriptors;
@@ -22,36 +21,30 @@ namespace Obtanix.Servlink.Tests
     public class SerialTests : IDisposable
     {
         private readonly PtyPair _pty = new PtyPair();
-        private readonly string _port;
-        private readonly string _devicePort;
-        private readonly EventLoop _loop = new EventLoop();
         private readonly SharedSerialClient _client;
-        private readonly Device _device = Device.Load(Path.Combine(Rig.DeviceFolder, "sample-device.json"));
+        private readonly Rig _rig = new Rig();
         private readonly List<SessionStatus> _statuses = new List<SessionStatus>();
         private INetwork _network;
         private string _connectFailed;
 
         public SerialTests()
         {
-            _port = _pty.Port;
-            _devicePort = _pty.DevicePort;
-            _client = new SharedSerialClient(_loop);
+            _client = new SharedSerialClient(_rig.Loop);
         }
 
         public void Dispose()
         {
             if (_network != null)
-                Run(() => _network.Dispose());
-            _device.Stop();
-            _loop.Dispose();
+                _rig.Run(() => _network.Dispose());
+            _rig.Dispose();
             _pty.Dispose();
         }
 
         [Fact]
         public void SerialNetworkConnectsAndPollsAParameter()
         {
-            _device.OpenSerial(_devicePort);
-            ISession session = Connect(new ServlinkSerialNetwork(_client, _port, new Store(), _loop));
+            _rig.Device.OpenSerial(_pty.DevicePort);
+            ISession session = Connect(new ServlinkSerialNetwork(_client, _pty.Port, new Store(), _rig.Loop));
             Assert.True(Rig.WaitFor(() => IsConnected(session)), "session did not connect");
             Assert.Equal(new[] { "115200 ignored (device at 38400)", "57600 ignored (device at 38400)",
                 "38400 exchanges=1 in=512 out=512" }, ConnectLines());
@@ -60,24 +53,24 @@ namespace Obtanix.Servlink.Tests
 
             var descriptor = new ParameterDescriptor("Counter", new CommunicationProperties(0x1004, null, null), "",
                 AccessType.ReadOnly, new IntegerDescriptor(32, true), null, null, null);
-            IBasicParameter counter = Run(() => _network.ParameterDocumentBuilder.Build(session).Parameter(descriptor));
-            IParameterPollingGroup group = Run(() => _network.CreatePollingGroup());
-            Run(() => counter.AddToPollingGroup(group, this));
+            IBasicParameter counter = _rig.Run(() => _network.ParameterDocumentBuilder.Build(session).Parameter(descriptor));
+            IParameterPollingGroup group = _rig.Run(() => _network.CreatePollingGroup());
+            _rig.Run(() => counter.AddToPollingGroup(group, this));
             Assert.True(Rig.WaitFor(() => Text(counter) == "42"), "no value read");
-            _device.SetValue(0x1004, "7");
+            _rig.Device.SetValue(0x1004, "7");
             Assert.True(Rig.WaitFor(() => Text(counter) == "7"), "not polled");
-            Run(() => group.Dispose());
+            _rig.Run(() => group.Dispose());
         }
 
         [Fact]
         public void DisconnectDisposesTheSessionAndFreesThePort()
         {
-            _device.OpenSerial(_devicePort);
-            ISession first = Connect(new ServlinkSerialNetwork(_client, _port, new Store(), _loop));
+            _rig.Device.OpenSerial(_pty.DevicePort);
+            ISession first = Connect(new ServlinkSerialNetwork(_client, _pty.Port, new Store(), _rig.Loop));
             Assert.True(Rig.WaitFor(() => IsConnected(first)));
             int disconnected = 0;
             _network.Disconnected += n => disconnected++;
-            Run(() => _network.Disconnect());
+            _rig.Run(() => _network.Disconnect());
             Assert.True(first.IsDisposed);
             Assert.Empty(_network.Sessions);
             Assert.True(_network.CanConnect);
@@ -92,8 +85,8 @@ namespace Obtanix.Servlink.Tests
         [InlineData(BaudRateMode.Baud_9600, false)]
         public void BaudRateModeTriesOnlyThatRate(BaudRateMode mode, bool connects)
         {
-            _device.OpenSerial(_devicePort);
-            var network = new ServlinkSerialNetwork(_client, _port, new Store(), _loop);
+            _rig.Device.OpenSerial(_pty.DevicePort);
+            var network = new ServlinkSerialNetwork(_client, _pty.Port, new Store(), _rig.Loop);
             int changes = 0;
             network.PropertiesChanged += n => changes++;
             ((ServlinkSerialNetwork.NetworkProperties)network.Properties).BaudRateMode = mode;
@@ -112,9 +105,9 @@ namespace Obtanix.Servlink.Tests
         [InlineData(false)]
         public void PortWithNothingBehindItLeavesTheCallerFree(bool portExists)
         {
-            string port = portExists ? _port : Path.Combine(_pty.Folder, "none");
+            string port = portExists ? _pty.Port : Path.Combine(_pty.Folder, "none");
             var watch = Stopwatch.StartNew();
-            ISession session = Connect(new ServlinkSerialNetwork(_client, port, new Store(), _loop));
+            ISession session = Connect(new ServlinkSerialNetwork(_client, port, new Store(), _rig.Loop));
             Assert.True(watch.ElapsedMilliseconds < 5000, "Connect blocked the caller");
             if (portExists)
             {
@@ -136,12 +129,12 @@ namespace Obtanix.Servlink.Tests
         [InlineData("5550199", false)]
         public void TelephoneNetworkDials(string number, bool answers)
         {
-            _device.Config.Serial.PhoneNumber = "5550100";
-            _device.Config.Serial.BaudRate = 0;
-            _device.OpenSerial(_devicePort);
-            Environment.SetEnvironmentVariable(TapiManager.ModemLinesVariable, _port);
-            INetwork network = TelephoneNetwork.CreateNetworks(new Store(), _client, _loop).Single();
-            Assert.Equal(_port, network.ToString());
+            _rig.Device.Config.Serial.PhoneNumber = "5550100";
+            _rig.Device.Config.Serial.BaudRate = 0;
+            _rig.Device.OpenSerial(_pty.DevicePort);
+            Environment.SetEnvironmentVariable(TapiManager.ModemLinesVariable, _pty.Port);
+            INetwork network = TelephoneNetwork.CreateNetworks(new Store(), _client, _rig.Loop).Single();
+            Assert.Equal(_pty.Port, network.ToString());
             ((TelephoneNetwork.NetworkProperties)network.Properties).PhoneNumber = number;
 
             ISession session = Connect(network);
@@ -150,8 +143,8 @@ namespace Obtanix.Servlink.Tests
                 Assert.True(Rig.WaitFor(() => IsConnected(session)), "session did not connect");
                 Assert.Equal(new[] { SessionStatus.CallingDevice, SessionStatus.SearchingForNetworks,
                     SessionStatus.IdentifyingDevice, SessionStatus.GetSid, SessionStatus.Connected }, _statuses);
-                Run(() => network.Disconnect());
-                Assert.True(_device.WaitForLog("Modem ATH", 3000), "call not hung up");
+                _rig.Run(() => network.Disconnect());
+                Assert.True(_rig.Device.WaitForLog("Modem ATH", 3000), "call not hung up");
             }
             else
             {
@@ -173,7 +166,7 @@ namespace Obtanix.Servlink.Tests
                         _statuses.Add(((Status)s.Status).State);
                 };
             };
-            Run(() => network.Connect(false, name => _connectFailed = name));
+            _rig.Run(() => network.Connect(false, name => _connectFailed = name));
             return session;
         }
 
@@ -185,23 +178,13 @@ namespace Obtanix.Servlink.Tests
         /// <summary>The device's serial Connect log lines, after "baud=".</summary>
         private string[] ConnectLines()
         {
-            return _device.LogLines.Where(l => l.StartsWith("Connect serial baud="))
+            return _rig.Device.LogLines.Where(l => l.StartsWith("Connect serial baud="))
                 .Select(l => l.Substring("Connect serial baud=".Length)).ToArray();
         }
 
         private string Text(IBasicParameter parameter)
         {
-            return Run(() => parameter.TextValue == null ? null : parameter.TextValue.ToString());
-        }
-
-        private void Run(Action action)
-        {
-            _loop.Invoke(action, new object[0]);
-        }
-
-        private T Run<T>(Func<T> function)
-        {
-            return (T)_loop.Invoke(function, new object[0]);
+            return _rig.Run(() => parameter.TextValue == null ? null : parameter.TextValue.ToString());
         }
     }
 }

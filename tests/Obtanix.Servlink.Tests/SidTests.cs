@@ -5,8 +5,6 @@ using System.Linq;
 using Obtanix.DataAccess;
 using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;
-using Obtanix.Tcp;
-using ServlinkDevice;
 using Xunit;
 
 namespace Obtanix.Servlink.Tests
@@ -29,16 +27,6 @@ namespace Obtanix.Servlink.Tests
             }
         }
 
-        private static ISession Start(Rig rig, Device device, bool sidRequired, Action<ISession> created)
-        {
-            int port = device.ListenTcp(0);
-            ISession session = null;
-            rig.Run(() => rig.Factory.BuildSessions(new[] { new DeviceIdentifier("127.0.0.1", port) }, sidRequired,
-                (e, id) => { throw new Xunit.Sdk.XunitException("connect failed: " + e.Message); },
-                s => { session = (ISession)s; created(session); }, host => false));
-            return session;
-        }
-
         [Fact]
         public void SidFromDeviceIsWrittenAsXmlAndTakenBySession()
         {
@@ -48,7 +36,7 @@ namespace Obtanix.Servlink.Tests
                 string failure = null;
                 bool connected = false;
                 bool reading = false;
-                ISession session = Start(rig, rig.Device, true, s =>
+                ISession session = rig.BuildSession(true, s =>
                 {
                     s.SidRequested += x => reading = x.GetSidFromDevice(provider, m => failure = m);
                     s.Connected += (x, again) => connected = true;
@@ -70,7 +58,6 @@ namespace Obtanix.Servlink.Tests
                 Assert.Equal("5000", setpoint.Maximum.Value.Text);
                 Assert.Equal(1u, setpoint.NonVolatileGroupId);
                 Assert.Equal(NonVolatileProtocolType.Native, sid.NonVolatileProtocol);
-                rig.Run(session.Dispose);
                 Directory.Delete(provider.Folder, true);
             }
         }
@@ -87,7 +74,7 @@ namespace Obtanix.Servlink.Tests
                 var provider = new Provider();
                 string failure = null;
                 bool connected = false;
-                ISession session = Start(rig, rig.Device, true, s =>
+                ISession session = rig.BuildSession(true, s =>
                 {
                     s.SidRequested += x => x.GetSidFromDevice(provider, m => failure = m);
                     s.Connected += (x, again) => connected = true;
@@ -108,7 +95,7 @@ namespace Obtanix.Servlink.Tests
             {
                 bool? reading = null;
                 bool connected = false;
-                ISession session = Start(rig, rig.Device, true, s =>
+                ISession session = rig.BuildSession(true, s =>
                 {
                     s.SidRequested += x => reading = x.GetSidFromDevice(new Provider(), m => { });
                     s.Connected += (x, again) => connected = true;
@@ -124,7 +111,6 @@ namespace Obtanix.Servlink.Tests
                 Assert.True(Rig.WaitFor(() => connected), "not connected");
                 Assert.Same(sid, session.SidDocument);
                 Assert.Equal(6, sid.ParameterDescriptors.Count);
-                rig.Run(session.Dispose);
             }
         }
 
@@ -146,11 +132,10 @@ namespace Obtanix.Servlink.Tests
 
         private const string OneSymbol = "{ 'name': 'A', 'handle': 1, 'type': 'int8', 'access': 'r' }";
 
-        private static Device SymbolDevice(string symbols, string supportedFunctions)
+        private static string SymbolDevice(string symbols, string supportedFunctions)
         {
-            string json = "{ 'controlId': 'SYM-1', 'applicationId': 'SYMAPP-1', 'tcp': { 'inBuffer': 512, 'outBuffer': 64 }, "
-                + "'supportedFunctions': " + supportedFunctions + ", 'symbols': [" + symbols + "] }";
-            return Device.FromJson(json.Replace('\'', '"'), Rig.DeviceFolder);
+            return ("{ 'controlId': 'SYM-1', 'applicationId': 'SYMAPP-1', 'tcp': { 'inBuffer': 512, 'outBuffer': 64 }, "
+                + "'supportedFunctions': " + supportedFunctions + ", 'symbols': [" + symbols + "] }").Replace('\'', '"');
         }
 
         private static string Describe(ParameterDescriptor d)
@@ -161,70 +146,59 @@ namespace Obtanix.Servlink.Tests
                 + " " + d.Minimum + ".." + d.Maximum;
         }
 
-        /// <summary>CreateSidFromSymbolTable on a session to the device; returns a while after its first callback.</summary>
-        private static List<string> ReadSymbolTable(Device device, List<int> progress, out ISidDocument sid, out string error)
+        /// <summary>CreateSidFromSymbolTable on a session to the rig's device; returns a while after its first callback.</summary>
+        private static List<string> ReadSymbolTable(Rig rig, List<int> progress, out ISidDocument sid, out string error)
         {
-            using (var rig = new Rig())
-            {
-                try
-                {
-                    bool connected = false;
-                    ISession session = Start(rig, device, false, s => s.Connected += (x, again) => connected = true);
-                    Assert.True(Rig.WaitFor(() => connected), "not connected");
-                    ISidDocument document = null;
-                    List<string> warnings = null;
-                    string failure = null;
-                    int callbacks = 0;
-                    rig.Run(() => ServlinkSidDocument.CreateSidFromSymbolTable(session,
-                        (total, count) => { progress.Add(count); return false; },
-                        (doc, w) => { document = doc; warnings = w; callbacks++; },
-                        e => { failure = e; callbacks++; }));
-                    Assert.True(Rig.WaitFor(() => callbacks > 0), "symbol table not read");
-                    Assert.False(Rig.WaitFor(() => callbacks > 1, 300), "finished and failed both called");
-                    rig.Run(session.Dispose);
-                    sid = document;
-                    error = failure;
-                    return warnings;
-                }
-                finally
-                {
-                    device.Stop();
-                }
-            }
+            ISession session = rig.Connect();
+            ISidDocument document = null;
+            List<string> warnings = null;
+            string failure = null;
+            int callbacks = 0;
+            rig.Run(() => ServlinkSidDocument.CreateSidFromSymbolTable(session,
+                (total, count) => { progress.Add(count); return false; },
+                (doc, w) => { document = doc; warnings = w; callbacks++; },
+                e => { failure = e; callbacks++; }));
+            Assert.True(Rig.WaitFor(() => callbacks > 0), "symbol table not read");
+            Assert.False(Rig.WaitFor(() => callbacks > 1, 300), "finished and failed both called");
+            sid = document;
+            error = failure;
+            return warnings;
         }
 
         [Fact]
         public void SymbolTableGivesDescriptorsOfEveryTypeAndWarnsOfDuplicates()
         {
-            Device device = SymbolDevice(AllTypes, "null");
-            var progress = new List<int>();
-            ISidDocument sid;
-            string error;
-            List<string> warnings = ReadSymbolTable(device, progress, out sid, out error);
-
-            Assert.Null(error);
-            Assert.Equal(new[] { "Duplicate symbol table entry ignored: U8" }, warnings);
-            Assert.Equal(new ApplicationIdentifier("SYMAPP-1", ".sid"), sid.Identifier);
-            Assert.Equal(new[]
+            using (var rig = new Rig(null, SymbolDevice(AllTypes, "null")))
             {
-                "B Boolean ReadWrite ..",
-                "I8 Integer(s8) ReadWrite -5..5",
-                "U8 Integer(u8) ReadWrite 1..200",
-                "I16 Integer(s16) ReadWrite -300..300",
-                "U16 Integer(u16) ReadWrite 0..60000",
-                "I32 Integer(s32) ReadWrite -70000..70000",
-                "U32 Integer(u32) ReadWrite 0..4000000000",
-                "F Float ReadWrite -1.5..2.25",
-                "X FixedReal ReadWrite -2.5..100.25",
-                "S String ReadOnly ..",
-                "T Timer ReadWrite 10..60000",
-                "W WgTime ReadWrite 0..2000000000",
-                "R Float ReadOnly .."
-            }, sid.ParameterDescriptors.Values.Cast<ParameterDescriptor>()
-                .OrderBy(d => d.CommunicationProperties.ServlinkHandle).Select(Describe));
+                var progress = new List<int>();
+                ISidDocument sid;
+                string error;
+                List<string> warnings = ReadSymbolTable(rig, progress, out sid, out error);
 
-            Assert.Equal(Enumerable.Range(0, 15), progress);
-            Assert.True(device.LogLines.Count(l => l.StartsWith("GetSymbolTable begin=")) > 1, "read in one page");
+                Assert.Null(error);
+                Assert.Equal(new[] { "Duplicate symbol table entry ignored: U8" }, warnings);
+                Assert.Equal(new ApplicationIdentifier("SYMAPP-1", ".sid"), sid.Identifier);
+                Assert.Equal(new[]
+                {
+                    "B Boolean ReadWrite ..",
+                    "I8 Integer(s8) ReadWrite -5..5",
+                    "U8 Integer(u8) ReadWrite 1..200",
+                    "I16 Integer(s16) ReadWrite -300..300",
+                    "U16 Integer(u16) ReadWrite 0..60000",
+                    "I32 Integer(s32) ReadWrite -70000..70000",
+                    "U32 Integer(u32) ReadWrite 0..4000000000",
+                    "F Float ReadWrite -1.5..2.25",
+                    "X FixedReal ReadWrite -2.5..100.25",
+                    "S String ReadOnly ..",
+                    "T Timer ReadWrite 10..60000",
+                    "W WgTime ReadWrite 0..2000000000",
+                    "R Float ReadOnly .."
+                }, sid.ParameterDescriptors.Values.Cast<ParameterDescriptor>()
+                    .OrderBy(d => d.CommunicationProperties.ServlinkHandle).Select(Describe));
+
+                Assert.Equal(Enumerable.Range(0, 15), progress);
+                Assert.True(rig.Device.LogLines.Count(l => l.StartsWith("GetSymbolTable begin=")) > 1, "read in one page");
+            }
         }
 
         [Theory]
@@ -234,11 +208,14 @@ namespace Obtanix.Servlink.Tests
             "GetSymbolTable request failed.")]
         public void SymbolTableEndsInOneCallback(string symbols, string supportedFunctions, string expectedError)
         {
-            ISidDocument sid;
-            string error;
-            ReadSymbolTable(SymbolDevice(symbols, supportedFunctions), new List<int>(), out sid, out error);
-            Assert.Equal(expectedError, error);
-            Assert.Equal(expectedError == null, sid != null && sid.ParameterDescriptors.Count == 0);
+            using (var rig = new Rig(null, SymbolDevice(symbols, supportedFunctions)))
+            {
+                ISidDocument sid;
+                string error;
+                ReadSymbolTable(rig, new List<int>(), out sid, out error);
+                Assert.Equal(expectedError, error);
+                Assert.Equal(expectedError == null, sid != null && sid.ParameterDescriptors.Count == 0);
+            }
         }
     }
 }

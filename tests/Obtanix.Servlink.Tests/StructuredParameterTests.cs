@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Obtanix.DataAccess;
 using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;
-using Obtanix.Tcp;
 using ServlinkDevice;
 using Xunit;
 
@@ -19,28 +17,16 @@ namespace Obtanix.Servlink.Tests
         /// <summary>A device with a structure, a logic manager and an event list; its SID file; a session to it.</summary>
         private sealed class Setup : IDisposable
         {
-            public readonly Rig Rig = new Rig();
+            public readonly Rig Rig;
             public readonly Device Device;
             public readonly SidDocument Sid;
             public readonly ISession Session;
             public readonly IParameterDocument Document;
-            private readonly string _folder = Path.Combine(Path.GetTempPath(), "structured-" + Guid.NewGuid().ToString("N"));
 
             public Setup(string structureAccess = "rw", bool selector = true, int outBuffer = 512)
             {
-                Directory.CreateDirectory(_folder);
                 string sel = selector ? " selectorHandle='0x5004'" : "";
-                File.WriteAllText(Path.Combine(_folder, "STRUCTAPP.sid"),
-                    "<Sid name='STRUCTAPP'>" +
-                    "<Structure name='Pump.Config' handle='0x3001' access='rw'><Field type='uint16'/><Field type='float'/>" +
-                    "<Field type='string' maxLength='8'/></Structure>" +
-                    "<LogicManager name='Logic1' handle='0x4001'/>" +
-                    "<EventList name='Events' handle='0x5001' stateHandle='0x5002' commandHandle='0x5003'" + sel + ">" +
-                    "<Attribute name='Id' type='int32'/><Attribute name='Source' type='string' value='Pump'/>" +
-                    "<Attribute name='Code' type='uint16'/>" +
-                    "<Command name='ClearAll' value='1' all='true'/><Command name='ClearSelected' value='2'/></EventList></Sid>");
-                Sid = new SidDocument(Path.Combine(_folder, "STRUCTAPP.sid"));
-                Device = Device.FromJson((
+                Rig = new Rig(null, (
                     "{ 'tcp': { 'outBuffer': " + outBuffer + " }, 'structures': [" +
                     " { 'name': 'Pump.Config', 'handle': '0x3001', 'access': '" + structureAccess + "', 'fields': ['uint16', 'float', 'string'], 'values': [7, 2.5, 'abc'] }," +
                     " { 'name': 'Logic1', 'handle': '0x4001', 'access': 'rw', 'fields': ['uint16','uint16','uint8','uint8','uint8','uint8','uint16','uint16','uint16']," +
@@ -49,14 +35,20 @@ namespace Obtanix.Servlink.Tests
                     " 'selectorHandle': '" + (selector ? "0x5004" : "0") + "', 'fields': ['int32', 'uint16']," +
                     " 'commands': [{ 'name': 'ClearAll', 'value': 1 }, { 'name': 'ClearSelected', 'value': 2, 'kind': 'clearSelected' }]," +
                     " 'events': [{ 'id': 11, 'values': [11, 500] }, { 'id': 12, 'values': [12, 501] }, { 'id': 13, 'values': [13, 502] }] }] }"
-                    ).Replace('\'', '"'), _folder);
-                int port = Device.ListenTcp(0);
-                ISession session = null;
-                Rig.Run(() => Rig.Factory.BuildSessions(new[] { new DeviceIdentifier("127.0.0.1", port) }, false,
-                    (e, id) => { }, s => session = (ISession)s, host => false));
-                Assert.True(Rig.WaitFor(() => session != null && session.IsConnected), "session did not connect");
-                Session = session;
-                Document = Rig.Run(() => new ParameterDocumentBuilder(Rig.Factory).Build(session));
+                    ).Replace('\'', '"'));
+                Device = Rig.Device;
+                Sid = new SidDocument(Rig.WriteSid(
+                    "<Sid name='STRUCTAPP'>" +
+                    "<Structure name='Pump.Config' handle='0x3001' access='rw'><Field type='uint16'/><Field type='float'/>" +
+                    "<Field type='string' maxLength='8'/></Structure>" +
+                    "<LogicManager name='Logic1' handle='0x4001'/>" +
+                    "<EventList name='Events' handle='0x5001' stateHandle='0x5002' commandHandle='0x5003'" + sel + ">" +
+                    "<Attribute name='Id' type='int32'/><Attribute name='Source' type='string' value='Pump'/>" +
+                    "<Attribute name='Code' type='uint16'/>" +
+                    "<Command name='ClearAll' value='1' all='true'/><Command name='ClearSelected' value='2'/></EventList></Sid>",
+                    "STRUCTAPP.sid"));
+                Session = Rig.Connect();
+                Document = Rig.Run(() => new ParameterDocumentBuilder(Rig.Factory).Build(Session));
             }
 
             public StructureParameterDescriptor Structure { get { return Sid.StructureParameterDescriptors[new ParameterName("Pump.Config")]; } }
@@ -66,7 +58,6 @@ namespace Obtanix.Servlink.Tests
             public void Dispose()
             {
                 Rig.Dispose();
-                Directory.Delete(_folder, true);
             }
         }
 
