@@ -109,25 +109,12 @@ namespace Obtanix.DataAccess
         /// <summary>The priority of a write when the caller gives none.</summary>
         public const int DefaultWritePriority = 0;
 
-        private Action<IParameter> _valueUpdated;
-
         protected ParameterBase(ParameterName name)
         {
             Name = name;
         }
 
-        /// <summary>A handler added twice is called once.</summary>
-        public event Action<IParameter> ValueUpdated
-        {
-            add
-            {
-                if (_valueUpdated == null || Array.IndexOf(_valueUpdated.GetInvocationList(), value) < 0)
-                {
-                    _valueUpdated += value;
-                }
-            }
-            remove { _valueUpdated -= value; }
-        }
+        public event Action<IParameter> ValueUpdated;
 
         public event Action<IParameter> Changed;
 
@@ -151,9 +138,9 @@ namespace Obtanix.DataAccess
 
         protected void SignalValueUpdated()
         {
-            if (_valueUpdated != null)
+            if (ValueUpdated != null)
             {
-                _valueUpdated(this);
+                ValueUpdated(this);
             }
         }
 

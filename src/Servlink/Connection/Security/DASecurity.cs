@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using Obtanix.DataAccess.Security;
 using Obtanix.Servlink.Request;
 
@@ -9,7 +8,8 @@ namespace Obtanix.Servlink
 {
     /// <summary>
     /// Digital-authenticator security: a login asks the device for a seed, raises KeyRequired with it
-    /// (the user reads the key for that seed off the authenticator) and sends SetSecurityLevel with that key.
+    /// (the user reads the key for that seed off the authenticator), then sets the level with that key as
+    /// message-based security does.
     /// </summary>
     public class DASecurity : ISecurity
     {
@@ -18,15 +18,18 @@ namespace Obtanix.Servlink
 
         private readonly ISession _session;
         private readonly ISynchronizeInvoke _synchronizingObject;
-        private SecurityCredentials _lastLoginCredentials = new SecurityCredentials(0, string.Empty);
-        private Action _loginOutSucceeded;
-        private Action<string> _loginOutFailed;
+        private readonly MessageBasedSecurity _security;
 
         public DASecurity(DataAccess.ISession session, ISynchronizeInvoke synchronizingObject)
         {
             _session = (ISession)session;
             _synchronizingObject = synchronizingObject;
-            _session.Disposed += SessionDisposed;
+            _security = new MessageBasedSecurity(_session);
+            _security.SecurityLevelChanged += delegate
+            {
+                if (SecurityLevelChanged != null)
+                    SecurityLevelChanged(this);
+            };
         }
 
         public event KeyRequiredDelegate KeyRequired;
@@ -35,33 +38,27 @@ namespace Obtanix.Servlink
 
         public object LastLoginCredentials
         {
-            get { return _lastLoginCredentials; }
+            get { return _security.LastLoginCredentials; }
         }
 
         public bool AuthorizedAt(int level)
         {
-            return _lastLoginCredentials.Level >= level;
+            return _security.AuthorizedAt(level);
         }
 
         public bool IsLoggedInWithCredentials
         {
-            get { return AuthorizedAt(1); }
+            get { return _security.IsLoggedInWithCredentials; }
         }
 
         public bool IsValidCredentials(object securityCredentials)
         {
-            var credentials = securityCredentials as SecurityCredentials;
-            if (credentials == null)
-                return false;
-            foreach (var level in _session.SidDocument.SecurityDescriptor.SecurityLevels)
-                if (level.Number == credentials.Level)
-                    return true;
-            return false;
+            return _security.IsValidCredentials(securityCredentials);
         }
 
         public bool ReadyForLogIn
         {
-            get { return !_session.IsDisposed && _session.SidDocument != null && _session.SidDocument.SupportsSecurity && _session.IsConnected; }
+            get { return _security.ReadyForLogIn; }
         }
 
         public void LogIn(ISecurityLoginOperation loginOperation, Action loginSucceeded, Action<string> loginFailed)
@@ -84,77 +81,32 @@ namespace Obtanix.Servlink
 
         public void LogOut(Action logoutSucceeded, Action<string> logoutFailed)
         {
-            if (ReadyForLogIn && IsLoggedInWithCredentials)
-                LogInAt(0, logoutSucceeded, logoutFailed);
+            _security.LogOut(logoutSucceeded, logoutFailed);
         }
 
         private void LogInAt(int level, Action succeeded, Action<string> failed)
         {
-            _loginOutSucceeded = succeeded;
-            _loginOutFailed = failed;
-            if (level == 0)
-                SendSecurityLevel(new SecurityCredentials(0, string.Empty));
-            else
-                _session.Connection.Send(SetSecurityLevel.CreateRequestForSecuritySeed(request => SeedReceived(level, (SetSecurityLevel)request)));
-        }
-
-        private void SeedReceived(int level, SetSecurityLevel request)
-        {
-            KeyRequiredDelegate keyRequired = KeyRequired;
-            if (request.Seed == null)
-                SignalLogInOutFailed("The device gave no security seed; result " + request.ResultCode);
-            else if (keyRequired == null)
-                SignalLogInOutFailed("No digital authenticator key can be asked for (KeyRequired not handled).");
-            else
+            _session.Connection.Send(SetSecurityLevel.CreateRequestForSecuritySeed(delegate(Request.Request request)
             {
-                uint seed = (uint)(request.Seed[0] << 24 | request.Seed[1] << 16 | request.Seed[2] << 8 | request.Seed[3]);
-                Action<string> keySupplied = delegate(string key)
+                byte[] seed = ((SetSecurityLevel)request).Seed;
+                KeyRequiredDelegate keyRequired = KeyRequired;
+                if (seed == null)
+                    failed("The device gave no security seed; result " + request.ResultCode);
+                else if (keyRequired == null)
+                    failed("No digital authenticator key can be asked for (KeyRequired not handled).");
+                else
                 {
-                    if (string.IsNullOrEmpty(key))
-                        SignalLogInOutFailed("No key entered.");
-                    else
-                        SendSecurityLevel(new SecurityCredentials(level, key));
-                };
-                _synchronizingObject.BeginInvoke((Action)delegate { keyRequired(this, seed, keySupplied); }, null);
-            }
-        }
-
-        private void SendSecurityLevel(SecurityCredentials credentials)
-        {
-            _session.Connection.Send(new SetSecurityLevel(credentials, delegate(Request.Request request)
-            {
-                if (!request.DidSucceed)
-                {
-                    SignalLogInOutFailed("SetSecurityLevel request failed with result " + request.ResultCode);
-                    return;
+                    Action<string> keySupplied = delegate(string key)
+                    {
+                        if (string.IsNullOrEmpty(key))
+                            failed("No key entered.");
+                        else
+                            _security.LogIn(new MessageBasedSecurityLoginOperation(_session, new SecurityCredentials(level, key)), succeeded, failed);
+                    };
+                    uint seedValue = (uint)(seed[0] << 24 | seed[1] << 16 | seed[2] << 8 | seed[3]);
+                    _synchronizingObject.BeginInvoke((Action)delegate { keyRequired(this, seedValue, keySupplied); }, null);
                 }
-                _lastLoginCredentials = credentials;
-                Action succeeded = _loginOutSucceeded;
-                _loginOutSucceeded = null;
-                _loginOutFailed = null;
-                if (succeeded != null)
-                    succeeded();
-                if (SecurityLevelChanged != null)
-                    SecurityLevelChanged(this);
             }));
-        }
-
-        private void SignalLogInOutFailed(string failure)
-        {
-            Trace.WriteLine(failure, "Servlink");
-            Action<string> failed = _loginOutFailed;
-            _loginOutSucceeded = null;
-            _loginOutFailed = null;
-            if (failed != null)
-                failed(failure);
-        }
-
-        private void SessionDisposed(DataAccess.ISession session)
-        {
-            _session.Disposed -= SessionDisposed;
-            _loginOutSucceeded = null;
-            _loginOutFailed = null;
-            SecurityLevelChanged = null;
         }
     }
 }

@@ -336,6 +336,7 @@ namespace Obtanix.Servlink.Parameter
 			foreach (var parameter in _parameters)
 			{
 				_pendingUpdateParameters.Add(parameter);
+				parameter.ValueUpdated -= ParameterValueUpdated;
 				parameter.ValueUpdated += ParameterValueUpdated;
 				parameter.UpdateValue(priority);
 			}
