@@ -1,4 +1,4 @@
-// Stand-in for a Servlink ECU (not the real device): its TCP link, its serial line (frames of stubs/SharedSerial/SerialFrame.cs) and its modem.
+// Stand-in for a Servlink ECU (not the real device): its TCP link, its serial line (frames of stubs/SharedSerial/SerialFrame.cs, compiled in) and its modem.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Obtanix.Servlink.Serial;
 
 namespace ServlinkDevice
 {
@@ -217,9 +218,6 @@ namespace ServlinkDevice
         /// </summary>
         private sealed class SerialSession
         {
-            private const byte Flag = 0x7E, Escape = 0x7D;
-            private const byte ConnectKind = 1, ConnectReplyKind = 2, RequestKind = 3, ReplyKind = 4, ResendKind = 5;
-
             private readonly Device _device;
             private readonly FileStream _line;
             private readonly SerialConfig _config;
@@ -282,7 +280,7 @@ namespace ServlinkDevice
                 }
                 else if (!_inFrame)
                 {
-                    _inFrame = b == Flag;
+                    _inFrame = b == SerialFrame.Flag;
                     _frame.Clear();
                     _plusCount = b == '+' ? _plusCount + 1 : 0;
                     if (_plusCount == 3 && _config.PhoneNumber != null)
@@ -293,7 +291,7 @@ namespace ServlinkDevice
                         _device.Log("Modem +++ -> OK");
                     }
                 }
-                else if (b != Flag)
+                else if (b != SerialFrame.Flag)
                 {
                     _frame.Add(b);
                 }
@@ -329,19 +327,18 @@ namespace ServlinkDevice
 
             private void Frame(byte[] body)
             {
-                if (body.Length < 5) return;
-                int p = body.Length - 2;
-                ushort exchangeId = (ushort)((body[1] << 8) | body[2]);
-                if (Wire.TakeUInt(body, ref p, 2) != Crc(body, body.Length - 2))
+                if (body.Length < SerialFrame.MinimumBodyLength) return;
+                ushort exchangeId = SerialFrame.ExchangeId(body);
+                if (!SerialFrame.HasValidCrc(body))
                 {
                     _device.Log("Serial bad CRC -> Resend");
-                    SendFrame(ResendKind, exchangeId, new byte[0]);
+                    SendFrame(SerialFrame.Resend, exchangeId, new byte[0]);
                     return;
                 }
-                byte[] payload = body.Skip(3).Take(body.Length - 5).ToArray();
-                if (body[0] == ConnectKind && payload.Length >= 4 && !_device.IsResetting)
+                byte[] payload = SerialFrame.Payload(body);
+                if (body[0] == SerialFrame.Connect && payload.Length >= 4 && !_device.IsResetting)
                 {
-                    p = 0;
+                    int p = 0;
                     uint baud = Wire.TakeUInt(payload, ref p, 4);
                     if (_config.BaudRate != 0 && baud != _config.BaudRate)
                     {
@@ -360,15 +357,15 @@ namespace ServlinkDevice
                     var sizes = new List<byte> { (byte)_config.MaxExchangeCount };
                     Wire.PutUInt(sizes, (uint)_config.InBuffer, 2);
                     Wire.PutUInt(sizes, (uint)_config.OutBuffer, 2);
-                    SendFrame(ConnectReplyKind, 0, sizes.ToArray());
+                    SendFrame(SerialFrame.ConnectReply, 0, sizes.ToArray());
                 }
-                else if (body[0] == RequestKind && payload.Length > 0 && _link.Open && !_device.IsResetting)
+                else if (body[0] == SerialFrame.Request && payload.Length > 0 && _link.Open && !_device.IsResetting)
                 {
                     byte[] reply;
                     if (_replies.TryGetValue(exchangeId, out reply))
                     {
                         _device.Log("Serial exchange " + exchangeId + " repeated: cached reply");
-                        SendFrame(ReplyKind, exchangeId, reply);
+                        SendFrame(SerialFrame.Reply, exchangeId, reply);
                         return;
                     }
                     reply = _device.Handle(payload, _link, Math.Max((_config.OutBuffer - 2) / 2 - 4, 0));
@@ -378,32 +375,14 @@ namespace ServlinkDevice
                     {
                         _replies.Remove(_replyOrder.Dequeue());
                     }
-                    SendFrame(ReplyKind, exchangeId, reply);
+                    SendFrame(SerialFrame.Reply, exchangeId, reply);
                     _device.AfterReply(_link);
                 }
             }
 
             private void SendFrame(byte kind, ushort exchangeId, byte[] payload)
             {
-                var body = new List<byte> { kind };
-                Wire.PutUInt(body, exchangeId, 2);
-                body.AddRange(payload);
-                Wire.PutUInt(body, Crc(body.ToArray(), body.Count), 2);
-                var frame = new List<byte> { Flag };
-                foreach (byte b in body)
-                {
-                    if (b == Flag || b == Escape)
-                    {
-                        frame.Add(Escape);
-                        frame.Add((byte)(b ^ 0x20));
-                    }
-                    else
-                    {
-                        frame.Add(b);
-                    }
-                }
-                frame.Add(Flag);
-                Write(frame.ToArray());
+                Write(SerialFrame.Encode(kind, exchangeId, payload));
             }
 
             private void Send(string text)
@@ -429,24 +408,9 @@ namespace ServlinkDevice
                 var body = new List<byte>();
                 for (int i = 0; i < escaped.Count; i++)
                 {
-                    body.Add(escaped[i] == Escape && i + 1 < escaped.Count ? (byte)(escaped[++i] ^ 0x20) : escaped[i]);
+                    body.Add(escaped[i] == SerialFrame.Escape && i + 1 < escaped.Count ? (byte)(escaped[++i] ^ 0x20) : escaped[i]);
                 }
                 return body.ToArray();
-            }
-
-            /// <summary>CRC-16/CCITT-FALSE: poly 0x1021, init 0xFFFF.</summary>
-            private static uint Crc(byte[] data, int count)
-            {
-                uint crc = 0xFFFF;
-                for (int i = 0; i < count; i++)
-                {
-                    crc ^= (uint)data[i] << 8;
-                    for (int bit = 0; bit < 8; bit++)
-                    {
-                        crc = (crc & 0x8000) != 0 ? ((crc << 1) ^ 0x1021) & 0xFFFF : (crc << 1) & 0xFFFF;
-                    }
-                }
-                return crc;
             }
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the shared serial-port server and its client, which cannot be had here: the frames of its
-// serial link (the device stand-in in stubs/ServlinkDevice speaks the same).
+// serial link (the device stand-in in stubs/ServlinkDevice compiles this file in).
 //   frame = 0x7E, escaped body, 0x7E; inside the body 0x7E and 0x7D are sent as 0x7D, (b ^ 0x20).
 //   body  = kind u8, exchange id u16, payload, CRC-16/CCITT-FALSE u16 over kind..payload (big-endian numbers).
 //   kinds: 1 Connect (payload u32 baud), 2 ConnectReply (u8 maxExchangeCount, u16 maxDeviceIn, u16 maxDeviceOut),
