@@ -165,6 +165,29 @@ namespace Obtanix.Servlink.Tests
             }
         }
 
+        [Fact]
+        public void AStructureValueItsFieldsCannotHoldEndsItsWriteAndTheWritesAfterItRun()
+        {
+            using (var s = new Setup())
+            {
+                StructureParameter p = s.Rig.Run(() => s.Document.StructureParameter(s.Structure));
+                ILogicManagerParameter logic = s.Rig.Run(() => s.Document.LogicManagerParameter(s.LogicManager));
+                var good = new TextValue(new[] { new TextValue("9"), new TextValue("1"), new TextValue("x") });
+                var bad = new TextValue(new[] { new TextValue("abc"), new TextValue("1"), new TextValue("x") });
+                Assert.ThrowsAny<Exception>(() => s.Rig.Run(() => p.WriteValue(bad, null)));
+                bool? queuedBeforeBad = null;
+                s.Rig.Run(() =>
+                {
+                    p.WriteValue(good, ok => queuedBeforeBad = ok);
+                    p.WriteValue(bad, null);
+                });
+                Assert.True(Rig.WaitFor(() => queuedBeforeBad.HasValue) && queuedBeforeBad.Value);
+                Assert.True(Write(s.Rig, done => p.WriteValue(good, done)));
+                Assert.True(Write(s.Rig, done => logic.WriteValue(new LogicManagerValue { DelayOn = 3 }, done)));
+                Assert.Equal("3", s.Device.GetValue(Logic1));
+            }
+        }
+
         private static List<string> Ids(IEventStatusParameter p)
         {
             return p.Values.Select(e => e[0].Text).ToList();

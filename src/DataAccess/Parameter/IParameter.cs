@@ -163,10 +163,16 @@ namespace Obtanix.DataAccess
             {
                 write(delegate(bool succeeded)
                 {
-                    scheduler.WriteFinished(writer);
-                    if (writeFinished != null)
+                    try
                     {
-                        writeFinished(succeeded);
+                        scheduler.WriteFinished(writer);
+                    }
+                    finally
+                    {
+                        if (writeFinished != null)
+                        {
+                            writeFinished(succeeded);
+                        }
                     }
                 });
             }, writeLock);

@@ -148,7 +148,15 @@ namespace Obtanix.DataAccess
         private void Run(ScheduledWrite write)
         {
             _running.Add(write);
-            write.Start(write.WriteLock);
+            try
+            {
+                write.Start(write.WriteLock);
+            }
+            catch
+            {
+                WriteFinished(write.Writer); // a write that throws when it starts ends there
+                throw;
+            }
         }
     }
 }
