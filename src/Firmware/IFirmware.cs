@@ -1,6 +1,4 @@
 using System;
-using Obtanix.DataAccess;
-using Obtanix.DataAccess.Security;
 
 namespace Obtanix.Firmware
 {
@@ -26,20 +24,6 @@ namespace Obtanix.Firmware
     /// </summary>
     public interface IFirmwareLoader : IDisposable
     {
-        bool StartedLoading { get; }
-
-        bool IsCompatible(IFirmware firmware);
-
-        /// <summary>Reads the device's product id and asks the firmware whether it matches.</summary>
-        void GetPlatformId(IFirmware firmware, INetwork network, ISession session, Action platformIdMatched, Action platformIdMismatched);
-
-        /// <summary>Shuts the device down and starts firmware.Load; requestSecurityLogIn is called when the boot loader is locked.</summary>
-        void StartLoading(Action<string> firmwareLoadingStateChange, Action<IProgrammingSecurityLoginOperationFactory> requestSecurityLogIn,
-            Action<int> firmwareWrite, Action clearCachedDeviceNetworkId);
-
-        /// <summary>Called by the caller once the boot loader login requested by StartLoading succeeded.</summary>
-        void ContinueLoadAfterSecurityLogin();
-
         void PrepareForLoading(uint beginAddress, uint endAddress);
         void WriteSoftBoot(uint address, byte[] data, int byteCount);
         void StartSoftBoot();

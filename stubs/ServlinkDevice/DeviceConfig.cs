@@ -1,4 +1,4 @@
-// Stand-in for a Servlink ECU (not the real device): the device JSON file (format in README.md beside it).
+// Stand-in for a Servlink ECU (not the real device): the device JSON file (format in the root README.md, "Device JSON").
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -142,7 +142,7 @@ namespace Obtanix.Servlink.Tests
         {
             var integer = d.DataTypeDescriptor as IntegerDescriptor;
             return d.Name + " " + d.DataTypeDescriptor.GetType().Name.Replace("Descriptor", "")
-                + (integer == null ? "" : (integer.IsSigned ? "(s" : "(u") + integer.Bits + ")") + " " + d.Access
+                + (integer == null ? "" : (integer.MinimumValue < 0 ? "(s" : "(u") + integer.ByteCount * 8 + ")") + " " + d.Access
                 + " " + d.Minimum + ".." + d.Maximum;
         }
 

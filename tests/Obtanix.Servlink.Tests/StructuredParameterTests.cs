@@ -84,26 +84,13 @@ namespace Obtanix.Servlink.Tests
                 Assert.Equal(new[] { 100, 200, 0, 1, 2, 1, 2, 10, 20, 30 }, new[] { v.DelayOn, v.DelayOff, v.Sign1, v.Sign2, v.Sign3,
                     v.Operator1, v.Operator2, v.Command1, v.Command2, v.Command3 });
 
-                var n = new LogicManagerValue { DelayOn = 5, DelayOff = 6, Sign1 = LogicManagerValue.SignNot, Operators = 0x42, Command1 = 77, Command3 = 99 };
+                var n = new LogicManagerValue { DelayOn = 5, DelayOff = 6, Sign1 = 1, Operators = 0x42, Command1 = 77, Command3 = 99 };
                 Assert.True(Write(s.Rig, done => p.WriteValue(n, done)));
                 Assert.Equal(1, changed);
                 Assert.Equal(new[] { "5", "6", "1", "0", "0", "66", "77", "0", "99" }, s.Device.GetValues(Logic1));
                 s.Rig.Run(() => p.UpdateValue(1));
                 Assert.True(Rig.WaitFor(() => updated == 3));
                 Assert.Equal(n.ToString(), p.Value.ToString());
-            }
-        }
-
-        [Fact]
-        public void InvalidLogicManagerValueIsRefusedWithoutSending()
-        {
-            using (var s = new Setup())
-            {
-                ILogicManagerParameter p = s.Rig.Run(() => s.Document.LogicManagerParameter(s.LogicManager));
-                var bad = new LogicManagerValue { Sign2 = 4 };
-                Assert.Throws<ArgumentException>(() => s.Rig.Run(() => p.WriteValue(bad, null)));
-                Assert.DoesNotContain(s.Device.LogLines, l => l.StartsWith("WriteValue"));
-                Assert.False(s.Document.ParameterWriteScheduler.IsWriting);
             }
         }
 

@@ -19,21 +19,17 @@ namespace Obtanix.DataAccess
 
         TextValue GetElementValue(uint index);
 
-        /// <summary>Writes values[0..] to the elements from beginIndex on; writeFinished(false) at once when not connected.</summary>
+        /// <summary>Writes values[0..] to the elements from beginIndex on.</summary>
         void WriteValues(uint beginIndex, TextValue[] values, WriteFinishedDelegate writeFinished,
                          int priority = ParameterBase.DefaultWritePriority, object writeLock = null);
 
         void AbortWriteRequest();
     }
 
-    public interface IArrayParameterValueCache : IUpdateValue
+    public interface IArrayParameterValueCache : IValueCache
     {
-        event Action ValueUpdated;
-        event Action Changed;
-
         TextValue TextValue { get; }
         bool IsValued { get; }
-        bool IsWriting { get; }
         bool IsReadRestricted { get; }
         bool IsWriteRestricted { get; }
         bool IsMultiParameterArray { get; }
@@ -54,12 +50,10 @@ namespace Obtanix.DataAccess
         private readonly ParameterDescriptor _descriptor;
 
         public ArrayParameter(IArrayParameterValueCache cache, ParameterDescriptor descriptor, IParameterDocument paramDocument)
-            : base(descriptor.Name)
+            : base(descriptor.Name, cache)
         {
             _cache = cache;
             _descriptor = descriptor;
-            _cache.ValueUpdated += SignalValueUpdated;
-            _cache.Changed += SignalChanged;
             if (Session != null)
             {
                 Session.Reconnecting += delegate { _cache.AbortReadRequest(); };
@@ -69,11 +63,6 @@ namespace Obtanix.DataAccess
         public ParameterDescriptor Descriptor
         {
             get { return _descriptor; }
-        }
-
-        public override ISession Session
-        {
-            get { return _cache.Session; }
         }
 
         public TextValue TextValue
@@ -96,11 +85,6 @@ namespace Obtanix.DataAccess
             get { return _cache.IsWriteRestricted; }
         }
 
-        public bool IsWriting
-        {
-            get { return _cache.IsWriting; }
-        }
-
         public bool IsMultiParameterArray
         {
             get { return _cache.IsMultiParameterArray; }
@@ -111,22 +95,9 @@ namespace Obtanix.DataAccess
             return _cache.GetElementValue(index);
         }
 
-        public override void UpdateValue(int priority)
-        {
-            _cache.UpdateValue(priority);
-        }
-
         public void WriteValues(uint beginIndex, TextValue[] values, WriteFinishedDelegate writeFinished,
                                 int priority = DefaultWritePriority, object writeLock = null)
         {
-            if (Session == null || !Session.IsConnected)
-            {
-                if (writeFinished != null)
-                {
-                    writeFinished(false);
-                }
-                return;
-            }
             _cache.WriteValues(beginIndex, values, writeFinished, priority, writeLock);
         }
 

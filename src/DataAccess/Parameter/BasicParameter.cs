@@ -23,8 +23,7 @@ namespace Obtanix.DataAccess
         string ValueAsString(string format, IFormatProvider provider);
 
         /// <summary>
-        /// Writes the value. A value the write constraint refuses, or a write while not connected, is not sent:
-        /// writeFinished(false) is called at once.
+        /// Writes the value. A value the write constraint refuses is not sent: writeFinished(false) is called at once.
         /// </summary>
         void WriteValue(TextValue value, WriteFinishedDelegate writeFinished, object writeLock = null);
         void WriteValue(TextValue value, WriteFinishedDelegate writeFinished, int priority, object writeLock = null);
@@ -35,17 +34,11 @@ namespace Obtanix.DataAccess
         void AbortWriteRequest();
     }
 
-    public interface IBasicParameterValueCache
+    public interface IBasicParameterValueCache : IValueCache
     {
-        event Action ValueUpdated;
-        event Action Changed;
-
-        ISession Session { get; }
         ParameterDescriptor Descriptor { get; }
         TextValue TextValue { get; }
-        bool IsWriting { get; }
 
-        void UpdateValue(int priority);
         void ReadValueFinished(bool didSucceed, TextValue value);
         void WriteValue(TextValue value, WriteFinishedDelegate writeFinished, int priority, object writeLock);
         void WriteValue2(TextValue value, WriteFinishedDelegate writeFinished, int priority, object writeLock);
@@ -61,23 +54,16 @@ namespace Obtanix.DataAccess
         private readonly IWriteConstraint _writeConstraint;
 
         public BasicParameter(IBasicParameterValueCache cache, ParameterDescriptor descriptor, IParameterDocument paramDocument)
-            : base(descriptor.Name)
+            : base(descriptor.Name, cache)
         {
             _cache = cache;
             _descriptor = descriptor;
             _writeConstraint = WriteConstraintBuilder.Build(descriptor, paramDocument);
-            _cache.ValueUpdated += SignalValueUpdated;
-            _cache.Changed += SignalChanged;
         }
 
         public ParameterDescriptor Descriptor
         {
             get { return _descriptor; }
-        }
-
-        public override ISession Session
-        {
-            get { return _cache.Session; }
         }
 
         public TextValue TextValue
@@ -100,11 +86,6 @@ namespace Obtanix.DataAccess
             get { return !Session.AuthorizedAt(_descriptor.WriteSecurityLevel); }
         }
 
-        public bool IsWriting
-        {
-            get { return _cache.IsWriting; }
-        }
-
         public string ValueAsString(string format, IFormatProvider provider)
         {
             if (!IsValued)
@@ -119,11 +100,6 @@ namespace Obtanix.DataAccess
                 return number.ToString(format, provider);
             }
             return text;
-        }
-
-        public override void UpdateValue(int priority)
-        {
-            _cache.UpdateValue(priority);
         }
 
         /// <summary>Takes a value read for the parameter by someone else (a ReadMultipleValues of an update group).</summary>
@@ -160,14 +136,12 @@ namespace Obtanix.DataAccess
 
         private bool CanWrite(TextValue value, WriteFinishedDelegate writeFinished)
         {
-            var reason = !_writeConstraint.IsValid(value) ? "is refused by its write constraint"
-                : (Session == null || !Session.IsConnected) ? "is not sent: not connected" : null;
-            if (reason == null)
+            if (_writeConstraint.IsValid(value))
             {
                 return true;
             }
 
-            Trace.WriteLine(Name + ": value " + value + " " + reason, "Servlink");
+            Trace.WriteLine(Name + ": value " + value + " is refused by its write constraint", "Servlink");
             if (writeFinished != null)
             {
                 writeFinished(false);
@@ -225,7 +199,7 @@ namespace Obtanix.DataAccess
         protected abstract void BeginWrite(TextValue value, int priority, object writeLock);
         protected abstract void BeginWrite2(TextValue value, int priority, object writeLock);
 
-        /// <summary>Called after Session was set to another session.</summary>
+        /// <summary>Nothing calls it: it is there for the protocol's override (Servlink's BasicParameterValueCache).</summary>
         protected virtual void SessionAssigned()
         {
         }
@@ -233,7 +207,7 @@ namespace Obtanix.DataAccess
         public void ReadValueFinished(bool didSucceed, TextValue value)
         {
             _value = didSucceed ? value : null;
-            Signal(ValueUpdated);
+            ParameterBase.Signal(ValueUpdated);
         }
 
         public void WriteValue(TextValue value, WriteFinishedDelegate writeFinished, int priority, object writeLock)
@@ -260,13 +234,13 @@ namespace Obtanix.DataAccess
             if (didSucceed)
             {
                 _value = writtenValue;
-                Signal(Changed);
+                ParameterBase.Signal(Changed);
             }
             else
             {
                 Trace.WriteLine(_descriptor.Name + " write failed.", "Servlink");
             }
-            Signal(ValueUpdated);
+            ParameterBase.Signal(ValueUpdated);
             FinishWrite(didSucceed);
         }
 
@@ -307,14 +281,6 @@ namespace Obtanix.DataAccess
             {
                 AbortWrite();
                 FinishWrite(false);
-            }
-        }
-
-        private static void Signal(Action handler)
-        {
-            if (handler != null)
-            {
-                handler();
             }
         }
     }

@@ -43,9 +43,6 @@ namespace Obtanix.DataAccess
 
         /// <summary>Sends the command for the event eventId (for a command of all events, any id).</summary>
         void Command(EventStatusDescriptor.CommandDescriptor command, int eventId);
-
-        void AddToPollingGroup(IParameterPollingGroup group, object user);
-        void RemoveFromPollingGroup(IParameterPollingGroup group, object user);
     }
 
     public abstract class EventStatusParameter : IEventStatusParameter
@@ -130,16 +127,6 @@ namespace Obtanix.DataAccess
             {
                 BeginReadEventsState();
             }
-        }
-
-        public void AddToPollingGroup(IParameterPollingGroup group, object user)
-        {
-            group.Add(this, user);
-        }
-
-        public void RemoveFromPollingGroup(IParameterPollingGroup group, object user)
-        {
-            group.Remove(this, user);
         }
 
         protected void SignalStatusChanged()

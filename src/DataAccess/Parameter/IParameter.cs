@@ -102,16 +102,32 @@ namespace Obtanix.DataAccess
     }
 
     /// <summary>
-    /// What the parameters share: their name, events and polling.
+    /// What a parameter's value cache gives the parameter: reads, whether a write is pending, and the events.
+    /// </summary>
+    public interface IValueCache : IUpdateValue
+    {
+        event Action ValueUpdated;
+        event Action Changed;
+
+        bool IsWriting { get; }
+    }
+
+    /// <summary>
+    /// What the parameters share: their name, value cache, events and polling.
     /// </summary>
     public abstract class ParameterBase : IParameter
     {
         /// <summary>The priority of a write when the caller gives none.</summary>
         public const int DefaultWritePriority = 0;
 
-        protected ParameterBase(ParameterName name)
+        private readonly IValueCache _cache;
+
+        protected ParameterBase(ParameterName name, IValueCache cache)
         {
             Name = name;
+            _cache = cache;
+            _cache.ValueUpdated += delegate { Signal(ValueUpdated); };
+            _cache.Changed += delegate { Signal(Changed); };
         }
 
         public event Action<IParameter> ValueUpdated;
@@ -119,12 +135,24 @@ namespace Obtanix.DataAccess
         public event Action<IParameter> Changed;
 
         public ParameterName Name { get; private set; }
-        public abstract ISession Session { get; }
         public abstract bool IsValued { get; }
         public abstract bool IsReadRestricted { get; }
         public abstract bool IsWriteRestricted { get; }
 
-        public abstract void UpdateValue(int priority);
+        public ISession Session
+        {
+            get { return _cache.Session; }
+        }
+
+        public bool IsWriting
+        {
+            get { return _cache.IsWriting; }
+        }
+
+        public void UpdateValue(int priority)
+        {
+            _cache.UpdateValue(priority);
+        }
 
         public void AddToPollingGroup(IParameterPollingGroup group, object user)
         {
@@ -136,51 +164,105 @@ namespace Obtanix.DataAccess
             group.Remove(this, user);
         }
 
-        protected void SignalValueUpdated()
+        /// <summary>Raises an event of a parameter or of a value cache.</summary>
+        internal static void Signal(Action handler)
         {
-            if (ValueUpdated != null)
+            if (handler != null)
             {
-                ValueUpdated(this);
+                handler();
             }
         }
 
-        protected void SignalChanged()
+        private void Signal(Action<IParameter> handler)
         {
-            if (Changed != null)
+            if (handler != null)
             {
-                Changed(this);
+                handler(this);
             }
-        }
-
-        /// <summary>
-        /// Runs the write on the scheduler when its turn comes; the write ends by calling the delegate it is given.
-        /// </summary>
-        protected static void ScheduleWrite(ParameterWriteScheduler scheduler, Action<WriteFinishedDelegate> write,
-                                            WriteFinishedDelegate writeFinished, object writeLock)
-        {
-            var writer = new object();
-            scheduler.ScheduleWrite(writer, delegate
-            {
-                write(delegate(bool succeeded)
-                {
-                    try
-                    {
-                        scheduler.WriteFinished(writer);
-                    }
-                    finally
-                    {
-                        if (writeFinished != null)
-                        {
-                            writeFinished(succeeded);
-                        }
-                    }
-                });
-            }, writeLock);
         }
 
         public override string ToString()
         {
             return Name.ToString();
+        }
+    }
+
+    /// <summary>
+    /// A value cache that writes a whole value of type TValue (logic manager, structure).
+    /// </summary>
+    public interface IScheduledWriteValueCache<TValue> : IValueCache
+    {
+        /// <summary>The last value read or written, or null.</summary>
+        TValue Value { get; }
+
+        void WriteValue(TValue value, WriteFinishedDelegate writeFinished, int priority);
+    }
+
+    /// <summary>
+    /// A parameter whose writes run on the document's write scheduler, one at a time.
+    /// </summary>
+    public abstract class ScheduledWriteParameter<TValue> : ParameterBase where TValue : class
+    {
+        private readonly IScheduledWriteValueCache<TValue> _cache;
+        private readonly ParameterWriteScheduler _writeScheduler;
+
+        protected ScheduledWriteParameter(ParameterName name, IScheduledWriteValueCache<TValue> cache,
+                                          ParameterWriteScheduler writeScheduler)
+            : base(name, cache)
+        {
+            _cache = cache;
+            _writeScheduler = writeScheduler;
+        }
+
+        /// <summary>The last value read or written, or null.</summary>
+        public TValue Value
+        {
+            get { return _cache.Value; }
+        }
+
+        public override bool IsValued
+        {
+            get { return _cache.Value != null; }
+        }
+
+        /// <summary>Whether the cache takes a write now, besides having none pending and a connected session.</summary>
+        protected virtual bool WriteAllowed
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// Writes the value when its turn on the scheduler comes; a write that cannot start then finishes failed.
+        /// </summary>
+        public void WriteValue(TValue value, WriteFinishedDelegate writeFinished,
+                               int priority = DefaultWritePriority, object writeLock = null)
+        {
+            var writer = new object();
+            WriteFinishedDelegate finished = delegate(bool succeeded)
+            {
+                try
+                {
+                    _writeScheduler.WriteFinished(writer);
+                }
+                finally
+                {
+                    if (writeFinished != null)
+                    {
+                        writeFinished(succeeded);
+                    }
+                }
+            };
+            _writeScheduler.ScheduleWrite(writer, delegate
+            {
+                if (WriteAllowed && !IsWriting && Session.IsConnected)
+                {
+                    _cache.WriteValue(value, finished, priority);
+                }
+                else
+                {
+                    finished(false);
+                }
+            }, writeLock);
         }
     }
 }

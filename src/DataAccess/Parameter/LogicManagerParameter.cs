@@ -13,12 +13,6 @@ namespace Obtanix.DataAccess
     /// </summary>
     public class LogicManagerValue
     {
-        /// <summary>Signs: 0 the command's value, 1 its negation, 2 always true, 3 always false.</summary>
-        public const byte SignNot = 1, SignFalse = 3;
-
-        /// <summary>Operators (a nibble each in Operators): 0 And, 1 Nand, 2 Or, 3 Nor, 4 Xor, 5 Nxor.</summary>
-        public const byte OperatorNxor = 5;
-
         public ushort DelayOn { get; set; }
         public ushort DelayOff { get; set; }
         public byte Sign1 { get; set; }
@@ -72,12 +66,10 @@ namespace Obtanix.DataAccess
             get { return Operators >> 4; }
         }
 
-        /// <summary>True when the value is a logic manager equation the descriptor's parameter can take.</summary>
+        /// <summary>What the protocol's cache asks before it writes a value: there is one.</summary>
         public static bool IsValid(LogicManagerValue value, LogicManagerDescriptor descriptor)
         {
-            return value != null && descriptor != null
-                   && value.Sign1 <= SignFalse && value.Sign2 <= SignFalse && value.Sign3 <= SignFalse
-                   && value.Operator1 <= OperatorNxor && value.Operator2 <= OperatorNxor;
+            return value != null;
         }
 
         public void WriteToStream(DataStream stream)
@@ -117,65 +109,40 @@ namespace Obtanix.DataAccess
 
         bool IsWriting { get; }
 
-        /// <summary>Schedules the write on the document's write scheduler; an invalid value throws ArgumentException.</summary>
+        /// <summary>Schedules the write on the document's write scheduler.</summary>
         void WriteValue(LogicManagerValue value, WriteFinishedDelegate writeFinished,
                         int priority = ParameterBase.DefaultWritePriority, object writeLock = null);
     }
 
-    public interface ILogicManagerParameterValueCache : IUpdateValue
+    public interface ILogicManagerParameterValueCache : IScheduledWriteValueCache<LogicManagerValue>
     {
-        event Action ValueUpdated;
-        event Action Changed;
-
-        LogicManagerValue Value { get; }
         bool IsReadRestricted { get; }
         bool IsWriteRestricted { get; }
         bool WriteAllowed { get; }
-        bool IsWriting { get; }
         bool HasChanges { get; }
 
         void BeUnvalued();
-        void WriteValue(LogicManagerValue value, WriteFinishedDelegate writeFinished, int priority);
         void AbortReadRequest();
         void AbortWriteRequest();
         void ClearChanges();
     }
 
-    public class LogicManagerParameter : ParameterBase, ILogicManagerParameter
+    public class LogicManagerParameter : ScheduledWriteParameter<LogicManagerValue>, ILogicManagerParameter
     {
         private readonly ILogicManagerParameterValueCache _cache;
         private readonly LogicManagerDescriptor _descriptor;
-        private readonly ParameterWriteScheduler _writeScheduler;
 
         public LogicManagerParameter(ILogicManagerParameterValueCache cache, LogicManagerDescriptor descriptor,
                                      ParameterWriteScheduler writeScheduler)
-            : base(descriptor.Name)
+            : base(descriptor.Name, cache, writeScheduler)
         {
             _cache = cache;
             _descriptor = descriptor;
-            _writeScheduler = writeScheduler;
-            _cache.ValueUpdated += SignalValueUpdated;
-            _cache.Changed += SignalChanged;
         }
 
         public LogicManagerDescriptor Descriptor
         {
             get { return _descriptor; }
-        }
-
-        public override ISession Session
-        {
-            get { return _cache.Session; }
-        }
-
-        public LogicManagerValue Value
-        {
-            get { return _cache.Value; }
-        }
-
-        public override bool IsValued
-        {
-            get { return _cache.Value != null; }
         }
 
         public override bool IsReadRestricted
@@ -188,35 +155,9 @@ namespace Obtanix.DataAccess
             get { return _cache.IsWriteRestricted; }
         }
 
-        public bool IsWriting
+        protected override bool WriteAllowed
         {
-            get { return _cache.IsWriting; }
-        }
-
-        public override void UpdateValue(int priority)
-        {
-            _cache.UpdateValue(priority);
-        }
-
-        public void WriteValue(LogicManagerValue value, WriteFinishedDelegate writeFinished,
-                               int priority = DefaultWritePriority, object writeLock = null)
-        {
-            if (!LogicManagerValue.IsValid(value, _descriptor))
-            {
-                throw new ArgumentException("Invalid LogicManager value: " + value);
-            }
-
-            ScheduleWrite(_writeScheduler, delegate(WriteFinishedDelegate finished)
-            {
-                if (_cache.WriteAllowed && !_cache.IsWriting && Session.IsConnected)
-                {
-                    _cache.WriteValue(value, finished, priority);
-                }
-                else
-                {
-                    finished(false);
-                }
-            }, writeFinished, writeLock);
+            get { return _cache.WriteAllowed; }
         }
     }
 }

@@ -5,58 +5,29 @@ using Obtanix.Utility;
 
 namespace Obtanix.DataAccess
 {
-    public interface IStructureParameterValueCache : IUpdateValue
+    public interface IStructureParameterValueCache : IScheduledWriteValueCache<TextValue>
     {
-        event Action ValueUpdated;
-        event Action Changed;
-
-        TextValue Value { get; }
-
-        bool IsWriting { get; }
-
-        void WriteValue(TextValue value, WriteFinishedDelegate writeFinished, int priority);
         void AbortRequests();
     }
 
     /// <summary>
-    /// A parameter holding a structure value; its writes run on the document's write scheduler.
+    /// A parameter holding a structure value (a TextValue with one element per field); its writes run on the
+    /// document's write scheduler.
     /// </summary>
-    public class StructureParameter : ParameterBase
+    public class StructureParameter : ScheduledWriteParameter<TextValue>
     {
-        private readonly IStructureParameterValueCache _cache;
         private readonly StructureParameterDescriptor _descriptor;
-        private readonly ParameterWriteScheduler _writeScheduler;
 
         public StructureParameter(IStructureParameterValueCache cache, StructureParameterDescriptor descriptor,
                                   ParameterWriteScheduler writeScheduler)
-            : base(descriptor.Name)
+            : base(descriptor.Name, cache, writeScheduler)
         {
-            _cache = cache;
             _descriptor = descriptor;
-            _writeScheduler = writeScheduler;
-            _cache.ValueUpdated += SignalValueUpdated;
-            _cache.Changed += SignalChanged;
         }
 
         public StructureParameterDescriptor Descriptor
         {
             get { return _descriptor; }
-        }
-
-        public override ISession Session
-        {
-            get { return _cache.Session; }
-        }
-
-        /// <summary>The last value read or written (a TextValue with one element per field), or null.</summary>
-        public TextValue Value
-        {
-            get { return _cache.Value; }
-        }
-
-        public override bool IsValued
-        {
-            get { return _cache.Value != null; }
         }
 
         public override bool IsReadRestricted
@@ -67,32 +38,6 @@ namespace Obtanix.DataAccess
         public override bool IsWriteRestricted
         {
             get { return !Session.AuthorizedAt(_descriptor.WriteSecurityLevel); }
-        }
-
-        public bool IsWriting
-        {
-            get { return _cache.IsWriting; }
-        }
-
-        public override void UpdateValue(int priority)
-        {
-            _cache.UpdateValue(priority);
-        }
-
-        public void WriteValue(TextValue value, WriteFinishedDelegate writeFinished,
-                               int priority = DefaultWritePriority, object writeLock = null)
-        {
-            ScheduleWrite(_writeScheduler, delegate(WriteFinishedDelegate finished)
-            {
-                if (!_cache.IsWriting && Session.IsConnected)
-                {
-                    _cache.WriteValue(value, finished, priority);
-                }
-                else
-                {
-                    finished(false);
-                }
-            }, writeFinished, writeLock);
         }
     }
 
@@ -198,7 +143,7 @@ namespace Obtanix.DataAccess
             }
             _read = null;
             _value = succeeded ? value : null;
-            Signal(ValueUpdated);
+            ParameterBase.Signal(ValueUpdated);
         }
 
         protected void FinishWrite(T operation, bool succeeded, TextValue value)
@@ -211,8 +156,8 @@ namespace Obtanix.DataAccess
             if (succeeded)
             {
                 _value = value;
-                Signal(Changed);
-                Signal(ValueUpdated);
+                ParameterBase.Signal(Changed);
+                ParameterBase.Signal(ValueUpdated);
             }
 
             var writeFinished = _writeFinished;
@@ -230,14 +175,6 @@ namespace Obtanix.DataAccess
                 AbortOperation(operation);
             }
             operation = null;
-        }
-
-        private static void Signal(Action handler)
-        {
-            if (handler != null)
-            {
-                handler();
-            }
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Obtanix.DataAccess
         }
     }
 
-    /// <summary>Allows numbers from the descriptor's Minimum to its Maximum (each limit included when IsInclusive).</summary>
+    /// <summary>Allows numbers from the descriptor's Minimum to its Maximum, both included.</summary>
     public class RangeWriteConstraint : IWriteConstraint
     {
         private readonly RangeLimitDescriptor _minimum;
@@ -59,8 +59,7 @@ namespace Obtanix.DataAccess
         public bool IsValid(TextValue value)
         {
             double number = ToNumber(value), minimum = ToNumber(_minimum.Value), maximum = ToNumber(_maximum.Value);
-            return (_minimum.IsInclusive ? number >= minimum : number > minimum)
-                   && (_maximum.IsInclusive ? number <= maximum : number < maximum);
+            return number >= minimum && number <= maximum;
         }
 
         /// <summary>The value as a number; NaN (outside every range) when it is not one.</summary>

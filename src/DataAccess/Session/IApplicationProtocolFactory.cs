@@ -24,8 +24,6 @@ namespace Obtanix.DataAccess
         IDisposable CreateSaveValuesOperation(IParameterDocument paramDocument, uint[] groupIds, SaveFinishedDelegate saveFinishedDelegate,
             SaveFailedDelegate saveFailedDelegate, ISession session, ISynchronizeInvoke synchronizeObject);
 
-        bool IsCompatible(IProtocolProperties protocolProperties);
-
         IUpdateGroup CreateUpdateGroup(ISession session, int priority);
     }
 }

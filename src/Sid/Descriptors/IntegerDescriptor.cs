@@ -33,16 +33,6 @@ namespace Obtanix.Sid.Descriptors
             }
         }
 
-        public int Bits
-        {
-            get { return _bits; }
-        }
-
-        public bool IsSigned
-        {
-            get { return _isSigned; }
-        }
-
         public long MinimumValue
         {
             get { return _isSigned ? -(1L << (_bits - 1)) : 0; }
