@@ -54,7 +54,7 @@ namespace Obtanix.Servlink.Tcp
             _stream = new WatchedStream(client.Client, ConnectionClosed);
             _reader = new Reader(_stream, this);
             Packet.CreateConnect(ClientBufferSize, ClientBufferSize).WriteTo(_stream);
-            if (!_connectReceived.WaitOne(ConnectTimeout))
+            if (!_connectReceived.WaitOne(ConnectTimeout) || _hasFailed)
             {
                 Dispose();
                 throw new IOException("The device did not answer the connect packet.");
@@ -74,7 +74,8 @@ namespace Obtanix.Servlink.Tcp
             }
             if (_timer != null)
                 _timer.Dispose();
-            _reader.Dispose();
+            if (_reader != null) // null when the link closed while the constructor was making it
+                _reader.Dispose();
             _client.Close();
             CommunicationFailed = null;
         }
@@ -253,6 +254,7 @@ namespace Obtanix.Servlink.Tcp
             if (_hasFailed || _isDisposed)
                 return;
             _hasFailed = true;
+            _connectReceived.Set(); // the constructor waits no longer for the connect packet
             Trace.WriteLine("Communication failed: " + reason, "Servlink.Tcp");
             Invoke(IndicateCommunicationFailed);
         }
