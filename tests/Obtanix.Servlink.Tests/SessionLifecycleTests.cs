@@ -30,6 +30,28 @@ namespace Obtanix.Servlink.Tests
         }
 
         [Fact]
+        public void ResetAnswersSuccessWithARequestQueuedBehindIt()
+        {
+            using (var rig = new Rig())
+            {
+                ISession session = rig.Connect();
+                ConcurrentQueue<string> events = Watch(rig, session);
+                for (int reconnects = 1; reconnects <= 2; reconnects++)
+                {
+                    // the second GetRunStatus goes out after the reset's reply, on the link the device closes
+                    Assert.Equal(SessionRequestResult.Success, Call(rig, done =>
+                    {
+                        session.GetRunStatus((r, running) => { });
+                        session.Reset(done);
+                        session.GetRunStatus((r, running) => { });
+                    }));
+                    int count = reconnects;
+                    Assert.True(Rig.WaitFor(() => events.Count(e => e == "Connected True") == count));
+                }
+            }
+        }
+
+        [Fact]
         public void RunStatusIsRunningUntilShutdown()
         {
             using (var rig = new Rig())

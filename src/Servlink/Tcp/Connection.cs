@@ -177,9 +177,9 @@ namespace Obtanix.Servlink.Tcp
                     return;
                 _receivedCount++;
                 sent.StoreReply(serviceData);
+                Invoke(delegate { DeliverReply(sent); }); // before a failure of the next send
                 SendNext();
             }
-            Invoke(delegate { DeliverReply(sent); });
         }
 
         public void AcceptTransportError()
