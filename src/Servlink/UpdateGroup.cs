@@ -20,6 +20,7 @@ namespace Obtanix.Servlink.Parameter
         {
             _session = session;
             Priority = priority;
+            _session.Reconnecting += delegate { _pendingMultipleValueReads.Clear(); }; // the lost connection dropped them
         }
 
         public int Priority { get; set; }

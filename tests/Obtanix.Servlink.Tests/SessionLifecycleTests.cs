@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Obtanix.DataAccess;
+using Obtanix.Sid.Descriptors;
 using ServlinkDevice;
 using Xunit;
 
@@ -48,6 +49,28 @@ namespace Obtanix.Servlink.Tests
                     int count = reconnects;
                     Assert.True(Rig.WaitFor(() => events.Count(e => e == "Connected True") == count));
                 }
+            }
+        }
+
+        [Fact]
+        public void PollingGoesOnAfterTheLinkIsLostWhileAPollAwaitsItsReply()
+        {
+            using (var rig = new Rig())
+            {
+                ISession session = rig.Connect();
+                ConcurrentQueue<string> events = Watch(rig, session);
+                var descriptor = new ParameterDescriptor("Counter", new CommunicationProperties(0x1004, null, null), "",
+                    AccessType.ReadOnly, new IntegerDescriptor(32, true), null, null, null);
+                IBasicParameter counter = rig.Run(() => new ParameterDocumentBuilder(rig.Factory).Build(session).Parameter(descriptor));
+                IParameterPollingGroup group = rig.Factory.CreatePollingGroup();
+                rig.Run(() => counter.AddToPollingGroup(group, this));
+                Assert.True(Rig.WaitFor(() => counter.IsValued));
+                // the loop is busy while the next poll falls due: that poll goes out behind the reset, whose link is lost
+                rig.Run(() => { Thread.Sleep(400); session.Reset(r => { }); });
+                Assert.True(Rig.WaitFor(() => events.Contains("Connected True")));
+                rig.Device.SetValue(0x1004, "7");
+                Assert.True(Rig.WaitFor(() => rig.Run(() => counter.IsValued && counter.TextValue.Text == "7"), 3000), "polling stopped");
+                rig.Run(() => group.Dispose());
             }
         }
 
