@@ -5,6 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Obtanix.DataAccess;
+using Obtanix.DataAccess.Security;
+using Obtanix.Servlink.Serial;
+using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;
 using ServlinkDevice;
 using Xunit;
@@ -71,6 +74,37 @@ namespace Obtanix.Servlink.Tests
                 rig.Device.SetValue(0x1004, "7");
                 Assert.True(Rig.WaitFor(() => rig.Run(() => counter.IsValued && counter.TextValue.Text == "7"), 3000), "polling stopped");
                 rig.Run(() => group.Dispose());
+            }
+        }
+
+        [Fact]
+        public void SerialNetworkLogsTheSessionInAgainWhenItReconnects()
+        {
+            using (var pty = new PtyPair())
+            using (var rig = new Rig(config => config.Lockout["GetRunStatus"] = 2))
+            {
+                rig.Device.OpenSerial(pty.DevicePort);
+                string sid = rig.WriteSid(File.ReadAllText(Path.Combine(Rig.DeviceFolder, "DEMOAPP-1.sid")));
+                rig.Run(() =>
+                {
+                    INetwork network = new ServlinkSerialNetwork(new SharedSerialClient(rig.Loop), pty.Port, new Store(), rig.Loop);
+                    network.SessionCreated += s =>
+                    {
+                        rig.Session = (ISession)s; // the rig disposes it, and the network with it
+                        s.SidRequested += x => x.SidDocument = new SidDocument(sid);
+                    };
+                    network.Connect(true, failed => { });
+                });
+                Assert.True(Rig.WaitFor(() => rig.Session != null && rig.Session.Security != null), "no security given");
+                ISession session = rig.Session;
+                string login = null;
+                rig.Run(() => session.Security.LogIn(new MessageBasedSecurityLoginOperation(session, new SecurityCredentials(2, "2222")),
+                    () => login = "ok", failure => login = failure));
+                Assert.True(Rig.WaitFor(() => login == "ok"), login);
+                ConcurrentQueue<string> events = Watch(rig, session);
+                Assert.Equal(SessionRequestResult.Success, Call(rig, session.Reset));
+                Assert.True(Rig.WaitFor(() => events.Contains("Connected True")), string.Join(", ", events));
+                Assert.Equal("Success True", RunStatus(rig, session)); // the device is at level 2 again
             }
         }
 

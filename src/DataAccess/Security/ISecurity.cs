@@ -24,6 +24,9 @@ namespace Obtanix.DataAccess.Security
         void LogIn(IDictionary<DeviceIdAndSidSpecification, object> credentialsDictionary, Action loginSucceeded, Action<string> loginFailed);
 
         void LogOut(Action logoutSucceeded, Action<string> logoutFailed);
+
+        /// <summary>Logs in again as last logged in: the device forgets a login when the session reconnects.</summary>
+        void ReLogin(Action loginSucceeded, Action<string> loginFailed);
     }
 
     /// <summary>

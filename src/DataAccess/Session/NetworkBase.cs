@@ -149,6 +149,8 @@ namespace Obtanix.DataAccess
         {
             if (session.Security != null)
             {
+                if (isReconnecting && session.Security.IsLoggedInWithCredentials)
+                    session.Security.ReLogin(delegate { }, failure => System.Diagnostics.Trace.WriteLine("Re-login failed: " + failure, "Servlink"));
                 return;
             }
 

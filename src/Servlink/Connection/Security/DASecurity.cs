@@ -84,6 +84,12 @@ namespace Obtanix.Servlink
             _security.LogOut(logoutSucceeded, logoutFailed);
         }
 
+        /// <summary>The old key does not fit the device's new seed: asks KeyRequired again, at the last level.</summary>
+        public void ReLogin(Action loginSucceeded, Action<string> loginFailed)
+        {
+            LogInAt(((SecurityCredentials)LastLoginCredentials).Level, loginSucceeded, loginFailed);
+        }
+
         private void LogInAt(int level, Action succeeded, Action<string> failed)
         {
             _session.Connection.Send(SetSecurityLevel.CreateRequestForSecuritySeed(delegate(Request.Request request)
