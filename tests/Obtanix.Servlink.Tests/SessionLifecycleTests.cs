@@ -42,7 +42,7 @@ namespace Obtanix.Servlink.Tests
                 ConcurrentQueue<string> events = Watch(rig, session);
                 for (int reconnects = 1; reconnects <= 2; reconnects++)
                 {
-                    // the second GetRunStatus goes out after the reset's reply, on the link the device closes
+                    // the first GetRunStatus in flight, the reset and the second queued: the second goes out on the link the reset closes
                     Assert.Equal(SessionRequestResult.Success, Call(rig, done =>
                     {
                         session.GetRunStatus((r, running) => { });
