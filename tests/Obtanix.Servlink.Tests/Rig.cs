@@ -5,6 +5,7 @@ using System.Threading;
 using Obtanix.DataAccess;
 using Obtanix.Servlink.Examples;
 using Obtanix.Sid;
+using Obtanix.Sid.Descriptors;
 using Obtanix.Tcp;
 using ServlinkDevice;
 using Xunit;
@@ -18,6 +19,10 @@ namespace Obtanix.Servlink.Tests
     internal sealed class Rig : IDisposable
     {
         public static readonly string DeviceFolder = AppContext.BaseDirectory;
+
+        /// <summary>The sample device's Counter: int32, read-only, handle 0x1004.</summary>
+        public static readonly ParameterDescriptor Counter = new ParameterDescriptor("Counter",
+            new CommunicationProperties(0x1004, null, null), "", AccessType.ReadOnly, new IntegerDescriptor(32, true), null, null, null);
 
         public readonly EventLoop Loop = new EventLoop();
         public readonly Device Device;

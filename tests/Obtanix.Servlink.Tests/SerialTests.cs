@@ -7,7 +7,6 @@ using System.Linq;
 using Obtanix.DataAccess;
 using Obtanix.Servlink.Serial;
 using Obtanix.Servlink.Telephone;
-using Obtanix.Sid.Descriptors;
 using ServlinkDevice;
 using Xunit;
 using static Obtanix.DataAccess.Status;
@@ -51,9 +50,7 @@ namespace Obtanix.Servlink.Tests
             Assert.Equal(new[] { session }, _network.Sessions);
             Assert.False(_network.CanConnect);
 
-            var descriptor = new ParameterDescriptor("Counter", new CommunicationProperties(0x1004, null, null), "",
-                AccessType.ReadOnly, new IntegerDescriptor(32, true), null, null, null);
-            IBasicParameter counter = _rig.Run(() => _network.ParameterDocumentBuilder.Build(session).Parameter(descriptor));
+            IBasicParameter counter = _rig.Run(() => _network.ParameterDocumentBuilder.Build(session).Parameter(Rig.Counter));
             IParameterPollingGroup group = _rig.Run(() => _network.CreatePollingGroup());
             _rig.Run(() => counter.AddToPollingGroup(group, this));
             Assert.True(Rig.WaitFor(() => Text(counter) == "42"), "no value read");

@@ -8,7 +8,6 @@ using Obtanix.DataAccess;
 using Obtanix.DataAccess.Security;
 using Obtanix.Servlink.Serial;
 using Obtanix.Sid;
-using Obtanix.Sid.Descriptors;
 using ServlinkDevice;
 using Xunit;
 
@@ -62,9 +61,7 @@ namespace Obtanix.Servlink.Tests
             {
                 ISession session = rig.Connect();
                 ConcurrentQueue<string> events = Watch(rig, session);
-                var descriptor = new ParameterDescriptor("Counter", new CommunicationProperties(0x1004, null, null), "",
-                    AccessType.ReadOnly, new IntegerDescriptor(32, true), null, null, null);
-                IBasicParameter counter = rig.Run(() => new ParameterDocumentBuilder(rig.Factory).Build(session).Parameter(descriptor));
+                IBasicParameter counter = rig.Run(() => new ParameterDocumentBuilder(rig.Factory).Build(session).Parameter(Rig.Counter));
                 IParameterPollingGroup group = rig.Factory.CreatePollingGroup();
                 rig.Run(() => counter.AddToPollingGroup(group, this));
                 Assert.True(Rig.WaitFor(() => counter.IsValued));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using Obtanix.DataAccess.Security;
 
 namespace Obtanix.DataAccess
@@ -150,7 +151,7 @@ namespace Obtanix.DataAccess
             if (session.Security != null)
             {
                 if (isReconnecting && session.Security.IsLoggedInWithCredentials)
-                    session.Security.ReLogin(delegate { }, failure => System.Diagnostics.Trace.WriteLine("Re-login failed: " + failure, "Servlink"));
+                    session.Security.ReLogin(delegate { }, failure => Trace.WriteLine("Re-login failed: " + failure, "Servlink"));
                 return;
             }
 
