@@ -33,7 +33,8 @@ namespace Obtanix.Servlink.Examples
             }
             catch (InvalidOperationException)
             {
-                // the loop is closed: callbacks that come late are dropped
+                // the loop is closed: callbacks that come late are dropped, and an EndInvoke of them throws
+                item.Drop();
             }
             return item;
         }
@@ -42,6 +43,7 @@ namespace Obtanix.Servlink.Examples
         {
             var item = (WorkItem)result;
             item.AsyncWaitHandle.WaitOne();
+            item.AsyncWaitHandle.Dispose();
             if (item.Error != null)
                 throw item.Error;
             return item.AsyncState;
@@ -69,7 +71,7 @@ namespace Obtanix.Servlink.Examples
         {
             private readonly Delegate _method;
             private readonly object[] _args;
-            private readonly ManualResetEvent _done = new ManualResetEvent(false);
+            private readonly ManualResetEventSlim _done = new ManualResetEventSlim(false); // no OS handle unless waited on
 
             public WorkItem(Delegate method, object[] args)
             {
@@ -79,9 +81,9 @@ namespace Obtanix.Servlink.Examples
 
             public Exception Error { get; private set; }
             public object AsyncState { get; private set; }
-            public WaitHandle AsyncWaitHandle { get { return _done; } }
+            public WaitHandle AsyncWaitHandle { get { return _done.WaitHandle; } }
             public bool CompletedSynchronously { get { return false; } }
-            public bool IsCompleted { get { return _done.WaitOne(0); } }
+            public bool IsCompleted { get { return _done.IsSet; } }
 
             public void Run()
             {
@@ -94,6 +96,12 @@ namespace Obtanix.Servlink.Examples
                     Error = ex.InnerException ?? ex;
                     Console.Error.WriteLine(Error);
                 }
+                _done.Set();
+            }
+
+            public void Drop()
+            {
+                Error = new ObjectDisposedException(typeof(EventLoop).Name);
                 _done.Set();
             }
         }

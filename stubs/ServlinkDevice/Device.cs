@@ -377,17 +377,18 @@ namespace ServlinkDevice
                 case 0x27: // WriteArray
                 {
                     byte result = Find(r.U(4), link, true, note, out item);
-                    int begin = (int)r.U(2);
+                    int begin = (int)r.U(2), count = (int)r.U(2);
                     note.Append(" begin=" + begin);
                     if (result != Ok) return result;
                     if (!item.Writable) return Failed;
                     if (link.Level < item.WriteLevel) return Lockout;
                     var values = new List<string[]>();
-                    while (r.Left > 0)
+                    while (values.Count < count && r.Left > 0)
                     {
                         values.Add(Decode(item, r));
                     }
                     note.Append(" count=" + values.Count);
+                    if (values.Count != count || r.Left != 0) return Failed;
                     if (begin + values.Count > item.Elements.Count) return Invalid;
                     if (!values.All(v => IsValid(item, v))) return Failed;
                     for (int i = 0; i < values.Count; i++)

@@ -232,7 +232,7 @@ namespace Obtanix.Servlink.Request
 		///		Answers if the message has been aborted.
 		/// </summary>
 		/// <returns>
-		///		true if the message has been aborted.
+		///		true if the message has been aborted (or has finished: its reply is not to be read again).
 		/// </returns>
         public bool Aborted => _finished == null;
 
@@ -278,7 +278,11 @@ namespace Obtanix.Servlink.Request
 				_resultCode = NoResult;
 			}
 
-            _finished (this);
+            FinishedDelegate finished = _finished;
+            _finished = null;
+            finished (this);
+            if (_finishedMessageExchange != null)
+                _finishedMessageExchange (this);
 		}
 
 		/// <summary>

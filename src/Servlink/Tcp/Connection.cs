@@ -51,7 +51,7 @@ namespace Obtanix.Servlink.Tcp
             _client = client;
             _client.NoDelay = true;
             _synchronizingObject = synchronizingObject;
-            _stream = new WatchedStream(client.Client, ConnectionClosed);
+            _stream = client.GetStream();
             _reader = new Reader(_stream, this);
             Packet.CreateConnect(ClientBufferSize, ClientBufferSize).WriteTo(_stream);
             if (!_connectReceived.WaitOne(ConnectTimeout) || _hasFailed)
@@ -242,12 +242,6 @@ namespace Obtanix.Servlink.Tcp
             }
         }
 
-        private void ConnectionClosed()
-        {
-            lock (_lock)
-                Fail("connection closed by the device");
-        }
-
         // Called with _lock held.
         private void Fail(string reason)
         {
@@ -280,27 +274,6 @@ namespace Obtanix.Servlink.Tcp
             catch (Exception e)
             {
                 Trace.WriteLine(e, "Servlink.Tcp");
-            }
-        }
-
-        /// <summary>
-        /// The socket's stream, telling when the device closes the link (the Reader just stops reading then).
-        /// </summary>
-        private sealed class WatchedStream : NetworkStream
-        {
-            private readonly Action _closed;
-
-            public WatchedStream(Socket socket, Action closed) : base(socket)
-            {
-                _closed = closed;
-            }
-
-            public override int ReadByte()
-            {
-                int value = base.ReadByte();
-                if (value == -1)
-                    _closed();
-                return value;
             }
         }
 

@@ -72,6 +72,7 @@ namespace Obtanix.Servlink.Tcp
                         if (value == -1)
                         {
                             // Connection lost
+                            IndicateTransportError();
                             return;
                         }
 
@@ -94,7 +95,7 @@ namespace Obtanix.Servlink.Tcp
             }
             catch (IOException)
             {
-
+                IndicateTransportError();
             }
             catch (Exception e)
             {
@@ -132,6 +133,11 @@ namespace Obtanix.Servlink.Tcp
             _datasize <<= 8;
             _datasize |= inValue;
             _currentState = _serviceDataState;
+            if (_datasize == 0)
+            {
+                _currentState = _startState;
+                IndicateParseResult();
+            }
         }
 
         private void ServiceDataState(int inValue)

@@ -67,7 +67,7 @@ namespace Obtanix.Servlink.Request
 
             // Add as many elements as possible, but do not add more elements than maximum request / reply does allow.
             // Also, do not add more elements than the device does allow in one request. (Value of 30 has been determined from measurement data.)
-            while (elements.Count > 0 && multiReadElements.Count <= 30)
+            while (elements.Count > 0 && multiReadElements.Count < 30)
             {
                 MultiReadElement currentElement = elements.Peek();
                 replyByteCountLimit -= (int)currentElement.ReplySize;

@@ -77,6 +77,7 @@ namespace Obtanix.Servlink.Request
         {
             outStream.WriteUInt32(_handle);
             outStream.WriteUInt16((ushort) _beginIndex);
+            outStream.WriteUInt16((ushort) _values.Length);
             Array.ForEach(_values, value => _descriptor.WriteValueToStream(value, outStream));
         }
 
