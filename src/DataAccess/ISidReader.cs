@@ -202,7 +202,7 @@ namespace Obtanix.Servlink
         {
             if (dataType == Request.ReadBytes.DataTypes.GZippedXml)
             {
-                Stream fileStream = new FileStream(_sidFilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+                Stream fileStream = new FileStream(_sidFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
                 _sidStream = new FormattedStream(fileStream, FormattedStream.FormatTypes.GZip, 1);
             }
             else
