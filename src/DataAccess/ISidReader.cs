@@ -297,9 +297,8 @@ namespace Obtanix.Servlink
             if (IsReadingSidFile)
             {
                 DeleteSidFile();
+                SignalError(ConnectionLostErrorMessage);
             }
-
-            SignalError(ConnectionLostErrorMessage);
         }
 
         private void ValidateSidFile(ISidDocument sidDocument)
