@@ -214,8 +214,8 @@ namespace Obtanix.Servlink.Parameter
 			}
 			set
 			{
-				_session = value as Servlink.ISession;
 				AbortReadRequest();
+				_session = value as Servlink.ISession;
 			}
 		}
 

@@ -271,8 +271,8 @@ namespace Obtanix.Servlink.Parameter
 			}
 			set
 			{
-				_session = value as ISession;
 				AbortReadRequest();
+				_session = value as ISession;
 			}
 		}
 
