@@ -121,6 +121,12 @@ namespace Obtanix.Servlink.Parameter
             foreach (ParameterDescriptor parameterDescriptor in _functionDescriptor.ParameterDescriptors.Values)
             {
                 _parameters[index] = _paramDocument.Parameter(parameterDescriptor);
+                if (_parameters[index] == null)
+                {
+                    OnError("Function Parameter: " + parameterDescriptor.Name.DisplayName
+                            + " is not available in this control application.");
+                    return;
+                }
                 index++;
             }
 
