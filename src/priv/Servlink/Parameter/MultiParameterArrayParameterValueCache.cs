@@ -245,7 +245,7 @@ namespace Obtanix.Servlink.Parameter
 		{
 			_pendingUpdateParameters.Remove(parameter);
 
-			if (IsValued)
+			if (IsValued  &&  _valueUpdated != null)
 			{
 				_valueUpdated();
 			}
