@@ -137,10 +137,6 @@ namespace Obtanix.DataAccess
                     _state = State.WritingParameters;
                     WriteNextParameter(0);
                 }
-                else
-                {
-                    Fail("The device is currently performing a " + FunctionName + " function: " + value + ".");
-                }
             }
             else if (_state == State.WaitingForResult)
             {
