@@ -31,9 +31,9 @@ namespace Obtanix.Servlink.Parameter
             if (_session.Connection != null)
             {
                 _session.Connection.AllowSlowReplies = _originalAllowSlowReplies;
-                _session.Disposed -= ConnectionLost;
-                _session.Reconnecting -= ConnectionLost;
             }
+            _session.Disposed -= ConnectionLost;
+            _session.Reconnecting -= ConnectionLost;
         }
 
         private void SaveValuesReply(Request.Request request)
@@ -55,6 +55,8 @@ namespace Obtanix.Servlink.Parameter
             {
                 _session.Connection.AllowSlowReplies = _originalAllowSlowReplies;
             }
+            _session.Disposed -= ConnectionLost;
+            _session.Reconnecting -= ConnectionLost;
             _saveFailedDelegate("Connection with the device was lost.  The device settings were partially saved and " +
                                 "may need to be resaved.");
         }

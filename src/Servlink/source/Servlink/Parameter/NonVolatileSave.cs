@@ -113,6 +113,7 @@ namespace Obtanix.Servlink.Parameter
 
         private void ConnectionLost(ISession session)
         {
+            ClearListeners();
             _saveFailedDelegate("Connection with the device was lost.  The device settings were partially saved and may need to be resaved.");
         }
     }
