@@ -102,7 +102,13 @@ namespace Obtanix.Servlink.Parameter
 								object writeLock = null)
 		{
 			if (!_session.IsConnected)
+			{
+				if (writeFinished != null)
+				{
+					writeFinished(false);
+				}
 				return;
+			}
 
 			_writeOperation = new WriteArrayOperation(
 						_session,
