@@ -102,7 +102,13 @@ namespace Obtanix.Servlink.Parameter
 								object writeLock = null)
 		{
 			if (!_session.IsConnected)
+			{
+				if (writeFinished != null)
+				{
+					writeFinished(false);
+				}
 				return;
+			}
 
 			_writeOperation = new WriteArrayOperation(
 						_session,
@@ -214,8 +220,8 @@ namespace Obtanix.Servlink.Parameter
 			}
 			set
 			{
-				_session = value as Servlink.ISession;
 				AbortReadRequest();
+				_session = value as Servlink.ISession;
 			}
 		}
 

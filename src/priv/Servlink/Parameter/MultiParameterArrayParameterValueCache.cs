@@ -245,7 +245,7 @@ namespace Obtanix.Servlink.Parameter
 		{
 			_pendingUpdateParameters.Remove(parameter);
 
-			if (IsValued)
+			if (IsValued  &&  _valueUpdated != null)
 			{
 				_valueUpdated();
 			}
@@ -271,8 +271,8 @@ namespace Obtanix.Servlink.Parameter
 			}
 			set
 			{
-				_session = value as ISession;
 				AbortReadRequest();
+				_session = value as ISession;
 			}
 		}
 
