@@ -52,6 +52,19 @@ namespace Obtanix.Servlink.Tests
             Assert.True(_rig.Device.WaitForLog("SetSecurityLevel level=0 -> 0x00", 1000));
         }
 
+        [Fact]
+        public void MessageBasedSecurityOfADisposedSessionIsLoggedOut()
+        {
+            ISession session = Connect("MessageBased");
+            ISecurity security = GiveSecurity(session);
+            Assert.Null(Await((ok, failed) => security.LogIn(
+                new MessageBasedSecurityLoginOperation(session, new SecurityCredentials(2, "2222")), ok, failed)));
+            _rig.Run(session.Dispose);
+            Assert.False(security.AuthorizedAt(1) || security.IsLoggedInWithCredentials);
+            Assert.Equal(0, ((SecurityCredentials)security.LastLoginCredentials).Level);
+            _rig.Run(() => security.ReLogin(() => { }, failure => { })); // nothing to log in to: no request
+        }
+
         [Theory]
         [InlineData("SDEMO-0001", 2, "2222", 2)]
         [InlineData("SDEMO-0001", 2, "1111", 0)] // wrong password: the device refuses

@@ -78,6 +78,9 @@ namespace Obtanix.Servlink
 
         public void ReLogin (Action loginSucceeded, Action<string> loginFailed)
         {
+            if (!OkayToSetSecurityLevel)
+                return;
+
             _loginOutSucceeded = loginSucceeded;
             _loginOutFailed =loginFailed;
 
@@ -173,7 +176,7 @@ namespace Obtanix.Servlink
         void SessionDisposed (DataAccess.ISession session)
         {
             _session.Disposed -= SessionDisposed;
-            _lastLoginOperation = null;
+            _lastLoginOperation = MessageBasedSecurityLoginOperation.CreateLogoutOperation (_session);
 
             _loginOutFailed = null;
             _loginOutSucceeded = null;

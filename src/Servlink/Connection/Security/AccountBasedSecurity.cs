@@ -31,7 +31,7 @@ namespace Obtanix.Servlink
             {
                 _securityInitialized += value;
                 if (_session != null)
-                    _securityInitialized(this, true);
+                    value(this, true);
             }
             remove
             {
@@ -137,6 +137,9 @@ namespace Obtanix.Servlink
 
         public void ReLogin(Action loginSucceeded, Action<string> loginFailed)
         {
+            if (!OkayToLoginLogout)
+                return;
+
             _loginOutSucceeded = loginSucceeded;
             _loginOutFailed = loginFailed;
             SetSecurityLevel(_lastLoginOperation);
