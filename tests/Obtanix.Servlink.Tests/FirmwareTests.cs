@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using Obtanix.DataAccess;
 using Obtanix.DataAccess.Security;
 using Obtanix.Firmware;
+using Obtanix.Servlink.Programming;
 using Obtanix.Servlink.Serial;
 using ServlinkDevice;
 using Xunit;
@@ -113,6 +115,53 @@ namespace Obtanix.Servlink.Tests
             Assert.Equal(failure, _failed);
             Assert.False(_rig.Device.InBootLoader);
             Assert.DoesNotContain(_rig.Device.LogLines, l => l.StartsWith("BeginProgramming"));
+        }
+
+        [Fact]
+        public void ALoadCancelledWhileTheBootSecurityIsQueriedIgnoresTheReply()
+        {
+            _rig.Device.Config.BootLoader.Locked = false;
+            Assert.Equal("matched", PlatformId(new Image()));
+            _rig.Device.Logged += line =>
+            {
+                if (line.StartsWith("SetSecurityLevel boot")) // the caller cancels before the reply comes
+                    _rig.Loop.BeginInvoke((Action)(() => _loader.SignalFailed("cancelled")), null);
+            };
+            string thrown = null;
+            EventHandler<FirstChanceExceptionEventArgs> watch = (s, e) =>
+                thrown = thrown ?? ((e.Exception.StackTrace ?? "").Contains("FirmwareLoader") ? e.Exception.ToString() : null);
+            AppDomain.CurrentDomain.FirstChanceException += watch;
+            try
+            {
+                _rig.Run(() => _loader.StartLoading(null, null, null, null));
+                Assert.True(Rig.WaitFor(() => _failed != null), "load not cancelled");
+                Assert.False(Rig.WaitFor(() => thrown != null, 500), thrown);
+            }
+            finally
+            {
+                AppDomain.CurrentDomain.FirstChanceException -= watch;
+            }
+            Assert.Equal("cancelled", _failed);
+            Assert.DoesNotContain(_rig.Device.LogLines, l => l.StartsWith("WriteToProgramMemory"));
+        }
+
+        [Fact]
+        public void AProgrammingAdapterSubclassHearsWhatItOverrides()
+        {
+            var listener = new WriteListener();
+            ((IProgrammingListener)listener).OnDataWritten(0x80000);
+            ((IProgrammingListener)listener).OnDeviceProgrammed();
+            Assert.Equal(0x80000u, listener.Written);
+        }
+
+        private sealed class WriteListener : ProgrammingAdapter
+        {
+            public uint Written;
+
+            public override void OnDataWritten(uint address)
+            {
+                Written = address;
+            }
         }
 
         /// <summary>Connects the serial network and asks the loader for the platform id: "matched" or "mismatched".</summary>

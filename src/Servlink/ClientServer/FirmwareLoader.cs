@@ -120,6 +120,10 @@ namespace Obtanix.Servlink
         }
         private void GetProductIdReceived(Request.Request request)
         {
+            // the request could have timed out, in which case it is irrelevant at this point.
+            if (_currentState == State.LoadCancelledOrFailed)
+                return;
+
             VerifyCurrentStateIs(State.WaitForGetProductIdReply);
             _currentState = State.WaitForStartLoadRequest;
 
@@ -368,12 +372,20 @@ namespace Obtanix.Servlink
         }
         private void QueryBootSecurityFinished(Request.Request request)
         {
+            // the request could have timed out, in which case it is irrelevant at this point.
+            if (_currentState == State.LoadCancelledOrFailed)
+                return;
+
             VerifyCurrentStateIs(State.QueryingBootSecurity);
             SetSecurityLevel setSecLevelRequest = (SetSecurityLevel)request;
 
             if (setSecLevelRequest.IsSecurityLockout)
             {
                 SignalRequestForBootLogIn(setSecLevelRequest.Seed);
+            }
+            else if (!request.DidSucceed && request.IsSupported)
+            {
+                SignalFailed("The application program cannot be loaded.  The boot loader's security level could not be queried.");
             }
             else
             {

@@ -8,35 +8,35 @@ namespace Obtanix.Servlink.Programming
         /// <summary>
         /// Empty implementation.
         /// </summary>
-        public void OnBeginProgramming() { }
+        public virtual void OnBeginProgramming() { }
 
         /// <summary>
         /// Empty implementation.
         /// </summary>
         /// <param name="result"></param>
-        public void OnBeginProgrammingFailed(int result) { }
+        public virtual void OnBeginProgrammingFailed(int result) { }
 
         /// <summary>
         /// Empty implementation.
         /// </summary>
         /// <param name="address"></param>
         /// <param name="result"></param>
-        public void OnDataWriteFailed(uint address, int result) { }
+        public virtual void OnDataWriteFailed(uint address, int result) { }
 
         /// <summary>
         /// Empty implementation.
         /// </summary>
         /// <param name="address"></param>
-        public void OnDataWritten(uint address) { }
+        public virtual void OnDataWritten(uint address) { }
 
         /// <summary>
         /// Empty implementation.
         /// </summary>
-        public void OnDeviceProgrammed() { }
+        public virtual void OnDeviceProgrammed() { }
 
         /// <summary>
         /// Empty implementation.
         /// </summary>
-        public void OnDeviceProgrammingFailed() { }
+        public virtual void OnDeviceProgrammingFailed() { }
     }
 }
