@@ -45,6 +45,7 @@ namespace Obtanix.Servlink.Serial
       public override void Dispose()
       {
          base.Dispose();
+         _sharedSerialClient.DiagnosticEvent -= DiagnosticEvent;
          _properties.PropertyChanged -= Properties_PropertyChanged;
       }
 

@@ -72,7 +72,7 @@ namespace Obtanix.Servlink.Tcp
                     catch (Exception e)
                     {
                         ConnectRequestFailed(e, deviceId.ToString());
-                        break;
+                        continue;
                     }
                 }
                 

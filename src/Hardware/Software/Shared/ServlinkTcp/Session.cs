@@ -422,8 +422,9 @@ namespace Obtanix.Servlink
 				_isSidAvailable = false;
 				_supportsShutdown = true;
 
-				_deviceId = null;
+				SetDeviceId( null );
 				_applicationId = InitialAppId;
+				NotifyPropertyChanged( "ApplicationId" );
 				_sidDocument.Dispose();
 				_sidDocument = new NullSidDocument( _applicationId );
 			}
@@ -785,9 +786,13 @@ namespace Obtanix.Servlink
 			_sidReadFailed = null;
 			_connected = null;
 			_reconnecting = null;
+			_sidRequested = null;
 			_identifyingDevice = null;
 			_disposed = null;
+			_aborted = null;
 			_deviceIdentityChanged = null;
+			_credentialsRequested = null;
+			_propertyChanged = null;
 		}
 
 		private void IndicateDisposed()
