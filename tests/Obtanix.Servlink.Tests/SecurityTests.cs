@@ -52,12 +52,14 @@ namespace Obtanix.Servlink.Tests
             Assert.True(_rig.Device.WaitForLog("SetSecurityLevel level=0 -> 0x00", 1000));
         }
 
-        [Fact]
-        public void MessageBasedSecurityOfADisposedSessionIsLoggedOut()
+        [Theory]
+        [InlineData("MessageBased")]
+        [InlineData("DigitalAuthenticator")]
+        public void SecurityOfADisposedSessionIsLoggedOut(string authentication)
         {
-            ISession session = Connect("MessageBased");
+            ISession session = Connect(authentication);
             ISecurity security = GiveSecurity(session);
-            Assert.Null(Await((ok, failed) => security.LogIn(
+            Assert.Null(security is DASecurity ? DaLogIn((DASecurity)security, session, 0) : Await((ok, failed) => security.LogIn(
                 new MessageBasedSecurityLoginOperation(session, new SecurityCredentials(2, "2222")), ok, failed)));
             _rig.Run(session.Dispose);
             Assert.False(security.AuthorizedAt(1) || security.IsLoggedInWithCredentials);

@@ -87,7 +87,8 @@ namespace Obtanix.Servlink
         /// <summary>The old key does not fit the device's new seed: asks KeyRequired again, at the last level.</summary>
         public void ReLogin(Action loginSucceeded, Action<string> loginFailed)
         {
-            LogInAt(((SecurityCredentials)LastLoginCredentials).Level, loginSucceeded, loginFailed);
+            if (ReadyForLogIn)
+                LogInAt(((SecurityCredentials)LastLoginCredentials).Level, loginSucceeded, loginFailed);
         }
 
         private void LogInAt(int level, Action succeeded, Action<string> failed)
