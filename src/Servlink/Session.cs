@@ -24,7 +24,7 @@ namespace Obtanix.Servlink
 		private bool _isSidAvailable;
 		private SidReader _sidReader;
 		private readonly IConnectionBuilder _connectionBuilder;
-		private readonly bool _interfaceDescriptoinRequired;
+		private readonly bool _interfaceDescriptionRequired;
 		private bool _resetStarted;
 		private Action<string> _sidReadFailed;
 		private ISecurity _security;
@@ -43,9 +43,9 @@ namespace Obtanix.Servlink
 		private bool _supportsShutdown = true;
 		private bool _isInitialConnect = true;
 
-		public Session( bool interfaceDescriptoinRequired, IConnectionBuilder connectionBuilder )
+		public Session( bool interfaceDescriptionRequired, IConnectionBuilder connectionBuilder )
 		{
-			_interfaceDescriptoinRequired = interfaceDescriptoinRequired;
+			_interfaceDescriptionRequired = interfaceDescriptionRequired;
 			_connectionBuilder = connectionBuilder;
 			_identityCheckTimer = CreateIdentityCheckTimer();
 			Identifier = _connectionBuilder.ConnectionIdentifier;
@@ -612,7 +612,7 @@ namespace Obtanix.Servlink
 		{
 			_isSidAvailable = isAvailable;
 
-			if( _interfaceDescriptoinRequired )
+			if( _interfaceDescriptionRequired )
 			{
 				IndicateSidRequested();
 			}

@@ -23,11 +23,11 @@ namespace Obtanix.Servlink
          get { return Sessions.Length == 0; }
       }
 
-      public override void Connect(bool interfaceDescriptoinRequired, Action<string> connectFailed)
+      public override void Connect(bool interfaceDescriptionRequired, Action<string> connectFailed)
       {
          try
          {
-            var session = CreateSession(interfaceDescriptoinRequired, SynchronizingObject);
+            var session = CreateSession(interfaceDescriptionRequired, SynchronizingObject);
             AddSession(session);
             SignalStatusChanged();
          }
@@ -45,7 +45,7 @@ namespace Obtanix.Servlink
          Disconnect();
       }
 
-      protected abstract ISession CreateSession(bool interfaceDescriptoinRequired, ISynchronizeInvoke synchronizingObject);
+      protected abstract ISession CreateSession(bool interfaceDescriptionRequired, ISynchronizeInvoke synchronizingObject);
 
       public override bool IsSingleDeviceNetwork
       {

@@ -148,7 +148,7 @@ namespace Obtanix.Servlink.Parameter
         {
             _readRequest = new ReadArray(Descriptor.CommunicationProperties.ServlinkHandle.Value,
                             CreateStructureDescriptor(), _nextReadIndex,
-                            64 * 1024 - 1, EventsUpdated);
+                            ReadArray.MaxReadCount, EventsUpdated);
 
             Connection.Send(_readRequest);
         }
@@ -190,7 +190,7 @@ namespace Obtanix.Servlink.Parameter
                 return;
             }
 
-            if (_readRequest.ResultCode == 2)
+            if (_readRequest.ResultCode == (int)ReadArray.Result.InvalidBeginIndex)
             {
                 IsInitialRead = false;
                 _readRequest = null;

@@ -48,13 +48,12 @@ namespace Obtanix.Servlink.Parameter
         {
             var wasRemoved = false;
 
-            foreach (var meRef in _multiReadElements.ToArray())
+            foreach (var element in _multiReadElements.ToArray())
             {
-                var me = meRef;
-                wasRemoved = me.RemoveUser(parameter, user);
-                if (wasRemoved && !me.IsBeingUsed)
+                wasRemoved = element.RemoveUser(parameter, user);
+                if (wasRemoved && !element.IsBeingUsed)
                 {
-                    _multiReadElements.Remove(me);
+                    _multiReadElements.Remove(element);
                     return;
                 }
             }

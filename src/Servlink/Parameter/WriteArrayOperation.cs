@@ -49,8 +49,8 @@ namespace Obtanix.Servlink.Parameter
 
         private void WriteSubArray()
         {
-            int wiringCount = WriteArray.ValuesByteCountLimit(_session.Connection.RequestByteCountLimit) / BYTE_COUNT_PER_VALUE;
-            var values = new TextValue[Math.Min(_values.Length - _currentIndex, wiringCount)];
+            int maxValuesPerRequest = WriteArray.ValuesByteCountLimit(_session.Connection.RequestByteCountLimit) / BYTE_COUNT_PER_VALUE;
+            var values = new TextValue[Math.Min(_values.Length - _currentIndex, maxValuesPerRequest)];
             Array.Copy(_values, _currentIndex, values, 0, values.Length);
             _writeRequest = new WriteArray(_handle, _descriptor, _beginIndex + _currentIndex, values, ReplyReceived);
 

@@ -18,7 +18,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return AccountSecurityLogin; }
+            get { return AccountSecurityLoginId; }
         }
 
         protected override void WriteRequestArguments (DataStream outStream)

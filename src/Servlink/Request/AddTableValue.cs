@@ -15,7 +15,7 @@ namespace Obtanix.Servlink.Request
             _parameterHandle = parameterHandle;
         }
 
-        protected override byte Identifier { get { return 0x32; } }
+        protected override byte Identifier { get { return AddTableValueId; } }
 
         public uint Index { get { return _index; } }
 

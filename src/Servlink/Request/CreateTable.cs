@@ -12,7 +12,7 @@ namespace Obtanix.Servlink.Request
             _initialSize = (ushort)initialSize;
         }
 
-        protected override byte Identifier { get { return 0x30; } }
+        protected override byte Identifier { get { return CreateTableId; } }
 
         public uint Handle { get { return _handle; } }
 

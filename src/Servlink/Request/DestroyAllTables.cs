@@ -6,6 +6,6 @@ namespace Obtanix.Servlink.Request
         {
         }
 
-        protected override byte Identifier { get { return 0x35; } }
+        protected override byte Identifier { get { return DestroyAllTablesId; } }
     }
 }

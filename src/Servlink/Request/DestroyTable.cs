@@ -11,7 +11,7 @@ namespace Obtanix.Servlink.Request
             _handle = handle;
         }
 
-        protected override byte Identifier { get { return 0x31; } }
+        protected override byte Identifier { get { return DestroyTableId; } }
 
         protected override void WriteRequestArguments(DataStream outStream)
         {

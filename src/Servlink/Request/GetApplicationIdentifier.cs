@@ -12,7 +12,7 @@ namespace Obtanix.Servlink.Request
         {
         }
 
-        protected override byte Identifier { get { return 0x54; } }
+        protected override byte Identifier { get { return GetApplicationIdentifierId; } }
 
         public ApplicationIdentifier ApplicationIdentifier
         {

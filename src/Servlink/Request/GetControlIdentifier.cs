@@ -12,7 +12,7 @@ namespace Obtanix.Servlink.Request
         {
         }
 
-        protected override byte Identifier { get { return 0x52; } }
+        protected override byte Identifier { get { return GetControlIdentifierId; } }
 
         public string ControlIdentifier
         {

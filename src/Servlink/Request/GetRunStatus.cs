@@ -22,7 +22,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 18; }
+            get { return GetRunStatusId; }
         }
 
         protected override void ReadReplyArguments(DataStream inStream)

@@ -35,7 +35,7 @@ namespace Obtanix.Servlink.Request
             _descriptorBuilders.Add(WgTimeDescriptor.BuildDescriptor);
         }
 
-        protected override byte Identifier { get { return 0x22; } }
+        protected override byte Identifier { get { return GetSymbolTableId; } }
 
         public override bool IsLarge { get { return true; } }
 
@@ -95,7 +95,7 @@ namespace Obtanix.Servlink.Request
 
         private TextValue GetRangeLimitValue(DataStream inStream, INumericDescriptor dataTypeDesc)
         {
-            return ((IDataTypeDescriptor)dataTypeDesc).ReadValueFromStream(inStream);
+            return dataTypeDesc.ReadValueFromStream(inStream);
         }
 
         protected override void WriteRequestArguments(DataStream outStream)

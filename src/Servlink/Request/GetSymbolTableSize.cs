@@ -10,7 +10,7 @@ namespace Obtanix.Servlink.Request
         {
         }
 
-        protected override byte Identifier { get { return 0x21; } }
+        protected override byte Identifier { get { return GetSymbolTableSizeId; } }
 
         public uint Size
         {

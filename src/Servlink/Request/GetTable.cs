@@ -11,7 +11,7 @@ namespace Obtanix.Servlink.Request
             _handle = handle;
         }
 
-        protected override byte Identifier { get { return 0x33; } }
+        protected override byte Identifier { get { return GetTableId; } }
 
         protected override void WriteRequestArguments(DataStream outStream)
         {

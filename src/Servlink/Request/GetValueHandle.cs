@@ -16,7 +16,7 @@ namespace Obtanix.Servlink.Request
             _name = name;
         }
 
-        protected override byte Identifier { get { return 0x20; } }
+        protected override byte Identifier { get { return GetValueHandleId; } }
 
         public uint ValueHandle
         {

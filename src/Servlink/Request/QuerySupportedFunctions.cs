@@ -11,7 +11,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 1; }
+            get { return QuerySupportedFunctionsId; }
         }
 
         public byte[] SupportedFunctions

@@ -34,7 +34,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x24; }
+            get { return ReadArrayId; }
         }
 
 

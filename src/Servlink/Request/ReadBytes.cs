@@ -35,7 +35,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x2B; }
+            get { return ReadBytesId; }
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x28; }
+            get { return ReadMultipleValuesId; }
         }
 
         protected override void ReadReplyArguments(DataStream inStream)
@@ -70,8 +70,8 @@ namespace Obtanix.Servlink.Request
             while (elements.Count > 0 && multiReadElements.Count < 30)
             {
                 MultiReadElement currentElement = elements.Peek();
-                replyByteCountLimit -= (int)currentElement.ReplySize;
-                requestByteCountLimit -= (int)currentElement.RequestArgumentsSize;
+                replyByteCountLimit -= currentElement.ReplySize;
+                requestByteCountLimit -= currentElement.RequestArgumentsSize;
 
                 if (replyByteCountLimit < 0 || requestByteCountLimit < 0)
                 {

@@ -26,7 +26,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x23; }
+            get { return ReadValueId; }
         }
 
 

@@ -190,13 +190,13 @@ namespace Obtanix.Servlink.Request
         /// Servlink messages are identified by a byte identifier as the first byte in messages
         /// This constant defines that identifier for the AccountSecurityLogin message.
         /// </summary>
-        protected const byte AccountSecurityLogin = 97;
+        protected const byte AccountSecurityLoginId = 97;
 
         /// <summary>
         /// Servlink messages are identified by a byte identifier as the first byte in messages
         /// This constant defines that identifier for the QueryAccountSecurityLevel message.
         /// </summary>
-        protected const byte QueryAccountSecurityLevel = 98;
+        protected const byte QueryAccountSecurityLevelId = 98;
 
 		#endregion
 

@@ -17,7 +17,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x10; }
+            get { return ResetControlId; }
         }
     }
 }

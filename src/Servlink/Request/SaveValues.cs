@@ -23,7 +23,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x26; }
+            get { return SaveValuesId; }
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x60; }
+            get { return SetSecurityLevelId; }
         }
 
         protected override void WriteRequestArguments(DataStream outStream)
@@ -61,7 +61,7 @@ namespace Obtanix.Servlink.Request
 
         protected override bool ReplyArgumentsExpected(int resultCode)
         {
-            return (resultCode == 0xFE);
+            return (resultCode == SecurityLockoutResult);
         }
 
         protected override void ReadReplyArguments(DataStream instream)

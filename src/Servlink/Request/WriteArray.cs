@@ -48,7 +48,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x27; }
+            get { return WriteArrayId; }
         }
 
 

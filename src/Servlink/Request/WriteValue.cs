@@ -30,7 +30,7 @@ namespace Obtanix.Servlink.Request
 
         protected override byte Identifier
         {
-            get { return 0x25; }
+            get { return WriteValueId; }
         }
 
         /// <summary>

@@ -39,14 +39,14 @@ namespace Obtanix.Servlink.Serial
          _properties.PropertyChanged -= Properties_PropertyChanged;
       }
 
-      protected override ISession CreateSession(bool interfaceDescriptoinRequired, ISynchronizeInvoke synchronizingObject)
+      protected override ISession CreateSession(bool interfaceDescriptionRequired, ISynchronizeInvoke synchronizingObject)
       {
          _sharedSerialClient.DiagnosticEvent -= DiagnosticEvent;
          _sharedSerialClient.DiagnosticEvent += DiagnosticEvent;
          try
          {
             var connectionBuilder = new ConnectionBuilder(_sharedSerialClient, _portName, _properties.BaudRates, synchronizingObject);
-            return new Session(interfaceDescriptoinRequired, connectionBuilder);
+            return new Session(interfaceDescriptionRequired, connectionBuilder);
          }
          catch
          {

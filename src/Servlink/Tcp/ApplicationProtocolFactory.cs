@@ -55,7 +55,7 @@ namespace Obtanix.Servlink.Tcp
             return new ParameterPollingGroup(_synchronizingObject);
         }
         
-        public void BuildSessions(DeviceIdentifier[] deviceIds, bool interfaceDescriptoinRequired, Action<Exception, string> connectFailed,
+        public void BuildSessions(DeviceIdentifier[] deviceIds, bool interfaceDescriptionRequired, Action<Exception, string> connectFailed,
             Action<Obtanix.DataAccess.ISession> sessionCreated, ContainsSessionDelegate containsSession)
         {
             _connectFailed = connectFailed;
@@ -66,7 +66,7 @@ namespace Obtanix.Servlink.Tcp
                     try
                     {
                         ConnectionBuilder connectionBuilder = new ConnectionBuilder(deviceId, ConnectRequestFailed, _synchronizingObject);
-                        Session session = new Session(interfaceDescriptoinRequired, connectionBuilder);
+                        Session session = new Session(interfaceDescriptionRequired, connectionBuilder);
                         sessionCreated(session);
                     }
                     catch (Exception e)

@@ -25,7 +25,7 @@ namespace Obtanix.Servlink.Request.Programming
 
         protected override byte Identifier
         {
-            get { return 0x44; }
+            get { return BeginProgrammingModeId; }
         }
 
         protected override void WriteRequestArguments(DataStream outStream)

@@ -16,7 +16,7 @@ namespace Obtanix.Servlink.Request.Programming
 
         protected override byte Identifier
         {
-            get { return 0x45; }
+            get { return EndProgrammingModeId; }
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Obtanix.Servlink.Request.Programming
 
         protected override byte Identifier
         {
-            get { return 0x57; }
+            get { return GetProductIdentifierId; }
         }
 
         public string ProductIdentifier

@@ -26,7 +26,7 @@ namespace Obtanix.Servlink.Request.Programming
         /// </summary>
         public static byte FunctionIdentifier
         {
-            get { return 0x11; }
+            get { return ShutdownId; }
         }
     }
 }

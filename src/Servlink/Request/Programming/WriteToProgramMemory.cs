@@ -25,7 +25,7 @@ namespace Obtanix.Servlink.Request.Programming
         private readonly byte[] _data;
 
 
-        protected override byte Identifier { get { return 0x47; } }
+        protected override byte Identifier { get { return WriteToProgramMemoryId; } }
 
         /// <summary>
         /// Serializes the remaining request data to a stream.
