@@ -238,14 +238,14 @@ namespace Obtanix.Servlink
             _beginProgramModeCount++;
             SignalSendingBeginProgram();
             _session.Connection.AllowSlowReplies = true;
-            _session.Connection.Send(new BeginProgramming(beginAddress, endAddress, BeginProgramReplyRecieved));
+            _session.Connection.Send(new BeginProgramming(beginAddress, endAddress, BeginProgramReplyReceived));
         }
         private void SignalSendingBeginProgram()
         {
             _currentState = State.WaitForBeginProgReply;
             SignalFirmwareLoadingStateChanged("Preparing Device Memory...");
         }
-        private void BeginProgramReplyRecieved(Request.Request request)
+        private void BeginProgramReplyReceived(Request.Request request)
         {
             // the request could have timed out, in which case it is irrelevant at this point.
             if (_currentState == State.LoadCancelledOrFailed)

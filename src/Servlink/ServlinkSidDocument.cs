@@ -43,7 +43,7 @@ namespace Obtanix.Servlink
             _session = null;
         }
 
-        public static void CreateSidFromSymbolTable(ISession session, ProgressDelegate processDelegate,
+        public static void CreateSidFromSymbolTable(ISession session, ProgressDelegate progressDelegate,
                                                     ReadSymbolTableFinished finishedDelegate,
                                                     ReadSymbolTableError errorDelegate)
         {
@@ -52,7 +52,7 @@ namespace Obtanix.Servlink
                 throw new System.ArgumentException("Session not connected.");
             }
 
-            new ServlinkSidDocument(session, processDelegate, finishedDelegate, errorDelegate);
+            new ServlinkSidDocument(session, progressDelegate, finishedDelegate, errorDelegate);
         }
 
         public IDictionary BitVectorEventDescriptors

@@ -217,10 +217,10 @@ namespace Obtanix.Servlink
 
 		private void SetStatus( Status.SessionStatus status, int progress )
 		{
-			var temp = new Status( status, progress );
-			if( !_status.Equals( temp ) )
+			var newStatus = new Status( status, progress );
+			if( !_status.Equals( newStatus ) )
 			{
-				_status = temp;
+				_status = newStatus;
 				NotifyPropertyChanged( "Status" );
 			}
 		}
@@ -632,7 +632,7 @@ namespace Obtanix.Servlink
 
 		private bool SidReadProgress( uint bytesAvailable, int count )
 		{
-			double percent = (double) count / (double)bytesAvailable * 100.0;
+			double percent = (double) count / bytesAvailable * 100.0;
 			int ceiling = (int) Math.Ceiling( percent );
 
 			SetStatus( DataAccess.Status.SessionStatus.GetSidProgress, ceiling );

@@ -188,7 +188,7 @@ namespace Obtanix.Servlink
 
             if (_totalBytesRead < _bytesAvailable)
 			{
-                uint beginIndex = (uint)_readBytesRequest.BeginIndex + (uint)_readBytesRequest.Bytes.Length;
+                uint beginIndex = _readBytesRequest.BeginIndex + (uint)_readBytesRequest.Bytes.Length;
 				ReadSomeBytes(beginIndex);
 			}
 			else
@@ -290,7 +290,7 @@ namespace Obtanix.Servlink
 			_sidFilePath = null;
 		}
 
-        private void SessionReconnecting(Obtanix.DataAccess.ISession obj)
+        private void SessionReconnecting(Obtanix.DataAccess.ISession session)
         {
             Close();
 

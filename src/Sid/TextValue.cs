@@ -48,10 +48,10 @@ namespace Obtanix.Sid
 
         public double AsDouble()
         {
-            bool flag;
-            if (Boolean.TryParse(RequireText(), out flag))
+            bool boolean;
+            if (Boolean.TryParse(RequireText(), out boolean))
             {
-                return flag ? 1 : 0;
+                return boolean ? 1 : 0;
             }
             return Double.Parse(_text, NumberStyles.Float | NumberStyles.AllowThousands, _culture);
         }
@@ -81,10 +81,10 @@ namespace Obtanix.Sid
 
         public bool AsBoolean()
         {
-            bool flag;
-            if (Boolean.TryParse(RequireText(), out flag))
+            bool value;
+            if (Boolean.TryParse(RequireText(), out value))
             {
-                return flag;
+                return value;
             }
             return AsDouble() != 0;
         }

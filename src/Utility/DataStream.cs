@@ -53,7 +53,7 @@ namespace Obtanix.Utility
 
         public uint ReadUInt32()
         {
-            return (uint)ReadNumber(4);
+            return ReadNumber(4);
         }
 
         public int ReadInt32()

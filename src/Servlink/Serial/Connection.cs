@@ -255,8 +255,7 @@ namespace Obtanix.Servlink.Serial
 
       private static int MinimumDataBytesInPacket(int packetByteCount)
       {
-         var b1 = Math.Max((packetByteCount-2)/2-4, 0);
-         return b1;
+         return Math.Max((packetByteCount-2)/2-4, 0);
       }
    }
 }
