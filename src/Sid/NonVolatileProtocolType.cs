@@ -2,7 +2,7 @@ namespace Obtanix.Sid
 {
     /// <summary>
     /// How a device keeps written values over a power cycle. Names that mean the same are aliases
-    /// (the Tcp and ClientServer ApplicationProtocolFactory classes use different names for the same case).
+    /// (Tcp.ApplicationProtocolFactory and the serial networks' ApplicationProtocolFactory use different names for the same case).
     /// </summary>
     public enum NonVolatileProtocolType
     {

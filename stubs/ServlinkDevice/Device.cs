@@ -706,8 +706,7 @@ namespace ServlinkDevice
                     SetNumber(function.InvokeHandle, function.BusyValue.Value);
                 }
                 note.Append(" (" + function.Name + " group=" + group + " started)");
-                FunctionConfig f = function;
-                Task.Delay(f.BusyMs).ContinueWith(t => FunctionDone(f, group));
+                Task.Delay(function.BusyMs).ContinueWith(t => FunctionDone(function, group));
             }
         }
 

@@ -515,8 +515,7 @@ namespace Obtanix.Servlink.Serial
 
             private void WriteText(string text)
             {
-                byte[] bytes = Encoding.ASCII.GetBytes(text);
-                Write(bytes);
+                Write(Encoding.ASCII.GetBytes(text));
             }
 
             private void Diagnostic(DiagnosticEventEnum kind, string message)

@@ -13,7 +13,7 @@ using Xunit;
 namespace Obtanix.Servlink.Tests
 {
     /// <summary>
-    /// Job 16: a caller's firmware image loaded by FirmwareLoader over a serial network (socat pty pair) into the
+    /// A caller's firmware image loaded by FirmwareLoader over a serial network (socat pty pair) into the
     /// device stand-in, through its boot loader.
     /// </summary>
     public class FirmwareTests : IDisposable

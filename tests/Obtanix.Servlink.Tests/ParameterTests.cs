@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Obtanix.Servlink.Tests
 {
-    /// <summary>Jobs 6, 7 and 8: read, poll and write parameters, arrays included.</summary>
+    /// <summary>Read, poll and write parameters, arrays included.</summary>
     public class ParameterTests
     {
         private const string Sid = @"<Sid name='DEMOAPP-1' extension='.sid'>

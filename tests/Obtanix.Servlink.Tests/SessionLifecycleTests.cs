@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Obtanix.Servlink.Tests
 {
-    /// <summary>Jobs 14 and 15: reset, shutdown and run status; a lost link and another device behind it.</summary>
+    /// <summary>Reset, shutdown and run status; a lost link and another device behind it.</summary>
     public class SessionLifecycleTests
     {
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Obtanix.Servlink.Tests
 {
-    /// <summary>Jobs 4 and 5: the device's interface description, from its SID file or its symbol table.</summary>
+    /// <summary>The device's interface description, from its SID file or its symbol table.</summary>
     public class SidTests
     {
         /// <summary>A caller's provider: the SID file goes into a folder of its own, named after the application id.</summary>

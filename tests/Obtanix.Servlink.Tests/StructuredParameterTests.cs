@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Obtanix.Servlink.Tests
 {
-    /// <summary>Jobs 9, 10, 11: logic manager, structure and event status parameters.</summary>
+    /// <summary>Logic manager, structure and event status parameters.</summary>
     public class StructuredParameterTests
     {
         private const uint PumpConfig = 0x3001, Logic1 = 0x4001;
