@@ -10,7 +10,7 @@ namespace Obtanix.Servlink.Programming
 		// connection's BeginProgramming message.
 		void OnBeginProgrammingFailed(int result);
 
-		// Called when a Write operation fails. A parameter of type TStationaryWrite has 
+		// Called when a Write operation fails. A WriteToProgramMemory request has 
 		// failed to program the specified address.
 		void OnDataWriteFailed(uint address, int result);
 
@@ -18,11 +18,11 @@ namespace Obtanix.Servlink.Programming
 		void OnDataWritten(uint address);
 
 		// Called when the device has sent a positive acknowledge to the
-		// IConnection's EndProgrammming message.
+		// IConnection's EndProgramming message.
 		void OnDeviceProgrammed();
 
 		// Called when the device has sent a negative acknowledge to the
-		// IConnection's EndProgrammming message.
+		// IConnection's EndProgramming message.
 		void OnDeviceProgrammingFailed();
 	}
 }
